@@ -1,0 +1,39 @@
+namespace Albatross.Core.Pesaje;
+
+/// <summary>
+/// A recipe is defined either by mix proportions or by fixed quantities.
+/// </summary>
+public enum RecetaModo
+{
+    Mezcla,
+    Cantidades,
+}
+
+/// <summary>
+/// Transfers are recorded as a pair, an outgoing and an incoming movement.
+/// </summary>
+public enum StockMovementKind
+{
+    Ingreso,
+    Egreso,
+    AjustePositivo,
+    AjusteNegativo,
+    TransferenciaIngreso,
+    TransferenciaEgreso,
+}
+
+public enum UnidadReceta
+{
+    Tonelada,
+    MetroCubico,
+}
+
+/// <summary>
+/// PendienteDeSalida marks a weighing that has been entered but has no exit yet.
+/// </summary>
+public enum WeighingStatus
+{
+    Registrada,
+    Anulada,
+    PendienteDeSalida,
+}
