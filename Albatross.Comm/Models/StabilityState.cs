@@ -1,0 +1,8 @@
+namespace Albatross.Comm.Models;
+
+public enum StabilityState
+{
+    Unknown = 0,
+    Stable,
+    Moving
+}
