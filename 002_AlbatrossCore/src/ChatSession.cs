@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Albatross.Core.Net;
 
 namespace Albatross.Core;
 
@@ -80,7 +79,7 @@ public sealed class ChatSession(string peer, Guid recordId, History history, Act
         // changes it, and so the handlers run outside the lock.
         List<Guid> pending;
         lock (transfers)
-            pending = [.. transfers.Where(t => t.Value.State is TransferState.Offered or TransferState.Accepted or TransferState.Sending).Select(t => t.Key)];
+            pending = [.. transfers.Where(t => t.Value.State is TransferState.Waiting or TransferState.Receiving or TransferState.Sending).Select(t => t.Key)];
         foreach (Guid id in pending)
             SetTransfer(id, new TransferStatus(TransferState.Failed, 0, null, reason));
     }

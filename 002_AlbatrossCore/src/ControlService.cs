@@ -85,7 +85,7 @@ public sealed class ControlService
     {
         try
         {
-            var ws = await Relay.ConnectAsync("/connect", new()
+            var ws = await Relay.ConnectAsync("/connect", new Dictionary<string, string>
             {
                 ["id"] = id,
             }, ct);

@@ -117,7 +117,7 @@ public sealed class FileTransfers(SecureChannel channel, ChatSession chat)
 					if (_stopped || _cancelled.Contains(item.Id)) return;
 				var read = await stream.ReadAsync(buffer.AsMemory(16, ChunkSize));
 				if (read == 0) break;
-				await channel.SendAsync(SecureChannel.Kind.FileChunk, buffer.AsMemory(0, 16 + read));
+				await channel.SendAsync(SecureChannel.Kind.File, buffer.AsMemory(0, 16 + read));
 
 				sent += read;
 				// Math.Max avoids dividing by zero. An empty file skips the loop and goes straight

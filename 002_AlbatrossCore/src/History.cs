@@ -4,7 +4,6 @@ using System.Linq;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Albatross.Core.Net;
 
 namespace Albatross.Core;
 

@@ -35,8 +35,8 @@ public interface IHostPlatform {
 	Task<bool> AskApprovalAsync(string peer, CancellationToken ct);
 
 	/// <summary>The controller key a controller's access authenticates to, if any of
-	/// ours; empty for anonymous.</summary>
-	byte[] TrustedKey(byte[] access);
+	/// ours; null for anonymous.</summary>
+	byte[]? TrustedKey(byte[] access);
 
 	/// <summary>A trusted pass was used.</summary>
 	void TrustedUsed(byte[] access, string peer);
@@ -60,7 +60,7 @@ public interface IRemoteView {
 	/// <summary>
 	/// current is an index into displays.
 	/// </summary>
-	void SetDisplays(int[][] displays, int current);
+	void SetDisplays(int[][]? displays, int current);
 	/// <summary>
 	/// This callback is set-only and cannot be read back, so the view must keep its own reference
 	/// to invoke it later.

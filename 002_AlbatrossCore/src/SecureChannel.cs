@@ -7,6 +7,7 @@ using Org.BouncyCastle.Crypto.Agreement;
 using Org.BouncyCastle.Crypto.Modes;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
+using ChaCha20Poly1305 = Org.BouncyCastle.Crypto.Modes.ChaCha20Poly1305;
 
 namespace Albatross.Core;
 
@@ -65,10 +66,10 @@ public sealed class SecureChannel
     public static string Normalize(string code) =>
         new(code.ToUpperInvariant().Where(char.IsLetterOrDigit).ToArray());
 
-    public static Task<SecureChannel> OpenAsync(WebSocket socket, Role role, string code, CancellationToken ct = default) =>
+    public static Task<SecureChannel> OpenAsync(WebSocket socket, Role role, string? code, CancellationToken ct = default) =>
         OpenAsync(socket, role, code, null, null, ct);
 
-    public static async Task<SecureChannel> OpenAsync(WebSocket socket, Role role, string code,
+    public static async Task<SecureChannel> OpenAsync(WebSocket socket, Role role, string? code,
         AccessKey? access, Func<byte[], byte[]?>? trusted, CancellationToken ct = default)
     {
         var random = new SecureRandom();

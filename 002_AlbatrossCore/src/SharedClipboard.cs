@@ -2,13 +2,6 @@ using System.Threading.Channels;
 
 namespace Albatross.Core;
 
-public interface IClipboardAccess
-{
-    uint Sequence { get; }
-    string? GetText();
-    void SetText(string text);
-}
-
 /// <summary>Copier-coller partagés en texte seul, sur invitation et avec la session.</summary>
 public sealed class SharedClipboard : IDisposable
 {

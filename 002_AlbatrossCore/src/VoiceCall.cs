@@ -71,7 +71,7 @@ public sealed class VoiceCall
                 lock (gate)
                 {
                     current = chat.Call;
-                    if (current == CallState.Idle) chat.SetCall(CallState.Ringing, notice: true);
+                    if (current == CallState.Idle) chat.SetCall(CallState.Ringing, ringing: true);
                 }
                 // Both sides called at once: the crossing request is treated as an answer.
                 if (current == CallState.Calling) Begin(answering: true);

@@ -130,11 +130,11 @@ public sealed class ChatWindow : Window
                     TransferState.Waiting => Loc.L("en attente…"),
                     TransferState.Sending => Loc.L("envoi… {0} %", (int)(s.Progress * 100)),
                     TransferState.Receiving => Loc.L("réception… {0} %", (int)(s.Progress * 100)),
-                    TransferState.Done => Loc.L("envoyé"),
+                    TransferState.Sent => Loc.L("envoyé"),
                     TransferState.Received => s.Path is { } p && Path.GetDirectoryName(p) == FileTransfers.DesktopFolder
                         ? Loc.L("reçu sur le Bureau")
                         : Loc.L("reçu dans Téléchargements"),
-                    TransferState.Refused => s.Error,
+                    TransferState.Failed or TransferState.Cancelled => s.Error,
                     _ => null
                 };
                 detail.Text = Size(file.Size) + (state == null ? "" : " · " + state);
