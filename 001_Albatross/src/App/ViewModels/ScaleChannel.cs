@@ -308,7 +308,7 @@ public sealed class ScaleChannel : ObservableObject, IAsyncDisposable
             : Stability switch
             {
                 StabilityState.Stable => ("Ok", "Peso estable"),
-                StabilityState.Unstable => ("Error", "Peso en movimiento"),
+                StabilityState.Moving => ("Error", "Peso en movimiento"),
                 _ => ("Off", "Estabilidad no informada por el indicador"),
             };
     }
