@@ -1,4 +1,3 @@
-global using Albatross.Core.Models;
 using System.Security.Cryptography;
 
 namespace Albatross.Core.Licensing;
