@@ -74,6 +74,9 @@ public static class LanzadorActualizacion
             {
                 psi.ArgumentList.Add("--zip");
                 psi.ArgumentList.Add(zip);
+                // The signed manifest is written only beside a verified zip; a staged folder has none.
+                psi.ArgumentList.Add("--manifiesto");
+                psi.ArgumentList.Add(manifiesto);
             }
             psi.ArgumentList.Add("--destino");
             psi.ArgumentList.Add(instalacion);
@@ -85,8 +88,6 @@ public static class LanzadorActualizacion
             psi.ArgumentList.Add(exe);
             psi.ArgumentList.Add("--log");
             psi.ArgumentList.Add(log);
-            psi.ArgumentList.Add("--manifiesto");
-            psi.ArgumentList.Add(manifiesto);
 
             // Success means only that the process started; the helper's own outcome is written to
             // updater.log.
