@@ -7,12 +7,12 @@ namespace Albatross.Core.Licensing;
 public static class LicenseEvaluator
 {
     /// <summary>
-    /// Only an Ok result activates the app. A Vencida result goes straight to demo with no trial
+    /// Only a Valida result activates the app. A Vencida result goes straight to demo with no trial
     /// fallback, even if trial days remain.
     /// </summary>
     public static LicenseState Evaluate(LicenseCheck? check, DateOnly inicioPrueba, DateOnly hoy, int diasPrueba)
     {
-        if (check is { Resultado: LicenseCheckResult.Ok } ok)
+        if (check is { Resultado: LicenseCheckResult.Valida } ok)
         {
             var vence = ok.Datos.Vencimiento is { } f ? $"vigente hasta el {f:dd/MM/yyyy}" : "sin vencimiento";
             return new LicenseState(LicenseStatus.Activada, $"Licencia activada — {vence}.", DiasHasta(ok.Datos.Vencimiento, hoy), ok.Datos);

@@ -9,19 +9,6 @@ public enum RecetaModo
     Cantidades,
 }
 
-/// <summary>
-/// Transfers are recorded as a pair, an outgoing and an incoming movement.
-/// </summary>
-public enum StockMovementKind
-{
-    Ingreso,
-    Egreso,
-    AjustePositivo,
-    AjusteNegativo,
-    TransferenciaIngreso,
-    TransferenciaEgreso,
-}
-
 public enum UnidadReceta
 {
     Tonelada,
