@@ -33,7 +33,15 @@ public sealed class PesajeDbContext(DbContextOptions<PesajeDbContext> options) :
 
     // SQLite cannot compare or order DateTimeOffset text, so dates are stored as sortable integers.
     protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
-        => configurationBuilder.Properties<DateTimeOffset>().HaveConversion<DateTimeOffsetToBinaryConverter>();
+        => configurationBuilder.Properties<DateTimeOffset>().HaveConversion<InstantConverter>();
+
+    /// <summary>
+    /// UTC ticks (0.1 ms) in the high bits and the offset in minutes in the low 11, so the integer
+    /// orders by instant whatever the offset, and the offset comes back.
+    /// </summary>
+    private sealed class InstantConverter() : ValueConverter<DateTimeOffset, long>(
+        v => ((v.UtcTicks / 1000) << 11) | ((long)v.Offset.TotalMinutes & 0x7FF),
+        v => new DateTimeOffset((v >> 11) * 1000, TimeSpan.Zero).ToOffset(TimeSpan.FromMinutes((v << 53) >> 53)));
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

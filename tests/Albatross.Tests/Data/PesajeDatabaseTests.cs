@@ -117,8 +117,9 @@ public sealed class PesajeDatabaseTests : IDisposable
                 Pesada(4, 1, WeighingStatus.Registrada, "XY 999 ZZ"),
                 Pesada(5, 9, WeighingStatus.Registrada, "AB123CD"));
             db.StockMovements.AddRange(
-                StockMovement.Ingreso(product, deposito, 5m, "kg", day.AddDays(3)),
-                StockMovement.Egreso(product, deposito, 2m, "kg", day.AddHours(-1)),
+                StockMovement.Ingreso(product, deposito, 5m, "kg", day),
+                // An hour earlier, but a later wall-clock time in its own offset.
+                StockMovement.Egreso(product, deposito, 2m, "kg", day.AddHours(-1).ToOffset(TimeSpan.FromHours(5))),
                 StockMovement.Ingreso(other, deposito, 7m, "kg", day),
                 StockMovement.Ingreso(product, Guid.NewGuid(), 1m, "kg", day));
             await db.SaveChangesAsync();
