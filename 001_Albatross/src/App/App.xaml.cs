@@ -38,8 +38,8 @@ public partial class PesajeApp : Application {
 	protected override void OnExit(ExitEventArgs e) {
 		// Disposed off the UI thread: awaiting it here would wait on continuations queued to this
 		// same, blocked dispatcher.
-		if (_start is not null)
-			Task.Run(() => _start.DisposeAsync().AsTask()).Wait(TimeSpan.FromSeconds(5));
+		if (_start is { } start)
+			Task.Run(() => start.DisposeAsync().AsTask()).Wait(TimeSpan.FromSeconds(5));
 		base.OnExit(e);
 	}
 }
