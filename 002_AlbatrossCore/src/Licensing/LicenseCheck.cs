@@ -1,5 +1,3 @@
-using Albatross.Comm;
-
 namespace Albatross.Core.Licensing;
 
 /// <summary>Resultado de verificar una licencia, con los datos leídos si la firma fue válida.</summary>

@@ -1,18 +1,6 @@
 namespace Albatross.Core.Licensing;
 
 /// <summary>
-/// This is the licence status as the server reports it, kept separate from the local LicenseStatus.
-/// </summary>
-public enum OnlineLicenseStatus
-{
-    Activa,
-    PorVencer,
-    Vencida,
-    SinUsar,
-    Anulada,
-}
-
-/// <summary>
 /// Resultado de la petición que consulta la última versión disponible.
 /// </summary>
 public sealed record VersionManifest(
