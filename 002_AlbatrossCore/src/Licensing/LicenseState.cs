@@ -1,12 +1,10 @@
-using Albatross.Comm;
-
 namespace Albatross.Core.Licensing;
 
 /// <summary>
 /// DiasRestantes and Licencia may be null.
 /// </summary>
-public sealed record LicenseState(LicenseStatus Estado, string Mensaje, int? DiasRestantes, LicenseData? Licencia)
+public sealed record LicenseState(LicenseStatus Estado, string Mensaje, int? DiasRestantes, LicenseData? Licencia = null)
 {
-    /// <summary>Indica si la app puede operar por completo (con o sin aviso de cercanía al vencimiento).</summary>
-    public bool FuncionCompleta => Estado == LicenseStatus.Vigente || Estado == LicenseStatus.VencePronto;
+    /// <summary>Indica si la app puede operar por completo: licencia activada o período de prueba.</summary>
+    public bool FuncionCompleta => Estado is LicenseStatus.Activada or LicenseStatus.Prueba;
 }
