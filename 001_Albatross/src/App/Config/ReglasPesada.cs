@@ -20,12 +20,6 @@ public enum UnidadPrimaria
     MetroCubico,
 }
 
-public enum ModoPesadaPorDefecto
-{
-    Simple,
-    Completa,
-}
-
 /// <summary>
 /// Regla global para las #pesadas de los tickets SIN precio acordado específico. El precio acordado
 /// por cliente + material (maestro) y el precio manual del operador son independientes de esto.

@@ -261,15 +261,15 @@ namespace Albatross.App.Licensing
             // Verification uses the guarded date, so a clock set back cannot make an expired
             // license pass as current.
             var check = _verifier.Verify(texto, _fingerprint.CodigoEquipo, _reloj.HoyEfectivo(_hoy()));
-            // Only these three results reject the text; Expired falls through and is still saved,
+            // Only these three results reject the text; Vencida falls through and is still saved,
             // so the file is kept and the app runs in demo mode.
             switch (check.Resultado)
             {
-                case LicenseCheckResult.Invalid:
+                case LicenseCheckResult.Malformada:
                     return (false, "El archivo no es una licencia válida.");
-                case LicenseCheckResult.BadSignature:
+                case LicenseCheckResult.FirmaInvalida:
                     return (false, "La firma de la licencia no es válida.");
-                case LicenseCheckResult.WrongMachine:
+                case LicenseCheckResult.OtroEquipo:
                     return (false, "Esta licencia es para otro equipo (no coincide el código de equipo).");
             }
             try
@@ -284,9 +284,9 @@ namespace Albatross.App.Licensing
                 _errorLog.LogException(LogSeverity.Warning, "Licencia", "No se pudo guardar la licencia cargada", ex);
                 return (false, "No se pudo guardar la licencia: " + ex.Message);
             }
-            // Expired still returns ok=true because the file was installed; the message tells the
+            // Vencida still returns ok=true because the file was installed; the message tells the
             // user it is in demo mode.
-            return check.Resultado == LicenseCheckResult.Expired
+            return check.Resultado == LicenseCheckResult.Vencida
                 ? (true, "Licencia cargada, pero está vencida (la app queda en modo demo).")
                 : (true, "Licencia cargada y activada.");
         }
@@ -335,6 +335,9 @@ namespace Albatross.App.Licensing
         /// <summary>Cuándo vence la prueba de <paramref name="modulo"/>, o null si nunca se usó.</summary>
         public DateOnly? FinDePrueba(string modulo)
             => _trackerFactory(modulo).Peek() is { } inicio ? inicio.AddDays(DiasPrueba) : (DateOnly?)null;
+
+        /// <summary>Si la prueba de <paramref name="modulo"/> ya se usó en esta máquina (aunque haya vencido).</summary>
+        public bool PruebaIniciada(string modulo) => _trackerFactory(modulo).Peek() is not null;
 
         /// <summary>Si la prueba de <paramref name="modulo"/> sigue vigente hoy (se usó y no pasaron <see cref="DiasPrueba"/> días).</summary>
         public bool PruebaVigente(string modulo)

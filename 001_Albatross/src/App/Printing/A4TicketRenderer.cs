@@ -5,7 +5,10 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using Albatross.Core.Tickets;
+using Docnet.Core;
+using Docnet.Core.Models;
 using PdfSharp.Drawing;
 using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
@@ -20,8 +23,8 @@ namespace Albatross.App.Printing;
 /// <b>Exportación / Aduana</b>; Observaciones; firmas y un pie.
 /// <para>Dos paletas: a color (azul/rojo) y <b>blanco y negro</b>. En blanco y negro los pesos
 /// destacados no se rellenan: van con un filete negro más grueso.</para>
-/// <para>Se dibuja también en un <see cref="DrawingVisual"/> (vista previa) con las mismas fuentes
-/// (Arial), así el ajuste de líneas coincide en pantalla y en papel. Los textos largos se ajustan:
+/// <para>El <see cref="DrawingVisual"/> (vista previa e impresión) es la misma página del PDF, rasterizada,
+/// así el ajuste de líneas coincide en pantalla y en papel. Los textos largos se ajustan:
 /// líneas partidas para los párrafos y <c>…</c> cuando un valor no entra en una sola línea.</para>
 /// </summary>
 public static class A4TicketRenderer
@@ -86,21 +89,26 @@ public static class A4TicketRenderer
     /// blanco, para la vista previa.
     /// </summary>
     /// <remarks>
-    /// Se dibuja con el mismo <see cref="Dibujar"/> que el PDF (vía <see cref="XGraphics.FromDrawingContext"/>):
-    /// así coinciden el ajuste de líneas, las fuentes, el logo y la paleta.
+    /// Es la página de <see cref="CrearPdf"/> rasterizada a 300 dpi con PDFium (Docnet.Core): así
+    /// coinciden el ajuste de líneas, las fuentes, el logo y la paleta.
     /// </remarks>
     public static DrawingVisual CrearVisual(TicketSheet hoja, string? logoPath)
     {
+        const double Dpi = 300;
+        BitmapSource imagen;
+        using (var doc = DocLib.Instance.GetDocReader(CrearPdf(hoja, logoPath), new PageDimensions(Dpi / 72)))
+        using (var pagina = doc.GetPageReader(0))
+        {
+            int ancho = pagina.GetPageWidth(), alto = pagina.GetPageHeight();
+            imagen = BitmapSource.Create(ancho, alto, Dpi, Dpi, PixelFormats.Bgra32, null, pagina.GetImage(), ancho * 4);
+        }
         var visual = new DrawingVisual();
         using (var dc = visual.RenderOpen())
         {
+            var hojaA4 = new Rect(0, 0, AnchoA4 * 96.0 / 72, AltoA4 * 96.0 / 72);
             // La hoja se pinta blanca: el visual no queda transparente.
-            dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, AnchoA4 * 96.0 / 72, AltoA4 * 96.0 / 72));
-            // XGraphics works in points on a 595.28 × 841.89 area, so the PDF and the preview
-            // share the same coordinates.
-            using var gfx = XGraphics.FromDrawingContext(
-                dc, new XSize(AnchoA4, AltoA4), XGraphicsUnit.Point, null);
-            Dibujar(gfx, hoja, logoPath);
+            dc.DrawRectangle(Brushes.White, null, hojaA4);
+            dc.DrawImage(imagen, hojaA4);
         }
         return visual;
     }

@@ -7,6 +7,6 @@ namespace Albatross.App.Printing {
         bool TryPrint(string ticketText, string documentTitle);
 
         /// <summary>Prints <paramref name="sheet"/> as an A4 page with the logo at <paramref name="logoPath"/>. <see langword="true"/> when it was printed.</summary>
-        bool TryPrintA4(TicketSheet sheet, string logoPath, string documentTitle);
+        bool TryPrintA4(TicketSheet sheet, string? logoPath, string documentTitle);
     }
 }

@@ -149,13 +149,13 @@ public static class TicketDocuments
     }
 
     /// <summary>
-    /// Completed weighings print as Tara, those with only an entry weight as Salida, and everything
-    /// else, including null, as Entrada.
+    /// A closed double weighing (entry and exit weights) prints as Salida, an entry still waiting
+    /// for its exit (only the entry weight) as Entrada, and a single weighing as Pesada; null as Entrada.
     /// </summary>
     public static TicketKind KindOf(Weighing weighing) => weighing is null ? TicketKind.Entrada
-        : weighing.Status == WeighingStatus.Completed ? TicketKind.Tara
-        : weighing.EntryWeight.HasValue ? TicketKind.Salida
-        : TicketKind.Entrada;
+        : weighing.ExitWeight.HasValue ? TicketKind.Salida
+        : weighing.EntryWeight.HasValue ? TicketKind.Entrada
+        : TicketKind.Pesada;
 
     /// <summary>Hoja A4 del ticket, con su logo.</summary>
     public static async Task<(TicketSheet Sheet, string? LogoPath)> SheetAsync(PesajeDbContext db,

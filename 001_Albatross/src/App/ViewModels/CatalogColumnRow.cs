@@ -21,7 +21,7 @@ public sealed class CatalogColumnRow
 
     /// <summary>Vista compacta de las opciones de una columna de tipo <c>select</c>, para no mostrar el
     /// string pelado con <c>\n</c> embebidos.</summary>
-    public string OptionsSummary => Type != CustomFieldType.Select || string.IsNullOrWhiteSpace(Options)
+    public string OptionsSummary => Type != CustomFieldType.Lista || string.IsNullOrWhiteSpace(Options)
         ? ""
         : string.Join(", ", Options.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
 

@@ -95,6 +95,8 @@ public sealed partial class CatalogsViewModel : ObservableObject
 
 	// --- Formulario de la columna que se edita ---
 	/// <summary>Texto del botón de guardar columna: cambia entre "Agregar"/"Guardar".</summary>
+	public bool IsEditingColumn => _editingColumnId is not null;
+
 	public string ColumnSaveButtonText => IsEditingColumn ? "Guardar cambios" : "Agregar columna";
 
 	private string _formColumnLabel = "";
@@ -129,7 +131,7 @@ public sealed partial class CatalogsViewModel : ObservableObject
 	}
 
 	/// <summary>Solo las columnas de tipo lista toman opciones propias.</summary>
-	public bool ShowColumnOptions => FormColumnType == CustomFieldType.List;
+	public bool ShowColumnOptions => FormColumnType == CustomFieldType.Lista;
 
 	// --- Mensajes ---
 	private string _statusMessage = "";
@@ -356,7 +358,7 @@ public sealed partial class CatalogsViewModel : ObservableObject
 		if (string.IsNullOrWhiteSpace(label)) { StatusMessage = "La columna necesita un nombre."; return; }
 		// Only the List type requires options. For other types, the options text is still passed
 		// to the entity unchanged.
-		if (FormColumnType == CustomFieldType.List && string.IsNullOrWhiteSpace(FormColumnOptions))
+		if (FormColumnType == CustomFieldType.Lista && string.IsNullOrWhiteSpace(FormColumnOptions))
 		{ StatusMessage = "Una columna de tipo lista necesita al menos una opción (una por línea)."; return; }
 
 		try
@@ -423,7 +425,7 @@ public sealed partial class CatalogsViewModel : ObservableObject
 		_editingColumnId = null;
 		FormColumnLabel = "";
 		// Going back to Text also hides the options box, through ShowColumnOptions.
-		FormColumnType = CustomFieldType.Text;
+		FormColumnType = CustomFieldType.Texto;
 		FormColumnOptions = "";
 		FormColumnRequired = false;
 		OnPropertyChanged(nameof(IsEditingColumn));

@@ -143,14 +143,14 @@ public sealed class ClientsAndCarriersViewModel : ObservableObject
 
 		// Only active definitions are passed, so values of inactive fields are left out of the
 		// summary shown per row.
-		var clientLabels = await LabelsAsync(db, CustomFieldTarget.Client);
+		var clientLabels = await LabelsAsync(db, CustomFieldTarget.Cliente);
 		var clients = await db.Clients.OrderBy(c => c.Name).ToListAsync();
 		// The collections are cleared only after the queries finish, so a query failure leaves the
 		// previous list on screen.
 		Clients.Clear();
 		foreach (var c in clients) Clients.Add(ClientRow.From(c, CustomFieldSummary.Build(c.CustomData, clientLabels)));
 
-		var carrierLabels = await LabelsAsync(db, CustomFieldTarget.Carrier);
+		var carrierLabels = await LabelsAsync(db, CustomFieldTarget.Transportista);
 		var carriers = await db.Carriers.OrderBy(c => c.Name).ToListAsync();
 		Carriers.Clear();
 		foreach (var c in carriers) Carriers.Add(CarrierRow.From(c, CustomFieldSummary.Build(c.CustomData, carrierLabels)));
@@ -173,7 +173,7 @@ public sealed class ClientsAndCarriersViewModel : ObservableObject
 		FormClientTaxId = "";
 		FormClientAddress = "";
 		StatusMessage = "";
-		await ClientCustomFields.LoadAsync(CustomFieldTarget.Client);
+		await ClientCustomFields.LoadAsync(CustomFieldTarget.Cliente, null);
 		// Raised by hand because the title depends on the editing id, which has no notification of
 		// its own.
 		OnPropertyChanged(nameof(ClientPanelTitle));
@@ -195,7 +195,7 @@ public sealed class ClientsAndCarriersViewModel : ObservableObject
 		FormClientTaxId = client.TaxId ?? "";
 		FormClientAddress = client.Address ?? "";
 		StatusMessage = "";
-		await ClientCustomFields.LoadAsync(CustomFieldTarget.Client, client.CustomData);
+		await ClientCustomFields.LoadAsync(CustomFieldTarget.Cliente, client.CustomData);
 		OnPropertyChanged(nameof(ClientPanelTitle));
 		IsClientPanelOpen = true;
 	}
@@ -277,7 +277,7 @@ public sealed class ClientsAndCarriersViewModel : ObservableObject
 		FormCarrierTaxId = "";
 		FormCarrierAddress = "";
 		StatusMessage = "";
-		await CarrierCustomFields.LoadAsync(CustomFieldTarget.Carrier);
+		await CarrierCustomFields.LoadAsync(CustomFieldTarget.Transportista, null);
 		OnPropertyChanged(nameof(CarrierPanelTitle));
 		IsCarrierPanelOpen = true;
 	}
@@ -294,7 +294,7 @@ public sealed class ClientsAndCarriersViewModel : ObservableObject
 		FormCarrierTaxId = carrier.TaxId ?? "";
 		FormCarrierAddress = carrier.Address ?? "";
 		StatusMessage = "";
-		await CarrierCustomFields.LoadAsync(CustomFieldTarget.Carrier, carrier.CustomData);
+		await CarrierCustomFields.LoadAsync(CustomFieldTarget.Transportista, carrier.CustomData);
 		OnPropertyChanged(nameof(CarrierPanelTitle));
 		IsCarrierPanelOpen = true;
 	}

@@ -195,7 +195,7 @@ public sealed class CompanyInfoViewModel : ObservableObject
                 : null,
             savedLogoFile);
         CompanyInfoStore.Save(_settingsDirectory, info);
-        _audit?.RegistrarAsync(AuditCategoria.ConfiguracionCambiada, "Cambió los datos de la empresa.");
+        _audit?.RegistrarAsync(AuditCategoria.Configuracion, "Cambió los datos de la empresa.");
         // Recomputed after saving because today may have changed since the date was entered, even
         // with the same date.
         UpdateCertificateWarning();

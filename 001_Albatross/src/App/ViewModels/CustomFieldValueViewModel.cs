@@ -87,11 +87,11 @@ public sealed class CustomFieldValueViewModel : ObservableObject
 
     public string LabelDisplay => IsRequired ? $"{Label} *" : Label;
 
-    public bool IsText => Type == CustomFieldType.Text;
-    public bool IsNumber => Type == CustomFieldType.Number;
-    public bool IsDate => Type == CustomFieldType.Date;
-    public bool IsBool => Type == CustomFieldType.Bool;
-    public bool IsList => Type == CustomFieldType.List;
+    public bool IsText => Type == CustomFieldType.Texto;
+    public bool IsNumber => Type == CustomFieldType.Numero;
+    public bool IsDate => Type == CustomFieldType.Fecha;
+    public bool IsBool => Type == CustomFieldType.Booleano;
+    public bool IsList => Type == CustomFieldType.Lista;
 
     /// <summary>
     /// <c>true</c>/<c>false</c> tipado de <see cref="Value"/> para el <c>CheckBox</c>

@@ -78,6 +78,8 @@ public sealed partial class CustomFieldsViewModel : ObservableObject
         }
     }
 
+    public bool IsEditing => EditingId is not null;
+
     public string SaveButtonText => IsEditing ? "Guardar cambios" : "Agregar campo";
 
     public string FormLabel
@@ -108,7 +110,7 @@ public sealed partial class CustomFieldsViewModel : ObservableObject
         set => SetProperty(ref _formRequired, value);
     }
 
-    public bool ShowOptions => FormType == CustomFieldType.List;
+    public bool ShowOptions => FormType == CustomFieldType.Lista;
 
     public ObservableCollection<CustomFieldRow> Fields { get; } = [];
 
@@ -163,7 +165,7 @@ public sealed partial class CustomFieldsViewModel : ObservableObject
 
         // Only emptiness is checked here; splitting the options into one per line is left to the
         // definition.
-        if (FormType == CustomFieldType.List && string.IsNullOrWhiteSpace(FormOptions))
+        if (FormType == CustomFieldType.Lista && string.IsNullOrWhiteSpace(FormOptions))
         {
             StatusMessage = "Un campo de tipo lista necesita al menos una opción (una por línea).";
             return;
@@ -239,7 +241,7 @@ public sealed partial class CustomFieldsViewModel : ObservableObject
     {
         EditingId = null;
         FormLabel = "";
-        FormType = CustomFieldType.Text;
+        FormType = CustomFieldType.Texto;
         FormOptions = "";
         FormRequired = false;
     }

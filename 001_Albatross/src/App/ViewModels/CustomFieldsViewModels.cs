@@ -17,11 +17,11 @@ public static class CustomFieldTypes
 {
     public static string Display( CustomFieldType type ) => type switch
     {
-        CustomFieldType.Text => "Texto",
-        CustomFieldType.Number => "Número",
-        CustomFieldType.Date => "Fecha",
-        CustomFieldType.Bool => "Sí / No",
-        CustomFieldType.Select => "Lista de opciones",
+        CustomFieldType.Texto => "Texto",
+        CustomFieldType.Numero => "Número",
+        CustomFieldType.Fecha => "Fecha",
+        CustomFieldType.Booleano => "Sí / No",
+        CustomFieldType.Lista => "Lista de opciones",
         _ => type.ToString(),
     };
 
@@ -31,11 +31,11 @@ public static class CustomFieldTypes
     /// </summary>
     public static IReadOnlyList<CustomFieldTypeChoice> All { get; } =
     [
-        new( CustomFieldType.Text, Display( CustomFieldType.Text ) ),
-        new( CustomFieldType.Number, Display( CustomFieldType.Number ) ),
-        new( CustomFieldType.Date, Display( CustomFieldType.Date ) ),
-        new( CustomFieldType.Bool, Display( CustomFieldType.Bool ) ),
-        new( CustomFieldType.Select, Display( CustomFieldType.Select ) ),
+        new( CustomFieldType.Texto, Display( CustomFieldType.Texto ) ),
+        new( CustomFieldType.Numero, Display( CustomFieldType.Numero ) ),
+        new( CustomFieldType.Fecha, Display( CustomFieldType.Fecha ) ),
+        new( CustomFieldType.Booleano, Display( CustomFieldType.Booleano ) ),
+        new( CustomFieldType.Lista, Display( CustomFieldType.Lista ) ),
     ];
 }
 
@@ -43,10 +43,10 @@ public static class CustomFieldTargets
 {
     public static string Display( CustomFieldTarget target ) => target switch
     {
-        CustomFieldTarget.Client => "Cliente",
-        CustomFieldTarget.Driver => "Transportista",
-        CustomFieldTarget.Product => "Producto",
-        CustomFieldTarget.WeighEvent => "Pesada (formulario de pesaje)",
+        CustomFieldTarget.Cliente => "Cliente",
+        CustomFieldTarget.Transportista => "Transportista",
+        CustomFieldTarget.Producto => "Producto",
+        CustomFieldTarget.Pesada => "Pesada (formulario de pesaje)",
         _ => target.ToString(),
     };
 
@@ -56,10 +56,10 @@ public static class CustomFieldTargets
     /// </summary>
     public static IReadOnlyList<CustomFieldTargetChoice> All { get; } =
     [
-        new( CustomFieldTarget.Client, Display( CustomFieldTarget.Client ) ),
-        new( CustomFieldTarget.Driver, Display( CustomFieldTarget.Driver ) ),
-        new( CustomFieldTarget.Product, Display( CustomFieldTarget.Product ) ),
-        new( CustomFieldTarget.WeighEvent, Display( CustomFieldTarget.WeighEvent ) ),
+        new( CustomFieldTarget.Cliente, Display( CustomFieldTarget.Cliente ) ),
+        new( CustomFieldTarget.Transportista, Display( CustomFieldTarget.Transportista ) ),
+        new( CustomFieldTarget.Producto, Display( CustomFieldTarget.Producto ) ),
+        new( CustomFieldTarget.Pesada, Display( CustomFieldTarget.Pesada ) ),
     ];
 }
 
@@ -94,7 +94,7 @@ public sealed class CustomFieldRow
     /// lines are dropped and entries are trimmed.
     /// </summary>
     public string OptionsSummary =>
-        Type == CustomFieldType.Select && !string.IsNullOrWhiteSpace( Options )
+        Type == CustomFieldType.Lista && !string.IsNullOrWhiteSpace( Options )
             ? string.Join( ", ", Options.Split( '\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries ) )
             : "";
 

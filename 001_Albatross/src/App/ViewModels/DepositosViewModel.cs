@@ -56,6 +56,8 @@ public sealed partial class DepositosViewModel : ObservableObject
         private set => SetProperty(ref _isPanelOpen, value);
     }
 
+    public bool IsEditing => _editingId is not null;
+
     public string PanelTitle => IsEditing ? "Editar depósito" : "Nuevo depósito";
 
     public string FormName

@@ -1,7 +1,6 @@
 using System.Windows;
 
 using Albatross.App.Audit;
-using Albatross.App.Catalogs;
 using Albatross.App.Comm;
 using Albatross.App.Licensing;
 using Albatross.App.Mvvm;
@@ -53,7 +52,7 @@ namespace Albatross.App.ViewModels
 			_audit = new AuditLog(settingsDirectory, user.Id, user.DisplayName, _errorLog, 365);
 			// The login entry is written before the license is evaluated, so it is recorded even
 			// when the app starts locked.
-			_audit.Registrar(AuditCategoria.Acceso, "Inició sesión.");
+			_audit.Registrar(AuditCategoria.Ingreso, "Inició sesión.");
 			_license = licenseService ?? new LicenseService(new WmiMachineFingerprint(), settingsDirectory, null, null, _errorLog, 60);
 			_tieneModuloStock = _license.TieneAcceso("stock");
 			_tieneModuloRecetas = _license.TieneAcceso("stock-recetas");
@@ -105,7 +104,7 @@ namespace Albatross.App.ViewModels
 			);
 
 			ShowProductsCommand = new RelayCommand(
-				() => CurrentPage = new ProductsViewModel(Profile, _createDbContext, tieneModuloRecetas: _tieneModuloRecetas, tieneModuloStock: _tieneModuloStock, audit: _audit),
+				() => CurrentPage = new ProductsViewModel(Profile, _createDbContext, recetasEnabled: _tieneModuloRecetas, stockEnabled: _tieneModuloStock, audit: _audit),
 				() => PuedeNavegar && CanSeeProducts
 			);
 
@@ -120,7 +119,7 @@ namespace Albatross.App.ViewModels
 			);
 
 			ShowReportsCommand = new RelayCommand(
-				() => CurrentPage = new ReportsViewModel(Profile, _createDbContext, _settingsDirectory, currentUser: User, audit: _audit),
+				() => CurrentPage = new ReportsViewModel(Profile, _createDbContext, _settingsDirectory, user: User, audit: _audit),
 				() => PuedeNavegar && CanSeeReports
 			);
 
@@ -771,6 +770,7 @@ namespace Albatross.App.ViewModels
 			nameof(IsCatalogosHubPage),
 			nameof(IsTicketsPage),
 			nameof(IsCompanyInfoPage),
+			nameof(IsCamposPesadaPage),
 			nameof(IsImportGalilPage),
 			nameof(IsAplicarPlantillaPage),
 			nameof(IsLicensePage),

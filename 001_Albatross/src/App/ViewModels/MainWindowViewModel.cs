@@ -94,7 +94,7 @@ public sealed class MainWindowViewModel : ObservableObject
             new Pbkdf2PasswordHasher(),
             _updates,
             _invokeOnUiThread,
-            licenseDeviceCode: _license?.CodigoEquipo);
+            codigoEquipo: _license?.CodigoEquipo);
 
         // The shell replaces the login view model once its event fires, so the login instance is
         // dropped after a successful sign-in.
@@ -113,7 +113,7 @@ public sealed class MainWindowViewModel : ObservableObject
             _invokeOnUiThread,
             _settingsDirectory,
             _errorLog,
-            license: _license);
+            licenseService: _license);
 
         // The shell is set as current before the background tasks start, so anything they report
         // back already has a visible shell to reach.

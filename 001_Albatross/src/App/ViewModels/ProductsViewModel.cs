@@ -75,6 +75,8 @@ namespace Albatross.App.ViewModels
             private set => SetProperty(ref _isPanelOpen, value);
         }
 
+        public bool IsEditing => _editingId is not null;
+
         public string PanelTitle => IsEditing ? "Editar producto" : "Nuevo producto";
 
         public bool CodeEditable => !IsEditing;
@@ -143,7 +145,7 @@ namespace Albatross.App.ViewModels
             // Campos personalizados (sección "Datos adicionales"): se lee su lista una sola vez
             // y se arma la columna de resumen de cada producto en memoria.
             var campos = await db.CustomFieldDefinitions
-                .Where(f => f.Target == CustomFieldTarget.Product && f.IsActive)
+                .Where(f => f.Target == CustomFieldTarget.Producto && f.IsActive)
                 .OrderBy(f => f.Order).ThenBy(f => f.Label)
                 .Select(f => new { f.Key, f.Label })
                 .ToListAsync();
@@ -162,8 +164,8 @@ namespace Albatross.App.ViewModels
             FormUnit = "kg";
             FormDepositoPorDefecto = null;
             StatusMessage = "";
-            await CustomFields.LoadAsync(CustomFieldTarget.Product, json: null);
-            await Receta.LoadAsync(productoId: null, _recetasEnabled);
+            await CustomFields.LoadAsync(CustomFieldTarget.Producto, customDataJson: null);
+            await Receta.LoadAsync(productoTerminadoId: null, _recetasEnabled);
             OpenPanel();
         }
 
@@ -190,7 +192,7 @@ namespace Albatross.App.ViewModels
                 ? Depositos.FirstOrDefault(d => d.Id == depId.Value)
                 : null;
             StatusMessage = "";
-            await CustomFields.LoadAsync(CustomFieldTarget.Product, product.CustomData);
+            await CustomFields.LoadAsync(CustomFieldTarget.Producto, product.CustomData);
             await Receta.LoadAsync(
                 product.Id,
                 _recetasEnabled);
@@ -242,13 +244,17 @@ namespace Albatross.App.ViewModels
                         return;
                     }
 
-                    var existentes = await db.Recetas
-                        .Include(r => r.Items)
-                        .Where(r => r.ProductoTerminadoId == id)
-                        .ToListAsync();
-                    db.Recetas.RemoveRange(existentes);
-                    if (receta != null)
-                        db.Recetas.Add(receta);
+                    // Without the recipes module the editor is hidden and the stored recipe stays as it is.
+                    if (Receta.IsAvailable)
+                    {
+                        var existentes = await db.Recetas
+                            .Include(r => r.Items)
+                            .Where(r => r.ProductoTerminadoId == id)
+                            .ToListAsync();
+                        db.Recetas.RemoveRange(existentes);
+                        if (receta != null)
+                            db.Recetas.Add(receta);
+                    }
 
                     await db.SaveChangesAsync();
                     StatusMessage = $"Producto \"{product.Code}\" actualizado.";
@@ -293,7 +299,7 @@ namespace Albatross.App.ViewModels
             {
                 var activado = product.IsActive;
                 await _audit.RegistrarAsync(
-                    activado ? AuditCategoria.ProductoActivado : AuditCategoria.ProductoDesactivado,
+                    activado ? AuditCategoria.Alta : AuditCategoria.Baja,
                     $"{(activado ? "Reactivó" : "Dio de baja")} el producto {product.Code} — {product.Description}.");
             }
             await LoadAsync();

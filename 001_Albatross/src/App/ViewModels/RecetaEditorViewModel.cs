@@ -362,8 +362,8 @@ public sealed class RecetaEditorViewModel : Albatross.App.Mvvm.ObservableObject
             // instead of escaping the save.
             var receta = Receta.Create(
                 productoTerminadoId,
-                EsModoMezcla ? RecetaModo.Mezcla : RecetaModo.PorFormula,
-                EsMetroCubico ? UnidadReceta.MetroCubico : UnidadReceta.Kilogramo,
+                EsModoMezcla ? RecetaModo.Mezcla : RecetaModo.Cantidades,
+                EsMetroCubico ? UnidadReceta.MetroCubico : UnidadReceta.Tonelada,
                 densidad,
                 MermaValor());
 

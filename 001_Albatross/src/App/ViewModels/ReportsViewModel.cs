@@ -261,9 +261,9 @@ public sealed class ReportsViewModel : ObservableObject
         // box, means no status filter rather than an error.
         var status = StatusFilter.Trim().ToUpperInvariant() switch
         {
-            "R" => (WeighingStatus?)WeighingStatus.Read,
-            "A" => WeighingStatus.Annulled,
-            "P" => WeighingStatus.PendingExit,
+            "R" => (WeighingStatus?)WeighingStatus.Registrada,
+            "A" => WeighingStatus.Anulada,
+            "P" => WeighingStatus.PendienteDeSalida,
             _ => null
         };
         long? ticketNumber = null;
@@ -403,7 +403,7 @@ public sealed class ReportsViewModel : ObservableObject
 
         // The database status is checked again here because the grid row may be stale since the
         // last search.
-        if (weighing.Status != WeighingStatus.PendingExit)
+        if (weighing.Status != WeighingStatus.PendienteDeSalida)
         {
             // Acá solo se anula una entrada todavía en planta.
             StatusMessage = "Acá solo se puede anular una entrada en planta (sin salida). Para anular un " +
@@ -437,7 +437,7 @@ public sealed class ReportsViewModel : ObservableObject
         // Auditing is skipped when no AuditLog was injected.
         if (_audit is not null)
         {
-            await _audit.RegistrarAsync(AuditCategoria.Ticket,
+            await _audit.RegistrarAsync(AuditCategoria.Anulacion,
                 $"Anuló el ingreso de {truck} de las {hora} (entrada {weighing.EntryWeight:0.##} kg) — " +
                 $"camión sacado de planta.");
         }
@@ -469,9 +469,9 @@ public sealed class ReportsViewModel : ObservableObject
         // catalogs share a Key.
         var clients = (await db.Clients.ToListAsync()).ToDictionary(c => c.Id);
         var carriers = (await db.Carriers.ToListAsync()).ToDictionary(c => c.Id);
-        var productLabels = await CustomLabelsAsync(db, CustomFieldTarget.Product);
-        var clientLabels = await CustomLabelsAsync(db, CustomFieldTarget.Client);
-        var carrierLabels = await CustomLabelsAsync(db, CustomFieldTarget.Carrier);
+        var productLabels = await CustomLabelsAsync(db, CustomFieldTarget.Producto);
+        var clientLabels = await CustomLabelsAsync(db, CustomFieldTarget.Cliente);
+        var carrierLabels = await CustomLabelsAsync(db, CustomFieldTarget.Transportista);
         IReadOnlyDictionary<string, string> catalogNamesByKey =
             (await db.Catalogs.ToListAsync()).ToDictionary(c => c.Key, c => c.Name);
         IReadOnlyDictionary<Guid, CatalogRecord> recordsById =

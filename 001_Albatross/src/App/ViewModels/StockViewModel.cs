@@ -141,8 +141,8 @@ public sealed class StockViewModel : ObservableObject
         await using var db = _createDbContext();
         var movements = await new EfStockMovementRepository(db).SearchAsync(
             new StockMovementFilter(DepositoId: SelectedDepositoFilter?.Id));
-        var lines = StockBalanceService.Compute(movements, showDepositoColumn: true,
-            showOwnerColumn: ShowOwnerColumn);
+        var lines = StockBalanceService.Compute(movements, byDeposito: true,
+            byOwner: ShowOwnerColumn);
 
         var productById = await db.Products.ToDictionaryAsync(p => p.Id, p => p.Code + " — " + p.Description);
         var depositoById = await db.Depositos.ToDictionaryAsync(d => d.Id, d => d.Name);
@@ -207,7 +207,7 @@ public sealed class StockViewModel : ObservableObject
             // The movement is saved before the audit entry, so an audit failure cannot undo a
             // recorded adjustment.
             await db.SaveChangesAsync();
-            if (_audit != null) await _audit.RegistrarAsync(Core.Audit.AuditCategoria.StockAjuste,
+            if (_audit != null) await _audit.RegistrarAsync(Core.Audit.AuditCategoria.AjusteStock,
                 $"Ajuste de stock: {delta:+0.##;-0.##} kg de {AdjustProduct.Code} — {AdjustProduct.Description} en {AdjustDeposito.Name}. Motivo: {AdjustReason}");
             StatusMessage = "Ajuste registrado.";
             // The panel closes and the grid reloads only on success. On ArgumentException the
@@ -242,7 +242,7 @@ public sealed class StockViewModel : ObservableObject
             m.WeighingId is { } wid ? ticketById.GetValueOrDefault(wid, "") : "")).ToList();
 
         // The kardex lists the filtered movements one row each, with no aggregation.
-        var csv = StockExportCsv.Movements(rows);
+        var csv = StockKardexCsvExporter.Export(rows);
         StatusMessage = await WriteCsvAsync("kardex", csv, rows.Count);
     }
 
@@ -251,9 +251,9 @@ public sealed class StockViewModel : ObservableObject
         await using var db = _createDbContext();
         var movements = await new EfStockMovementRepository(db).SearchAsync(
             new StockMovementFilter(DepositoId: SelectedDepositoFilter?.Id));
-        // Balances for export come from StockCrossCheckService, not from the StockBalanceService
-        // that builds the grid.
-        var lines = StockCrossCheckService.Compute(movements, showOwnerColumn: ShowOwnerColumn);
+        // Balances for export come from the uncompensated cross-check, not from the compensated
+        // balance that builds the grid.
+        var lines = StockBalanceService.ComputeCrossCheck(movements, byOwner: ShowOwnerColumn);
         var (productById, depositoById, clientById) = await NameMapsAsync(db);
 
         var rows = lines.Select(l => StockCrossCheckReportRow.From(l,
@@ -261,7 +261,7 @@ public sealed class StockViewModel : ObservableObject
             l.DepositoId is { } did ? depositoById.GetValueOrDefault(did, "") : "Todos",
             l.OwnerClientId is { } oid ? clientById.GetValueOrDefault(oid, "") : "")).ToList();
 
-        var csv = StockExportCsv.CrossCheck(rows);
+        var csv = StockExistenciasCsvExporter.Export(rows);
         StatusMessage = await WriteCsvAsync("existencias", csv, rows.Count);
     }
 

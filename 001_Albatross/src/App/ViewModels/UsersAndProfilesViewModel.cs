@@ -40,7 +40,7 @@ public sealed class UsersAndProfilesViewModel : ObservableObject
 	public ObservableCollection<ProfileRow> Profiles { get; } = new();
 	public ObservableCollection<UserRow> Users { get; } = new();
 	public ObservableCollection<PermissionOption> AvailablePermissions { get; } =
-		new(Enum.GetValues<Permission>().Select(p => new PermissionOption(p)));
+		new(PermissionCatalog.All.Select(p => new PermissionOption(p)));
 
 	// ---- Input fields (bound by the view) ----
 	public string? NewProfileName { get; set; }
@@ -57,6 +57,14 @@ public sealed class UsersAndProfilesViewModel : ObservableObject
 	// ---- Commands ----
 	public ICommand LoadCommand { get; }
 	public ICommand CreateProfileCommand { get; }
+
+	public UsersAndProfilesViewModel(Func<PesajeDbContext> createDbContext, IPasswordHasher? hasher = null)
+	{
+		_createDbContext = createDbContext;
+		_hasher = hasher ?? new Pbkdf2PasswordHasher();
+		LoadCommand = new AsyncRelayCommand(LoadAsync);
+		CreateProfileCommand = new AsyncRelayCommand(CreateProfileAsync);
+	}
 
 	private async Task LoadAsync()
 	{

@@ -280,9 +280,9 @@ public sealed class VehiculosViewModel : ObservableObject
             await db.SaveChangesAsync();
             if (_audit is not null)
             {
-                // Reactivations are logged under Acceso and deactivations under Seguridad.
+                // Reactivations are logged under Alta and deactivations under Baja.
                 await _audit.RegistrarAsync(
-                    vehiculo.IsActive ? AuditCategoria.Acceso : AuditCategoria.Seguridad,
+                    vehiculo.IsActive ? AuditCategoria.Alta : AuditCategoria.Baja,
                     (vehiculo.IsActive ? "Reactivó" : "Dio de baja") + $" el vehículo {vehiculo.Plate}.");
             }
 

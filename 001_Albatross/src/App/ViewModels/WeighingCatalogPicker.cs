@@ -39,8 +39,8 @@ public sealed class WeighingCatalogPicker : ObservableObject
                 q),
             q => CatalogRecord.Create(catalogId, q),
             r => r.Code,
-            rubro: $"fila de {rubro}",
-            canCreate: canCreate);
+            entityLabel: $"fila de {rubro}",
+            canCreatePermission: canCreate);
 
         // Each command opens its own context through the factory, so every row's picker stays
         // independent of the others.
