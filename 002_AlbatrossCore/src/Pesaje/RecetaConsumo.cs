@@ -38,14 +38,14 @@ public static class RecetaConsumo
             // Non-inventoried items and inventoried items without a product id are skipped, so the
             // result may be shorter than Items or empty.
             if (!item.EsInventariado || item.ComponenteProductId is not { } productId) continue;
-            // In Porcentajes mode the value is a share of the dispatched mix with no loss applied:
+            // In Mezcla mode the value is a share of the dispatched mix with no loss applied:
             // 30 over 200 dispatched gives 60.
-            var cantidad = receta.Modo == RecetaModo.Porcentajes
+            var cantidad = receta.Modo == RecetaModo.Mezcla
                 ? item.Valor / 100m * cantidadDespachada
                 : item.Valor * cantidadDespachada * factorMerma;
             // Percentage amounts take the mix unit when one is given, otherwise they fall back to
             // the item's own unit.
-            var unidad = receta.Modo == RecetaModo.Porcentajes ? unidadMezcla ?? item.Unidad : item.Unidad;
+            var unidad = receta.Modo == RecetaModo.Mezcla ? unidadMezcla ?? item.Unidad : item.Unidad;
             // Lines with zero quantity are dropped, so callers never receive an empty consumption.
             if (cantidad > 0) consumos.Add(new ConsumoComponente(productId, item.DepositoPorDefectoId, cantidad, unidad));
         }

@@ -15,7 +15,7 @@ namespace Albatross.Core.Migracion.Galil;
 /// <list type="bullet">
 /// <item><description>No se rechaza nada por dígito verificador, chasis, cliente ni transporte inexistentes.</description></item>
 /// <item><description>Los pesos vacíos se guardan como 0; un peso que no sea un número invalida la fila.</description></item>
-/// <item><description>Status: Open si solo hay bruto (>0) y tara y neto son 0; Closed en cualquier otro caso.</description></item>
+/// <item><description>Status: PendienteDeSalida si solo hay bruto (>0) y tara y neto son 0; Registrada en cualquier otro caso.</description></item>
 /// </list>
 /// </summary>
 public static class GalilPesadaMapeo
@@ -57,11 +57,11 @@ public static class GalilPesadaMapeo
         }
 
         // A row with only a gross weight (for example bruto 12500, tara 0, neto 0) is taken as a
-        // first pass still waiting for tare, so it is Open; any other combination, including all
-        // zeros, is Closed.
+        // first pass still waiting for tare, so it is PendienteDeSalida; any other combination,
+        // including all zeros, is Registrada.
         var status = bruto > 0m && tara == 0m && neto == 0m
-            ? WeighingStatus.Open
-            : WeighingStatus.Closed;
+            ? WeighingStatus.PendienteDeSalida
+            : WeighingStatus.Registrada;
 
         // The composed notes are cut to 1000 characters, so labelled packing fields at the end may
         // be lost when OBSERVACION is long.
@@ -70,15 +70,15 @@ public static class GalilPesadaMapeo
         // Product and customer ids stay null here; the source text is kept only as trimmed
         // strings, each truncated to its column limit.
         var detalles = new WeighingDetails(
-            MovimientoGalil: movimiento,
-            PatentChasis: Limpiar(fila.Chasis, 20),
-            PatentAcoplado: Limpiar(fila.Acoplado, 20),
+            EntryTime: movimiento,
+            TruckPlate: Limpiar(fila.Chasis, 20),
+            TrailerPlate: Limpiar(fila.Acoplado, 20),
             DriverName: Limpiar(driverName, 200),
-            DriverId: Limpiar(fila.Chofer, 50),
-            ProductId: null,
-            Cliente: Limpiar(fila.Cliente, 200),
-            ClienteId: null,
-            Transport: Limpiar(fila.Transporte, 200),
+            DriverDocument: Limpiar(fila.Chofer, 50),
+            ClientId: null,
+            ClientName: Limpiar(fila.Cliente, 200),
+            CarrierId: null,
+            CarrierName: Limpiar(fila.Transporte, 200),
             null,
             null,
             null,
@@ -90,16 +90,16 @@ public static class GalilPesadaMapeo
 
         return ResultadoPesadaGalil.Ok(
             Weighing.Importada(
-                ticket: ticket,
-                date: movimiento,
+                ticketNumber: ticket,
+                timestamp: movimiento,
                 userId: userId,
-                bruto: bruto,
-                tara: tara,
-                neto: neto,
+                gross: bruto,
+                tare: tara,
+                net: neto,
                 unit: unidad,
                 status: status,
                 details: detalles,
-                origen: origen,
+                scaleName: origen,
                 productId: productId));
     }
 
