@@ -170,7 +170,7 @@ public sealed class LoginViewModel : ObservableObject
         {
             MensajeRecuperacion = verificacion.Resultado switch
             {
-                AdminRecoveryResult.EquipoIncorrecto => "Ese código es para otra PC (no coincide el código de equipo).",
+                AdminRecoveryResult.OtroEquipo => "Ese código es para otra PC (no coincide el código de equipo).",
                 AdminRecoveryResult.Vencido => "El código venció. Pedile a Mirerel uno nuevo.",
                 _ => "El código no es válido. Revisá que lo hayas pegado completo.",
             };
