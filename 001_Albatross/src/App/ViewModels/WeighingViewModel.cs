@@ -290,8 +290,8 @@ public sealed class WeighingViewModel : ObservableObject, IAsyncDisposable
     /// </summary>
     public async Task AutoConnectAsync()
     {
-        await DisposeScalesAsync();
         var previous = _selectedScale?.Definition.Id;
+        await DisposeScalesAsync();
         var definitions = ScaleConfigurationStore.Load(_settingsDirectory);
         for (var i = 0; i < definitions.Count; i++)
         {
