@@ -5,6 +5,7 @@ using Albatross.App.Printing;
 using Albatross.App.ViewModels;
 using Albatross.Comm.Transport;
 using Albatross.Core.Pesaje;
+using Albatross.Core.Pesaje.Vehiculos;
 using Albatross.Core.Tickets;
 using Albatross.Data;
 using Albatross.Logging;
@@ -131,6 +132,35 @@ public sealed class WeighingViewModelTests : IDisposable
             var movements = await db.StockMovements.ToListAsync();
             Assert.Equal(2, movements.Count);
             Assert.Equal(0m, movements.Sum(m => m.SignedQuantity));
+        }
+    }
+
+    [Fact]
+    public async Task SimpleWeighingOfAPlate_UsesItsStoredTare_OrAsksForItWhenThereIsNone()
+    {
+        await using var vm = await OpenAsync();
+        vm.Mode = WeighingMode.Simple;
+        var asked = new List<string>();
+        vm.SolicitaCapturarTaraDeVehiculo += (_, plate) => asked.Add(plate);
+        vm.SelectedProduct = vm.Products.Single();
+        vm.TruckPlate = "AB 123 CD";
+
+        Assert.False(await WeighAsync(vm, "030000S\r"));
+        Assert.Equal(new[] { "AB 123 CD" }, asked);
+
+        await using (var db = _create())
+        {
+            var vehiculo = Vehiculo.Create("ab123cd");
+            vehiculo.RegistrarTara(11000m, (await db.Users.SingleAsync()).Id, Now);
+            db.Vehiculos.Add(vehiculo);
+            await db.SaveChangesAsync();
+        }
+
+        Assert.True(await WeighAsync(vm, "030000S\r"), vm.StatusMessage);
+        await using (var db = _create())
+        {
+            var saved = await db.Weighings.SingleAsync();
+            Assert.Equal((30000m, 11000m, 19000m), (saved.Gross, saved.Tare, saved.Net));
         }
     }
 
