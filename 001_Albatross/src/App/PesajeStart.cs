@@ -26,11 +26,12 @@ public sealed class PesajeStart : IAsyncDisposable
 	public MainWindowViewModel MainWindow { get; }
 
 	/// <summary>
-	/// %LocalAppData%\MirerelPesaje, outside the install folder because the updater replaces that
-	/// folder whole; the trial slots use the same name.
+	/// %AppData%\MirerelPesaje, outside the install folder because the updater replaces that
+	/// folder whole; the trial slots use the same name under LocalAppData and ProgramData, so the
+	/// app folder's slot stays a separate one.
 	/// </summary>
 	public static string CarpetaPredeterminada() =>
-		Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MirerelPesaje");
+		Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MirerelPesaje");
 
 	/// <summary>Creates the settings folder when missing and returns it.</summary>
 	public static string PrepararCarpeta(string carpeta)
