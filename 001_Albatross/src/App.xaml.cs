@@ -129,7 +129,7 @@ public partial class App : Application, IHostPlatform, IControllerPlatform
     public void UpdatePower() =>
         Power.Update(Host.Current?.State == HostService.SessionState.Call);
 
-    public void ShowMain(Section? section)
+    public void ShowMain(Section? section = null)
     {
         main ??= new MainWindow();
         main.Show(section);
@@ -192,7 +192,13 @@ public partial class App : Application, IHostPlatform, IControllerPlatform
     private string lastConnectId = "";
     /// <summary>
     /// The id is stored before dialling, so it is already in place if Changed fires during
-    /// Control.Connect.
+    /// Control.Connect. A call made while busy is ignored by Control.Connect, so it must not
+    /// replace the id of the session in progress.
     /// </summary>
-    public void Connect(string id, string code) { lastConnectId = id; Control.Connect(id, code); }
+    public void Connect(string id, string? code)
+    {
+        if (Control.IsBusy) return;
+        lastConnectId = id;
+        Control.Connect(id, code);
+    }
 }

@@ -361,7 +361,7 @@ public sealed partial class ScreenSource : IScreenSource
         }
 
         public MappedSubresource Map() =>
-            context.Map(staging, 0, MapMode.Read, MapFlags.None);
+            context.Map(staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
 
         public void Unmap() => context.Unmap(staging, 0);
 

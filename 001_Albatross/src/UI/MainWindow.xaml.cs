@@ -10,7 +10,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Albatross.Core;
-using Albatross.Core.Relay;
+using static Albatross.Core.Relay;
 using Albatross.Platform;
 using SaveSettings = Albatross.Platform.Settings;
 

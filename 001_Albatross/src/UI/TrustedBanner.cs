@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Albatross.Core;
-using Albatross.Core.HostService;
+using static Albatross.Core.HostService;
 using Albatross.Platform;
 
 namespace Albatross.UI;
