@@ -1,0 +1,54 @@
+using System.Text.Json;
+using Albatross.Core;
+
+namespace Albatross.Tests.Remote;
+
+/// <summary>The shipped translations, read through Loc as the program reads them.</summary>
+public class LocTests
+{
+    [Fact]
+    public void Messages_follow_the_chosen_language()
+    {
+        var before = Loc.Language;
+        try
+        {
+            Loc.Language = "en";
+            Assert.Equal("Connect", Loc.L("Se connecter"));
+            Assert.Equal("Invite someone…", Loc.L("Inviter quelqu'un…"));
+            Assert.Equal("Wrong code.", ControlService.Explain(new BadCodeException()));
+            Assert.Equal("Too many attempts. Try again in an hour.", ControlService.Explain(new RelayRefusedException(429, new Exception())));
+            Assert.Equal("The device being helped could not share its screen: no {GPU}",
+                Loc.PeerText("L'appareil aidé n'a pas pu partager son écran : no {GPU}"));
+            Assert.Equal("Call declined.", Loc.PeerText("Appel refusé."));
+
+            Loc.Language = "es";
+            Assert.Equal("Conectar", Loc.L("Se connecter"));
+            Assert.Equal("No se puede contactar con el relé de Albatross. Comprueba la conexión a Internet.",
+                ControlService.Explain(new RelayRefusedException(503, new Exception())));
+            Assert.Equal("Archivo rechazado por el otro equipo.", Loc.PeerText("Fichier refusé par l'autre appareil."));
+
+            Loc.Language = "fr";
+            Assert.Equal("Se connecter", Loc.L("Se connecter"));
+            Assert.Equal("Appel refusé.", Loc.PeerText("Appel refusé."));
+        }
+        finally { Loc.Language = before; }
+    }
+
+    [Fact]
+    public void Both_tables_hold_the_same_keys_and_placeholders()
+    {
+        Dictionary<string, string> Table(string language)
+        {
+            using var stream = typeof(Loc).Assembly.GetManifestResourceStream($"Albatross.Core.Strings.{language}.json");
+            Assert.NotNull(stream);
+            return JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
+        }
+        var en = Table("en");
+        var es = Table("es");
+        Assert.Equal(en.Keys.Order(), es.Keys.Order());
+        // A translation that drops or adds a {n} would throw or lose text in string.Format.
+        static string Holes(string s) => string.Join(",", System.Text.RegularExpressions.Regex.Matches(s, @"\{(\d)").Select(m => m.Groups[1].Value).Distinct().Order());
+        foreach (var (key, text) in en.Concat(es))
+            Assert.True(Holes(key) == Holes(text), key + " → " + text);
+    }
+}
