@@ -106,7 +106,6 @@ public static class Relay
 	{
 		var builder = new UriBuilder(Url("/presence", new Dictionary<string, string> { ["ids"] = string.Join(",", ids) }));
 		builder.Scheme = builder.Scheme == "ws" ? "http" : "https";
-		builder.Port = -1;
 		try
 		{
 			return JsonSerializer.Deserialize<Dictionary<string, Presence>>(await Http.GetStringAsync(builder.Uri), Json.Options);

@@ -8,11 +8,11 @@
 //   close status and reason included;
 // - GET /presence?ids=a,b answers {"<id>":{"online":…,"platform":…}}.
 // Run: dotnet run --project stubs/Relay -- --urls http://127.0.0.1:8765
-using Albatross.Relay;
+using RelayStub;
 
 RelayServer.Create(args).Run();
 
-namespace Albatross.Relay
+namespace RelayStub
 {
     using System.Collections.Concurrent;
     using System.Net.WebSockets;
@@ -44,6 +44,7 @@ namespace Albatross.Relay
             public Task<WebSocketReceiveResult> FirstRead = Task.FromResult<WebSocketReceiveResult>(null!);
             /// <summary>0 waiting, 1 paired with a controller, 2 gone or replaced.</summary>
             public int Phase;
+            public readonly TaskCompletionSource Welcomed = new(TaskCreationOptions.RunContinuationsAsynchronously);
             public readonly TaskCompletionSource Done = new(TaskCreationOptions.RunContinuationsAsynchronously);
         }
 
@@ -70,14 +71,16 @@ namespace Albatross.Relay
                 platforms[id] = platform.Length > 0 ? platform : null;
 
                 var socket = await context.WebSockets.AcceptWebSocketAsync();
-                await socket.SendAsync(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { id })), WebSocketMessageType.Text, true, CancellationToken.None);
                 var host = new Host(socket);
                 host.FirstRead = socket.ReceiveAsync(host.Buffer, CancellationToken.None);
+                // Listed before the host learns its id, so a controller given that id finds it.
                 // The newest registration of a device wins: an older one still waiting is closed.
                 Host? old = null;
                 hosts.AddOrUpdate(id, host, (_, previous) => { old = previous; return host; });
                 if (old != null && Interlocked.CompareExchange(ref old.Phase, 2, 0) == 0)
                     _ = old.Socket.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, "remplacé", CancellationToken.None).ContinueWith(_ => { });
+                await socket.SendAsync(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { id })), WebSocketMessageType.Text, true, CancellationToken.None)
+                    .ContinueWith(_ => host.Welcomed.TrySetResult());
 
                 await Task.WhenAny(host.FirstRead, host.Done.Task).ContinueWith(_ => { });
                 // Paired: the controller's side pumps this socket until the session ends.
@@ -99,6 +102,7 @@ namespace Albatross.Relay
                 using var controller = await context.WebSockets.AcceptWebSocketAsync();
                 try
                 {
+                    await host.Welcomed.Task;
                     await host.Socket.SendAsync(Encoding.UTF8.GetBytes("{\"peer\":\"connected\"}"), WebSocketMessageType.Text, true, CancellationToken.None);
                     var up = Pump(controller, host.Socket, new byte[64 * 1024], null);
                     var down = Pump(host.Socket, controller, host.Buffer, host.FirstRead);
