@@ -84,7 +84,7 @@ public partial class App : Application, IHostPlatform, IControllerPlatform
         Control.Changed += () =>
         {
             // The device reached is remembered, with the id that was dialled, for the next launch
-            if (Control.State == ControlService.Phase.InSession && Control.Detail is { } peer)
+            if (Control.State == ControlService.Phase.Active && Control.Detail is { } peer)
                 Dispatcher.BeginInvoke(() => Settings.Current.DeviceUsed(lastConnectId, peer, Control.PeerPlatform));
         };
         Host.Changed += () => Dispatcher.BeginInvoke(() => TrustedBanner.Update(Host.Current, Host.Chat));
@@ -127,7 +127,7 @@ public partial class App : Application, IHostPlatform, IControllerPlatform
     }
 
     public void UpdatePower() =>
-        Power.Update(Host.Current?.State == HostService.SessionState.Call);
+        Power.Update(Host.Current?.State == HostService.SessionState.Active);
 
     public void ShowMain(Section? section)
     {
@@ -160,7 +160,7 @@ public partial class App : Application, IHostPlatform, IControllerPlatform
         // Set before any session is ended or window closed.
         Quitting = true;
         if (Control.IsBusy) Control.Disconnect();
-        if (Host.Current != null) Host.EndSession();
+        Host.Stop();
         tray?.Dispose();
         Shutdown();
     }

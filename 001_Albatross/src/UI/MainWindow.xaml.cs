@@ -164,7 +164,7 @@ public partial class MainWindow : Window
 
         var (label, key) = Host.Link switch
         {
-            HostService.LinkState.Registered => (Loc.L("En ligne"), "Green"),
+            HostService.LinkState.Online => (Loc.L("En ligne"), "Green"),
             HostService.LinkState.Connecting => (Loc.L("Connexion…"), "Orange"),
             _ => (Loc.L("Hors ligne"), "Red"),
         };
@@ -179,7 +179,7 @@ public partial class MainWindow : Window
 
         // The session card appears only for a session in the Controlled state; pending or other
         // states keep it collapsed.
-        if (Host.Current is { State: HostService.SessionState.Controlled } session)
+        if (Host.Current is { State: HostService.SessionState.Active } session)
         {
             SessionCard.Visibility = Visibility.Visible;
             SessionText.Text = Loc.L("Piloté par {0}", session.Peer);
@@ -236,8 +236,8 @@ public partial class MainWindow : Window
         var busy = Control.IsBusy;
         ConnectButton.Visibility = busy ? Visibility.Collapsed : Visibility.Visible;
         CancelButton.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
-        CancelButton.Content = "✕  " + (Control.State == ControlService.Phase.Controlling ? Loc.L("Se déconnecter") : Loc.L("Annuler"));
-        ControlChatButton.Visibility = Control.State == ControlService.Phase.Controlling ? Visibility.Visible : Visibility.Collapsed;
+        CancelButton.Content = "✕  " + (Control.State == ControlService.Phase.Active ? Loc.L("Se déconnecter") : Loc.L("Annuler"));
+        ControlChatButton.Visibility = Control.State == ControlService.Phase.Active ? Visibility.Visible : Visibility.Collapsed;
 
         // Connecting needs a 9-digit id, plus either a 6-character normalized code or a saved
         // access for that id with the code box left empty.
@@ -248,14 +248,14 @@ public partial class MainWindow : Window
         ControlStatus.Text = Control.State switch
         {
             ControlService.Phase.Connecting => Loc.L("Connexion…"),
-            ControlService.Phase.Pending => Loc.L("En attente de l'accord de l'autre appareil…"),
-            ControlService.Phase.Controlling => Loc.L("Connecté à {0}", Control.Detail ?? ""),
+            ControlService.Phase.AwaitingApproval => Loc.L("En attente de l'accord de l'autre appareil…"),
+            ControlService.Phase.Active => Loc.L("Connecté à {0}", Control.Detail ?? ""),
             ControlService.Phase.Failed or ControlService.Phase.Ended => Control.Detail ?? "",
             _ => "",
         };
         ControlStatus.Foreground = (Brush)FindResource(Control.State switch
         {
-            ControlService.Phase.Controlling => "Green",
+            ControlService.Phase.Active => "Green",
             ControlService.Phase.Failed => "Orange",
             _ => "Muted",
         });
@@ -635,8 +635,11 @@ public partial class MainWindow : Window
     {
         // The value is trimmed and saved on every focus loss, including when it is empty or
         // unchanged.
+        var changed = SaveSettings.Current.RelayHost != RelayBox.Text.Trim();
         SaveSettings.Current.RelayHost = RelayBox.Text.Trim();
         SaveSettings.Current.Save();
+        // The host registers on the new relay.
+        if (changed) Host.Reconnect();
     }
 
     async void CheckUpdates_Click(object sender, RoutedEventArgs e)

@@ -118,7 +118,7 @@ public sealed class Tray : IDisposable
             menu.Items.Add(new ToolStripSeparator());
         }
         // Spoken for by the controller while piloting, exactly as while hosting.
-        if (control.State is ControlService.Phase.Controlling)
+        if (control.State is ControlService.Phase.Active)
         {
             menu.Items.Add(Bold(Loc.L("Vous pilotez {0}", control.Detail)));
             if (control.Chat is { } live) menu.Items.Add(Loc.L("Discussion…"), null, (_, _) => ChatWindow.Present(live, true));

@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Albatross.Core;
-using Albatross.Core.HostService;
+using static Albatross.Core.HostService;
 using Albatross.Platform;
 
 namespace Albatross.UI;
@@ -20,7 +20,7 @@ public sealed class TrustedBanner : Window
     /// </summary>
     public static void Update(Session? session, ChatSession? chat)
     {
-        if (session is { State: SessionState.Connected } && chat is not null)
+        if (session is { State: SessionState.Active } && chat is not null)
         {
             // Same chat means the banner already matches, so it is kept rather than rebuilt (which
             // would reset its position tracking).
