@@ -5,12 +5,6 @@ using System.Linq;
 
 namespace Albatross.Core.Tickets;
 
-/// <summary>Un campo etiqueta/valor de la hoja del ticket.</summary>
-public sealed record SheetField(string Etiqueta, string Valor);
-
-/// <summary>Una línea de pesos (bruto / tara / neto) con su etiqueta y valor ya formateado.</summary>
-public sealed record SheetWeight(string Etiqueta, string Valor, bool Destacado = false);
-
 /// <summary>
 /// Modelo de datos para generar la hoja de un ticket de balanza (PDF/impresión): el mismo contenido
 /// en dos formatos — el predeterminado (impresora común) o el <see cref="TicketSheetStyle.Mirerel"/>
@@ -40,7 +34,7 @@ public sealed record TicketSheet
     public required string Leyenda { get; init; }
     public required string Pie { get; init; }
     public bool MediaHoja { get; init; }
-    public TicketSheetStyle Estilo { get; init; } = TicketSheetStyle.Predeterminado;
+    public TicketSheetStyle Estilo { get; init; } = TicketSheetStyle.BlancoYNegro;
     // MARK: - Construcción
 
     /// <summary>Crea la hoja del ticket desde sus datos (<paramref name="labels"/> = etiquetas de los campos adicionales, placeholder -> texto, ya resueltas por la capa superior).</summary>
