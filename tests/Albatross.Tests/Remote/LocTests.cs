@@ -3,7 +3,12 @@ using Albatross.Core;
 
 namespace Albatross.Tests.Remote;
 
+/// <summary>Loc.Language is global and other tests expect French: these run alone.</summary>
+[CollectionDefinition(nameof(LocTests), DisableParallelization = true)]
+public class LocCollection { }
+
 /// <summary>The shipped translations, read through Loc as the program reads them.</summary>
+[Collection(nameof(LocTests))]
 public class LocTests
 {
     [Fact]
