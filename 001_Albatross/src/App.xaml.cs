@@ -84,7 +84,7 @@ public partial class App : Application, IHostPlatform, IControllerPlatform
         Control.Changed += () =>
         {
             // The device reached is remembered, with the id that was dialled, for the next launch
-            if (Control.State == ControlService.Phase.InSession && Control.Detail is { } peer)
+            if (Control.State == ControlService.Phase.Active && Control.Detail is { } peer)
                 Dispatcher.BeginInvoke(() => Settings.Current.DeviceUsed(lastConnectId, peer, Control.PeerPlatform));
         };
         Host.Changed += () => Dispatcher.BeginInvoke(() => TrustedBanner.Update(Host.Current, Host.Chat));
@@ -127,9 +127,9 @@ public partial class App : Application, IHostPlatform, IControllerPlatform
     }
 
     public void UpdatePower() =>
-        Power.Update(Host.Current?.State == HostService.SessionState.Call);
+        Power.Update(Host.Current?.State == HostService.SessionState.Active);
 
-    public void ShowMain(Section? section)
+    public void ShowMain(Section? section = null)
     {
         main ??= new MainWindow();
         main.Show(section);
@@ -160,7 +160,7 @@ public partial class App : Application, IHostPlatform, IControllerPlatform
         // Set before any session is ended or window closed.
         Quitting = true;
         if (Control.IsBusy) Control.Disconnect();
-        if (Host.Current != null) Host.EndSession();
+        Host.Stop();
         tray?.Dispose();
         Shutdown();
     }
@@ -192,7 +192,13 @@ public partial class App : Application, IHostPlatform, IControllerPlatform
     private string lastConnectId = "";
     /// <summary>
     /// The id is stored before dialling, so it is already in place if Changed fires during
-    /// Control.Connect.
+    /// Control.Connect. A call made while busy is ignored by Control.Connect, so it must not
+    /// replace the id of the session in progress.
     /// </summary>
-    public void Connect(string id, string code) { lastConnectId = id; Control.Connect(id, code); }
+    public void Connect(string id, string? code)
+    {
+        if (Control.IsBusy) return;
+        lastConnectId = id;
+        Control.Connect(id, code);
+    }
 }
