@@ -45,25 +45,51 @@ sealed class TestHost : IHostPlatform
         Granted[Convert.ToBase64String(key.Id)] = key.Key;
         return key;
     }
-    public IScreenSource? CreateScreenSource() => null;
-    public IInputSink? CreateInputSink() => null;
+    public IScreenSource? Screen;
+    public IInputSink? Sink;
+    public IScreenSource? CreateScreenSource() => Screen;
+    public IInputSink? CreateInputSink() => Sink;
+}
+
+sealed class TestScreen : IScreenSource, IInputSink
+{
+    public Func<VideoFrame, Task>? Send;
+    public RegionRect? Region;
+    public readonly List<InputEvent> Events = [];
+    public int Moves, Released;
+    public bool Disposed;
+    public (int Width, int Height) Start(Func<VideoFrame, Task> send) { Send = send; return (1920, 1080); }
+    public void RequestKeyframe() { }
+    public (int Width, int Height) SetRegion(RegionRect region) { Region = region; return (960, 540); }
+    public int[][]? Displays => null;
+    public int Display => 0;
+    public (int Width, int Height) SetDisplay(int index) => (1920, 1080);
+    public void PointerMoved() => Moves++;
+    public void Dispose() => Disposed = true;
+    public bool CanControl => true;
+    public void Handle(InputEvent e) { lock (Events) Events.Add(e); }
+    public void ReleaseAll() => Released++;
 }
 
 sealed class TestController : IControllerPlatform, IRemoteView
 {
     public readonly Dictionary<string, AccessKey> Saved = [];
+    public (int, int)? Screen, Region;
+    public Action<InputEvent>? Input;
+    public Action<RegionRect>? AskRegion;
+    public int Frames;
     public string DisplayName => "Portable de Paul";
     public IRemoteView OpenRemote(string peer, ChatSession chat, Action closed) => this;
     public AccessKey? AccessFor(string deviceId) => Saved.GetValueOrDefault(deviceId);
     public void SaveAccess(string deviceId, string peer, AccessKey access) => Saved[deviceId] = access;
     public void ForgetAccess(string deviceId) => Saved.Remove(deviceId);
-    public void SetScreen(int width, int height) { }
+    public void SetScreen(int width, int height) => Screen = (width, height);
     public void SetDisplays(int[][]? displays, int current) { }
     public Action<int>? RequestDisplay { set { } }
-    public void SetControl(Action<InputEvent>? send) { }
-    public bool Show(VideoFrame frame) => true;
-    public void SetRegion(RegionRect region, int? width, int? height) { }
-    public Action<RegionRect>? RequestRegion { set { } }
+    public void SetControl(Action<InputEvent>? send) => Input = send;
+    public bool Show(VideoFrame frame) { Frames++; return true; }
+    public void SetRegion(RegionRect region, int? width, int? height) => Region = (width ?? 0, height ?? 0);
+    public Action<RegionRect>? RequestRegion { set => AskRegion = value; }
     public Action? RequestAccess { set { } }
     public void AccessAnswered(bool granted, string message) { }
     public void Close() { }
@@ -196,6 +222,30 @@ public sealed class RemoteTests(RelayFixture relay) : IClassFixture<RelayFixture
         host.Start();
         await Until(() => host.Link == HostService.LinkState.Online);
         Assert.Equal(id, host.MachineId);
+    }
+
+    [Fact]
+    public async Task ScreenGoesOutAndInputComesIn()
+    {
+        var screen = new TestScreen();
+        hostPlatform.Screen = screen;
+        hostPlatform.Sink = screen;
+        var (host, control) = await Online();
+        await Connected(host, control, host.Code);
+        await Until(() => controllerPlatform.Screen == (1920, 1080) && controllerPlatform.Input != null);
+
+        await screen.Send!(new VideoFrame(true, [[0x67, 1]], [0, 0, 0, 1, 0x65]));
+        controllerPlatform.AskRegion!(new RegionRect(0.5, 0.5, 0.5, 0.5));
+        controllerPlatform.Input!(new InputEvent { Kind = InputEvent.Kinds.Move, X = 0.5, Y = 0.5 });
+        controllerPlatform.Input(new InputEvent { Kind = InputEvent.Kinds.Reset });
+        await Until(() => controllerPlatform.Frames == 1 && controllerPlatform.Region == (960, 540) && screen.Released == 1);
+        Assert.Equal(new RegionRect(0.5, 0.5, 0.5, 0.5), screen.Region);
+        Assert.Equal(InputEvent.Kinds.Move, screen.Events.Single().Kind);
+        Assert.Equal(1, screen.Moves);
+
+        host.EndSession();
+        await Until(() => control.State == ControlService.Phase.Ended && screen.Disposed);
+        Assert.Equal(2, screen.Released);
     }
 
     [Fact]
