@@ -10,10 +10,17 @@ public sealed class StartTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "albatross-start-" + Guid.NewGuid().ToString("N"));
 
+    public StartTests()
+    {
+        // The shell searches for updates in the background: point the server at this machine.
+        Directory.CreateDirectory(_dir);
+        File.WriteAllText(Path.Combine(_dir, "servidor-licencias.txt"), "http://127.0.0.1:9/");
+    }
+
     public void Dispose()
     {
-        if (Directory.Exists(_dir))
-            Directory.Delete(_dir, recursive: true);
+        // The shell's background work may still be writing in the folder.
+        try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
     }
 
     [Fact]
