@@ -12,8 +12,10 @@ public sealed class StartTests : IDisposable
 
     public void Dispose()
     {
-        if (Directory.Exists(_dir))
-            Directory.Delete(_dir, recursive: true);
+        // The shell's background start (the licence's ticket template) may still be writing the trial slots.
+        for (var i = 0; Directory.Exists(_dir); i++)
+            try { Directory.Delete(_dir, recursive: true); }
+            catch (IOException) when (i < 20) { Thread.Sleep(100); }
     }
 
     [Fact]
