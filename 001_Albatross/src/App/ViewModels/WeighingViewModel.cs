@@ -60,7 +60,6 @@ public sealed class WeighingViewModel : ObservableObject, IAsyncDisposable
     private string _cropOrQuality = "";
     private string _ctgNumber = "";
     private string _observations = "";
-    private string _pesoManualText = "";
     private StockSentidoOpcion _sentidoStock = StockSentidoOpcion.Ingreso;
     private Deposito? _selectedDeposito;
     private PendingEntryRow? _selectedPending;
@@ -133,10 +132,6 @@ public sealed class WeighingViewModel : ObservableObject, IAsyncDisposable
     public Profile Profile { get; }
     public bool CanRegister => Profile.HasPermission(PermissionCatalog.RegistrarPesadas);
     public bool CanAnnul => Profile.HasPermission(PermissionCatalog.AnularPesadas);
-
-    /// <summary>Escribir un peso a mano en lugar de tomarlo de la balanza.</summary>
-    public bool CanTypeWeight => Profile.HasPermission(PermissionCatalog.EscribirTaraManual);
-    public bool CannotTypeWeight => !CanTypeWeight;
     private bool CanCreateClients => Profile.HasPermission(PermissionCatalog.EditarClientes);
     private bool CanCreateCarriers => Profile.HasPermission(PermissionCatalog.EditarTransportistas);
     private bool CanCreateCatalogRecords => Profile.HasPermission(PermissionCatalog.EditarConfiguracion);
@@ -226,9 +221,6 @@ public sealed class WeighingViewModel : ObservableObject, IAsyncDisposable
     public bool ShowCropOrQuality => !_campos.EstaOculto(CamposPesadaCatalogo.CosechaCalidad);
     public bool ShowCtg => !_campos.EstaOculto(CamposPesadaCatalogo.Ctg);
     public bool ShowObservations => !_campos.EstaOculto(CamposPesadaCatalogo.Observaciones);
-
-    /// <summary>Peso escrito a mano (con permiso); vacío toma el peso estable de la balanza.</summary>
-    public string PesoManualText { get => _pesoManualText; set => SetProperty(ref _pesoManualText, value); }
 
     // ---- Stock ----
 
@@ -427,7 +419,7 @@ public sealed class WeighingViewModel : ObservableObject, IAsyncDisposable
         foreach (var w in pending.OrderBy(w => w.Timestamp))
             PendingEntries.Add(PendingEntryRow.From(w, w.ProductId is { } pid ? products.GetValueOrDefault(pid) : null));
 
-        // Ticket numbers grow with each weighing, so they order the list without sorting dates in SQL.
+        // Ticket numbers grow with each weighing, so they order the list.
         var recent = await db.Weighings.Where(w => w.TicketNumber != null).OrderByDescending(w => w.TicketNumber).Take(30).ToListAsync();
         RecentWeighings.Clear();
         foreach (var w in recent)
@@ -602,18 +594,9 @@ public sealed class WeighingViewModel : ObservableObject, IAsyncDisposable
         return true;
     }
 
-    /// <summary>The typed weight when allowed, else the scale's stable reading.</summary>
+    /// <summary>The scale's stable reading.</summary>
     private (WeightReading? Reading, string? Error) TomarPeso(ScaleChannel? scale)
     {
-        if (!string.IsNullOrWhiteSpace(PesoManualText))
-        {
-            if (!CanTypeWeight) return (null, "No tenés permiso para escribir el peso a mano.");
-            if (!decimal.TryParse(PesoManualText, NumberStyles.Number, CultureInfo.CurrentCulture, out var typed)
-                && !decimal.TryParse(PesoManualText, NumberStyles.Number, CultureInfo.InvariantCulture, out typed))
-                return (null, "El peso escrito no es un número válido.");
-            return (new WeightReading(typed, 0m, typed, Unidad, StabilityState.Stable, _clock()), null);
-        }
-
         if (scale is null) return (null, "No hay ninguna balanza configurada.");
         scale.RefreshHealth();
         if (scale.ReadingHealthLevel != "Ok") return (null, $"{scale.Name}: {scale.ReadingHealthText}.");
@@ -717,7 +700,6 @@ public sealed class WeighingViewModel : ObservableObject, IAsyncDisposable
         CustomFields.ResetValues();
         TruckPlate = TrailerPlate = DriverName = DriverDocument = "";
         ConsigneeName = CropOrQuality = CtgNumber = Observations = "";
-        PesoManualText = "";
         SelectedPending = null;
     }
 
