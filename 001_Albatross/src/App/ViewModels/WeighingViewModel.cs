@@ -660,7 +660,12 @@ public sealed class WeighingViewModel : ObservableObject, IAsyncDisposable
         var receta = await db.Recetas.Include(r => r.Items)
             .FirstOrDefaultAsync(r => r.ProductoTerminadoId == movement.ProductId && r.Activa);
         if (receta is null) return;
-        foreach (var consumo in RecetaConsumo.Calcular(receta, weighing.Net, weighing.Unit))
+        // A recipe counts per tonne, or per m³ through its density in t/m³; the weighing is in kg.
+        var toneladas = weighing.Net / 1000m;
+        var (despachado, unidad) = receta.UnidadBase == UnidadReceta.MetroCubico && receta.Densidad is { } densidad
+            ? (toneladas / densidad, "m3")
+            : (toneladas, "tn");
+        foreach (var consumo in RecetaConsumo.Calcular(receta, despachado, unidad))
         {
             db.StockMovements.Add(StockMovement.Egreso(consumo.ComponenteProductId, consumo.DepositoPorDefectoId ?? depositoId,
                 consumo.Cantidad, consumo.Unidad, movement.OccurredAt, weighingId: weighing.Id, ownerClientId: owner));
