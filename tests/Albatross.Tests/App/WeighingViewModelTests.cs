@@ -182,6 +182,21 @@ public sealed class WeighingViewModelTests : IDisposable
         Assert.Empty(_printer.Titles);
     }
 
+    [Fact]
+    public async Task IndicatorWithoutStatus_IsWeighedAsRead()
+    {
+        // Presets such as VESTA or Kretz send no status byte, so the reading's stability stays Unknown.
+        IndicatorConnectionSettingsStore.Save(_dir, new IndicatorConnectionSettings(UseDelimitedFraming: true,
+            GrossStart: 0, GrossLength: 6, ImpliedDecimalDigits: 0));
+        await using var vm = await OpenAsync();
+        vm.Mode = WeighingMode.Simple;
+        vm.SelectedProduct = vm.Products.Single();
+
+        Assert.True(await WeighAsync(vm, "004321\r"), vm.StatusMessage);
+        await using var db = _create();
+        Assert.Equal(4321m, (await db.Weighings.SingleAsync()).Net);
+    }
+
     /// <summary>The scale's indicator, feeding frames to the connection as a serial port would.</summary>
     private sealed class IndicatorStandIn : ITransport
     {

@@ -602,7 +602,7 @@ public sealed class WeighingViewModel : ObservableObject, IAsyncDisposable
         return true;
     }
 
-    /// <summary>The typed weight when allowed, else the scale's stable reading.</summary>
+    /// <summary>The typed weight when allowed, else the scale's reading unless it is moving.</summary>
     private (WeightReading? Reading, string? Error) TomarPeso(ScaleChannel? scale)
     {
         if (!string.IsNullOrWhiteSpace(PesoManualText))
@@ -617,7 +617,8 @@ public sealed class WeighingViewModel : ObservableObject, IAsyncDisposable
         if (scale is null) return (null, "No hay ninguna balanza configurada.");
         scale.RefreshHealth();
         if (scale.ReadingHealthLevel != "Ok") return (null, $"{scale.Name}: {scale.ReadingHealthText}.");
-        if (scale.Stability != StabilityState.Stable) return (null, $"{scale.Name}: el peso no está estable.");
+        // Indicators that report no stability (Unknown) are weighed as read; only motion refuses.
+        if (scale.Stability == StabilityState.Moving) return (null, $"{scale.Name}: el peso no está estable.");
         return (new WeightReading(scale.Gross, scale.Tare, scale.Net, Unidad, StabilityState.Stable, _clock()), null);
     }
 
