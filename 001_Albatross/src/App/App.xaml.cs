@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Threading;
 using Albatross.Logging;
 using PdfSharp.Fonts;
 
@@ -36,10 +37,14 @@ public partial class PesajeApp : Application {
 	}
 
 	protected override void OnExit(ExitEventArgs e) {
-		// Disposed off the UI thread: awaiting it here would wait on continuations queued to this
-		// same, blocked dispatcher.
-		if (_start is { } start)
-			Task.Run(() => start.DisposeAsync().AsTask()).Wait(TimeSpan.FromSeconds(5));
+		// Disposed on this thread while the dispatcher keeps running its continuations: the weighing
+		// screen's scale list is bound to its view and may only change on the UI thread.
+		if (_start is { } start) {
+			var frame = new DispatcherFrame();
+			Task.WhenAny(start.DisposeAsync().AsTask(), Task.Delay(TimeSpan.FromSeconds(5)))
+				.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+			Dispatcher.PushFrame(frame);
+		}
 		base.OnExit(e);
 	}
 }
