@@ -94,9 +94,9 @@ public sealed partial class CatalogsViewModel : ObservableObject
 	}
 
 	// --- Formulario de la columna que se edita ---
-	/// <summary>Texto del botón de guardar columna: cambia entre "Agregar"/"Guardar".</summary>
 	public bool IsEditingColumn => _editingColumnId is not null;
 
+	/// <summary>Texto del botón de guardar columna: cambia entre "Agregar"/"Guardar".</summary>
 	public string ColumnSaveButtonText => IsEditingColumn ? "Guardar cambios" : "Agregar columna";
 
 	private string _formColumnLabel = "";
