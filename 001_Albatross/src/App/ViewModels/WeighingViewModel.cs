@@ -594,13 +594,14 @@ public sealed class WeighingViewModel : ObservableObject, IAsyncDisposable
         return true;
     }
 
-    /// <summary>The scale's stable reading.</summary>
+    /// <summary>The scale's reading unless it is moving.</summary>
     private (WeightReading? Reading, string? Error) TomarPeso(ScaleChannel? scale)
     {
         if (scale is null) return (null, "No hay ninguna balanza configurada.");
         scale.RefreshHealth();
         if (scale.ReadingHealthLevel != "Ok") return (null, $"{scale.Name}: {scale.ReadingHealthText}.");
-        if (scale.Stability != StabilityState.Stable) return (null, $"{scale.Name}: el peso no está estable.");
+        // Indicators that report no stability (Unknown) are weighed as read; only motion refuses.
+        if (scale.Stability == StabilityState.Moving) return (null, $"{scale.Name}: el peso no está estable.");
         return (new WeightReading(scale.Gross, scale.Tare, scale.Net, Unidad, StabilityState.Stable, _clock()), null);
     }
 
