@@ -177,7 +177,7 @@ public partial class MainWindow : Window
         LinkBadge.Background = new SolidColorBrush(Color.FromArgb(40, color.Color.R, color.Color.G, color.Color.B));
         LinkBadge.ToolTip = Host.OfflineReason;
 
-        // The session card appears only for a session in the Controlled state; pending or other
+        // The session card appears only for a session in the Active state; pending or other
         // states keep it collapsed.
         if (Host.Current is { State: HostService.SessionState.Active } session)
         {
