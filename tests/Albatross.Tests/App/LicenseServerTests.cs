@@ -28,23 +28,7 @@ public sealed class LicenseServerTests : IClassFixture<LicenseServerTests.StandI
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    private sealed class Equipo : IMachineFingerprint
-    {
-        public string CodigoEquipo => "AAAA-BBBB-CCCC-DDDD";
-        public string Diagnostico => "test";
-    }
-
-    // Every trial slot lives in the temporary settings folder; the date is fixed.
-    private LicenseService Licencia()
-    {
-        Func<DateOnly> hoy = () => _hoy;
-        var reloj = new ClockGuard([new FileTrialSlot(Path.Combine(_dir, ".ls"))]);
-        return new LicenseService(new Equipo(), _dir, EmbeddedLicenseKey.PublicKeyBase64, hoy,
-            trialTracker: new TrialTracker([new FileTrialSlot(Path.Combine(_dir, ".st"))], hoy),
-            clockGuard: reloj,
-            moduleTrialService: new ModuleTrialService(_dir, hoy, reloj,
-                m => new TrialTracker([new FileTrialSlot(Path.Combine(_dir, ".mt-" + m))], hoy)));
-    }
+    private LicenseService Licencia() => LicenseServiceTests.Servicio(_dir, () => _hoy);
 
     [Fact]
     public async Task OnlineActivation_WithAWellFormedCode_IsRefused_AndTheProgramStaysOnItsTrial()

@@ -16,17 +16,19 @@ public sealed class LicenseServiceTests : IDisposable
         public string Diagnostico => "test";
     }
 
-    // Every trial slot lives in the temporary settings folder; the date comes from _hoy.
-    private LicenseService Servicio()
+    // The service as PesajeStart builds it, but every trial slot lives in the settings folder and
+    // the date comes from hoy.
+    internal static LicenseService Servicio(string dir, Func<DateOnly> hoy)
     {
-        Func<DateOnly> hoy = () => _hoy;
-        var reloj = new ClockGuard([new FileTrialSlot(Path.Combine(_dir, ".ls"))]);
-        return new LicenseService(new Equipo(), _dir, hoy: hoy,
-            trialTracker: new TrialTracker([new FileTrialSlot(Path.Combine(_dir, ".st"))], hoy),
+        var reloj = new ClockGuard([new FileTrialSlot(Path.Combine(dir, ".ls"))]);
+        return new LicenseService(new Equipo(), dir, EmbeddedLicenseKey.PublicKeyBase64, hoy,
+            trialTracker: new TrialTracker([new FileTrialSlot(Path.Combine(dir, ".st"))], hoy),
             clockGuard: reloj,
-            moduleTrialService: new ModuleTrialService(_dir, hoy, reloj,
-                m => new TrialTracker([new FileTrialSlot(Path.Combine(_dir, ".mt-" + m))], hoy)));
+            moduleTrialService: new ModuleTrialService(dir, hoy, reloj,
+                m => new TrialTracker([new FileTrialSlot(Path.Combine(dir, ".mt-" + m))], hoy)));
     }
+
+    private LicenseService Servicio() => Servicio(_dir, () => _hoy);
 
     [Fact]
     public void Trial_GivesFullUseForItsDays_ThenDemo()

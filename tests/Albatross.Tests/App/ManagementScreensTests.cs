@@ -259,11 +259,6 @@ public sealed class ManagementScreensTests : IDisposable
         Assert.Equal(PrinterSettingsViewModel.AskEachTimeOption, sinEsa.SelectedPrinter);
     }
 
-    private sealed class SiempreSi : IUserPrompt
-    {
-        public bool Confirm(string message, string title = "Albatross") => true;
-    }
-
     [Fact]
     public async Task Reports_SearchByStatus_AndExportTheResultAsCsv()
     {
@@ -271,7 +266,7 @@ public sealed class ManagementScreensTests : IDisposable
         await Add(Weighing.Register(lectura, _admin.Id, details: new WeighingDetails(TruckPlate: "AA111AA")));
         await Add(Weighing.RegisterEntry(28000, "kg", _admin.Id, null, new WeighingDetails(TruckPlate: "BB222BB")));
 
-        var vm = new ReportsViewModel(_perfil, _db, _dir, openFile: _ => { }, user: _admin, userPrompt: new SiempreSi());
+        var vm = new ReportsViewModel(_perfil, _db, _dir, openFile: _ => { }, user: _admin, userPrompt: new WeighingViewModelTests.AlwaysYes());
         vm.StatusFilter = "P";
         await Run(vm.SearchCommand);
         var fila = Assert.Single(vm.Rows);

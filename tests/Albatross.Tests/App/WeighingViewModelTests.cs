@@ -219,7 +219,7 @@ public sealed class WeighingViewModelTests : IDisposable
         }
     }
 
-    private sealed class AlwaysYes : IUserPrompt
+    internal sealed class AlwaysYes : IUserPrompt
     {
         public bool Confirm(string message, string title = "Albatross") => true;
     }

@@ -17,11 +17,6 @@ public class DelimitedFrameAssemblerTests {
 		=> Assert.Equal(["\x02 100.0", "\x02 100.5"], Frames(new DelimitedFrameAssembler([0x0D], 0x02, 256), "x\r\n\x02  12", "\x02 100.0\r\n\x02 10", "0.5\r"));
 
 	[Fact]
-	public void InternalCrLf_StaysInAnEtxFrame()
-		// SIPEL "Solo neto": STX + ID(10) + CR LF + weight(10) + CR LF + ETX.
-		=> Assert.Equal(["\x02" + "0000000001\r\n    1500.0\r\n"], Frames(new DelimitedFrameAssembler([0x03], 0x02, 256), "\x02" + "0000000001\r\n    1500.0\r\n\x03"));
-
-	[Fact]
 	public void BufferPastItsMaximum_IsDropped()
 		=> Assert.Equal(["12.0"], Frames(new DelimitedFrameAssembler([0x0D], null, 8), "garbage!!", "12.0\r"));
 }

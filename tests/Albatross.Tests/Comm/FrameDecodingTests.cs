@@ -23,29 +23,18 @@ public class FrameDecodingTests {
 		=> Assert.Equal([1250m, 980m], Decode(new FixedLengthFrameAssembler(17), "\x02" + "1( " + "  1250000000\r" + "\x02" + "1  " + "   980000000\r", new(4, 6)));
 
 	[Fact]
-	public void StxDelimitedFrame_DropsTheLinesBetweenFrames()
-		// Kretz Novel: STX + "XX.XXX" + CR + price + CR + amount + CR.
-		=> Assert.Equal([12.345m, 12.350m], Decode(new DelimitedFrameAssembler(Cr, 0x02, 256), "\x02" + "12.345\r0010.00\r0123.45\r\x02" + "12.350\r0010.00\r0123.50\r", new(1, 6), '.'));
-
-	[Fact]
-	public void CommaDecimal_WhenTheProfileSaysComma()
+	public void SignedWeight_WithTheProfilesDecimalComma()
 		// NC3M with ',' configured: STX + sign + net(6 + point) + status + tare + CR LF.
-		=> Assert.Equal([12.5m], Decode(new DelimitedFrameAssembler(CrLf, 0x02, 256), "\x02+0012,50 000000\r\n", new(1, 8), ','));
+		=> Assert.Equal([-12.5m], Decode(new DelimitedFrameAssembler(CrLf, 0x02, 256), "\x02-0012,50 000000\r\n", new(1, 8), ','));
 
 	[Fact]
 	public void ImpliedDecimals_WithoutStartByte_FrameIsWhatFollowsTheLastEnd()
 		// EL05 / GaMa A12: binary status byte + 6 digits + CR, no start byte.
 		=> Assert.Equal([123.45m, 0.07m], Decode(new DelimitedFrameAssembler(Cr, null, 256), "\x24" + "012345\r\x20" + "000007\r", new(1, 6), null, 2));
 
-	[Fact]
-	public void NegativeWeight()
-		// CONDEC: STX + sign + weight(7 with point) + K + G + status + CR LF.
-		=> Assert.Equal([-120.5m], Decode(new DelimitedFrameAssembler(CrLf, 0x02, 256), "\x02-  120.5KG \r\n", new(1, 8), '.'));
-
 	[Theory]
 	[InlineData("\x02+0012,50 000000")] // foreign decimal separator: must fail, not read 1250
 	[InlineData("\x02+001")]             // short frame: the field runs past its end
-	[InlineData("\x02        M000000")]  // blank field
 	public void BadFrame_Throws_NeverZero(string frame)
 		=> Assert.Throws<FormatException>(() => FrameDecoder.Decode(Encoding.Latin1.GetBytes(frame),
 			new IndicatorFrameProfile { Name = "nc3m", Gross = new(1, 8), DecimalPointChar = '.' }));

@@ -35,9 +35,11 @@ public class GalilTests {
     }
 
     [Fact]
-    public void RowWithOnlyAGrossWeight_IsPendingExit() {
+    public void RowWithOnlyAGrossWeight_IsPendingExit_AndTheExitClosesIt() {
         var w = GalilPesadaMapeo.Mapear(new GalilPesadaFila(2, Ticket: "1", Fecha: "2024-03-05", Bruto: "25000"), Guid.NewGuid()).Pesada!;
         Assert.Equal((WeighingStatus.PendienteDeSalida, 25000m), (w.Status, w.EntryWeight));
+        w.CloseExit(9000m);
+        Assert.Equal(16000m, w.Net);
     }
 
     [Theory]

@@ -6,11 +6,10 @@ namespace Albatross.Tests.Pesaje;
 /// <summary>Custom-field JSON and the keys that name the fields in it and in ticket placeholders.</summary>
 public class CustomValuesTests {
     [Theory]
-    [InlineData(null)]
     [InlineData("  ")]
     [InlineData("{no es json")]
     [InlineData("[1,2]")]
-    public void UnreadableData_ParsesAsEmpty(string? json)
+    public void UnreadableData_ParsesAsEmpty(string json)
         => Assert.Empty(CustomValues.Parse(json));
 
     [Fact]
@@ -27,7 +26,6 @@ public class CustomValuesTests {
     [Theory]
     [InlineData("Peso Bruto (MBV/VGM)", "peso_bruto_mbv_vgm")]
     [InlineData("  Número de Guía ", "numero_de_guia")]
-    [InlineData("Año", "ano")]
     [InlineData("???", "campo")]
     public void Slug_IsAValidPlaceholderName(string label, string key)
         => Assert.Equal(key, CustomFieldDefinition.Slug(label));

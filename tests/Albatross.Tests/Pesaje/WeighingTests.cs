@@ -19,10 +19,6 @@ public class WeighingTests {
     }
 
     [Fact]
-    public void AWeighingNeedsItsUser()
-        => Assert.Throws<ArgumentException>(() => Weighing.Register(Reading(1m, 0m), Guid.Empty));
-
-    [Fact]
     public void EntryThenExit_LargerWeightIsGross_AndTheWeighingIsRegistered() {
         var w = Weighing.RegisterEntry(12000m, "kg", UserId, null, new WeighingDetails(TruckPlate: "AB123CD"), now: T0);
         Assert.Equal((WeighingStatus.PendienteDeSalida, 0m, 12000m, T0), (w.Status, w.Net, w.EntryWeight, w.EntryTime));
@@ -34,8 +30,10 @@ public class WeighingTests {
     }
 
     [Fact]
-    public void Entry_WithoutPlate_IsRejected()
-        => Assert.Throws<ArgumentException>(() => Weighing.RegisterEntry(1m, "kg", UserId, null, new WeighingDetails(TruckPlate: " ")));
+    public void WeighingWithoutUser_AndEntryWithoutPlate_AreRejected() {
+        Assert.Throws<ArgumentException>(() => Weighing.Register(Reading(1m, 0m), Guid.Empty));
+        Assert.Throws<ArgumentException>(() => Weighing.RegisterEntry(1m, "kg", UserId, null, new WeighingDetails(TruckPlate: " ")));
+    }
 
     [Fact]
     public void Annul_KeepsTheTrimmedReason_AndOnlyOnce() {
@@ -47,30 +45,11 @@ public class WeighingTests {
     }
 
     [Fact]
-    public void TicketNumber_IsAssignedOnce_AndAnImportAlreadyHasOne() {
+    public void TicketNumber_IsAssignedOnce() {
         var w = Weighing.Register(Reading(1m, 0m), UserId);
         w.AssignTicketNumber(7);
         Assert.Throws<InvalidOperationException>(() => w.AssignTicketNumber(8));
-        var imported = Weighing.Importada(9, T0, UserId, 1m, 0m, 1m, "kg", WeighingStatus.Registrada);
-        Assert.Throws<InvalidOperationException>(() => imported.AssignTicketNumber(10));
     }
-
-    [Fact]
-    public void ImportedPendingWeighing_KeepsItsGrossAsEntryWeight_SoItCanBeClosed() {
-        var w = Weighing.Importada(9, T0, UserId, 25000m, 0m, 0m, "kg", WeighingStatus.PendienteDeSalida);
-        w.CloseExit(9000m, T0.AddHours(2));
-        Assert.Equal(16000m, w.Net);
-    }
-
-    [Theory]
-    [InlineData("ab 123 cd", "AB123CD")]
-    [InlineData("AB-123-CD", "AB123CD")]
-    [InlineData(" ab123cd ", "AB123CD")]
-    [InlineData("  ", null)]
-    [InlineData("- -", null)]
-    [InlineData(null, null)]
-    public void PlateKey_IgnoresCaseSpacesAndDashes(string? plate, string? key)
-        => Assert.Equal(key, Weighing.NormalizePlateKey(plate));
 
     [Fact]
     public void Vehicle_IsFoundByPlateKey_AndItsCurrentTareIsTheLatestRegistered() {

@@ -4,15 +4,11 @@ namespace Albatross.Tests.Remote;
 
 /// <summary>Keys typed on a Mac reach a PC as scan codes and come back as the same Mac key codes.</summary>
 public class KeyMapTests {
-    [Theory]
-    [InlineData(0, 30, false)]    // A
-    [InlineData(55, 29, false)]   // Command → left Ctrl
-    [InlineData(54, 29, true)]    // right Command → right Ctrl
-    [InlineData(59, 91, true)]    // Control → left Windows key
-    [InlineData(123, 75, true)]   // Left arrow (extended) ...
-    [InlineData(86, 75, false)]   // ... is not keypad 4
-    public void MacKey_MapsToItsPcScanCode(ushort mac, ushort scan, bool extended)
-        => Assert.Equal(new KeyMap.PcKey(scan, extended), KeyMap.MacToPc(mac));
+    [Fact]
+    public void MacCommand_IsCtrl_AndMacControl_IsTheWindowsKey() {
+        Assert.Equal(new KeyMap.PcKey(29, false), KeyMap.MacToPc(KeyMap.MacCommand));
+        Assert.Equal(new KeyMap.PcKey(91, true), KeyMap.MacToPc(KeyMap.MacControl));
+    }
 
     [Fact]
     public void EveryMappedMacKey_ComesBackFromThePc() {

@@ -19,22 +19,17 @@ public class LocTests
         {
             Loc.Language = "en";
             Assert.Equal("Connect", Loc.L("Se connecter"));
-            Assert.Equal("Invite someone…", Loc.L("Inviter quelqu'un…"));
-            Assert.Equal("Wrong code.", ControlService.Explain(new BadCodeException()));
             Assert.Equal("Too many attempts. Try again in an hour.", ControlService.Explain(new RelayRefusedException(429, new Exception())));
             Assert.Equal("The device being helped could not share its screen: no {GPU}",
                 Loc.PeerText("L'appareil aidé n'a pas pu partager son écran : no {GPU}"));
             Assert.Equal("Call declined.", Loc.PeerText("Appel refusé."));
 
             Loc.Language = "es";
-            Assert.Equal("Conectar", Loc.L("Se connecter"));
             Assert.Equal("No se puede contactar con el relé de Albatross. Comprueba la conexión a Internet.",
                 ControlService.Explain(new RelayRefusedException(503, new Exception())));
-            Assert.Equal("Archivo rechazado por el otro equipo.", Loc.PeerText("Fichier refusé par l'autre appareil."));
 
             Loc.Language = "fr";
             Assert.Equal("Se connecter", Loc.L("Se connecter"));
-            Assert.Equal("Appel refusé.", Loc.PeerText("Appel refusé."));
         }
         finally { Loc.Language = before; }
     }

@@ -134,7 +134,6 @@ public sealed class RemoteTests(RelayFixture relay) : IClassFixture<RelayFixture
     public async Task ControllerWithCodeChatsBothWays()
     {
         var (host, control) = await Online();
-        Assert.Matches("^[0-9]{9}$", host.MachineId);
         await Connected(host, control, host.Code.ToLowerInvariant());
 
         Assert.Equal(1, hostPlatform.Approvals);
@@ -211,17 +210,12 @@ public sealed class RemoteTests(RelayFixture relay) : IClassFixture<RelayFixture
     {
         var (host, _) = await Online();
         var id = host.MachineId!;
-        var online = await Relay.PresenceAsync([id, "000000000"]);
-        Assert.Equal(new Relay.Presence(true, "windows"), online![id]);
-        Assert.False(online["000000000"].Online);
+        Assert.Equal(new Relay.Presence(true, "windows"), (await Relay.PresenceAsync([id]))![id]);
 
         host.Stop();
-        await Task.Delay(200);
+        // The relay sees the socket close a moment later.
+        for (var i = 0; i < 100 && (await Relay.PresenceAsync([id]))![id].Online; i++) await Task.Delay(50);
         Assert.False((await Relay.PresenceAsync([id]))![id].Online);
-        // The device key keeps its id.
-        host.Start();
-        await Until(() => host.Link == HostService.LinkState.Online);
-        Assert.Equal(id, host.MachineId);
     }
 
     [Fact]

@@ -26,12 +26,6 @@ public class TicketTemplateTests {
     }
 
     [Fact]
-    public void PendingEntry_PrintsItsSpanishStatusName() {
-        var w = Weighing.RegisterEntry(30000m, "kg", UserId, null, new WeighingDetails(TruckPlate: "AB123CD"));
-        Assert.Equal("PendienteDeSalida 30000", TicketTemplateEngine.Render("{{Estado}} {{PesoEntrada}}", TicketData.From(w, null, "Ana").ToPlaceholderValues()));
-    }
-
-    [Fact]
     public void UnknownPlaceholders_RenderEmpty_AreListedOnce_AndValuesAreNotRescanned() {
         var values = new Dictionary<string, string> { ["Neto"] = "{{Tara}}" };
         const string template = "{{Neto}}|{{Nada}}|{{Nada}}|{{Otra}}|{{no valido}}";

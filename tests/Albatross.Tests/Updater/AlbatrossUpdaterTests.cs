@@ -8,6 +8,7 @@ namespace Albatross.Tests.Updater;
 /// Runs AlbatrossUpdater as a process, from a temporary copy made the way LanzadorActualizacion
 /// makes it, against folders made here.
 /// </summary>
+[Collection(nameof(AlbatrossUpdaterTests))]
 public sealed class AlbatrossUpdaterTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("updater-test-").FullName;

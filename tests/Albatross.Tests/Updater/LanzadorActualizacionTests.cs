@@ -11,7 +11,9 @@ namespace Albatross.Tests.Updater;
 /// the build puts beside the tests, copied under that name. The helper first waits for the calling
 /// process to end, which here is the test run itself, so the test follows it up to that wait and
 /// then ends it (its refusal of an unsigned package is in AlbatrossUpdaterTests).
+/// It writes AlbatrossUpdater.exe beside the tests, which AlbatrossUpdaterTests copies: not in parallel.
 /// </summary>
+[Collection(nameof(AlbatrossUpdaterTests))]
 public sealed class LanzadorActualizacionTests : IDisposable
 {
     private readonly string _descargas = Directory.CreateTempSubdirectory("descargas-").FullName;

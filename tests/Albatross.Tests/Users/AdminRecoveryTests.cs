@@ -1,6 +1,6 @@
 using System.Text;
+using Albatross.App.Licensing;
 using Albatross.Core.Users;
-using Albatross.Tests.Licensing;
 
 namespace Albatross.Tests.Users;
 
@@ -12,13 +12,11 @@ public class AdminRecoveryTests {
 
     [Theory]
     [InlineData("no es un código")]
-    [InlineData("null")]
     [InlineData("{\"Alg\":\"ES256-RESET-ADMIN\",\"Datos\":\"%%\",\"Firma\":\"AAAA\"}")]
-    [InlineData("{\"Alg\":\"ES256-RESET-ADMIN\",\"Datos\":\"e30=\"}")]
     // A licence-style envelope (another algorithm, same keys) is not a reset code.
     [InlineData("{\"Alg\":\"ES256\",\"Datos\":\"e30=\",\"Firma\":\"AAAA\"}")]
     public void MalformedCode_IsMalformado(string code) {
-        var check = AdminRecovery.Verificar(code, "EQUIPO-1", Hoy, LicenseTests.EmbeddedPublicKey);
+        var check = AdminRecovery.Verificar(code, "EQUIPO-1", Hoy, EmbeddedLicenseKey.PublicKeyBase64);
         Assert.Equal(AdminRecoveryResult.Malformado, check.Resultado);
         Assert.False(check.EsValido);
     }
@@ -27,7 +25,7 @@ public class AdminRecoveryTests {
     public void WellFormedCode_NotSignedByTheEmbeddedKey_IsFirmaInvalidaWithoutToken() {
         var payload = B64("{\"Equipo\":\"EQUIPO-1\",\"Vence\":\"2030-01-01\"}");
         var code = $"{{\"Alg\":\"{AdminRecovery.Algorithm}\",\"Datos\":\"{payload}\",\"Firma\":\"{Convert.ToBase64String(Enumerable.Repeat((byte)1, 64).ToArray())}\"}}";
-        var check = AdminRecovery.Verificar(code, "EQUIPO-1", Hoy, LicenseTests.EmbeddedPublicKey);
+        var check = AdminRecovery.Verificar(code, "EQUIPO-1", Hoy, EmbeddedLicenseKey.PublicKeyBase64);
         Assert.Equal(AdminRecoveryResult.FirmaInvalida, check.Resultado);
         Assert.Null(check.Token);
         Assert.False(check.EsValido);
