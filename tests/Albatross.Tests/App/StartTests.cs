@@ -35,7 +35,7 @@ public sealed class StartTests : IDisposable
     }
 
     [Fact]
-    public async Task ChangedAdministratorPasswordShowsTheLogin()
+    public async Task ChangedAdministratorPasswordShowsTheLogin_WhichRefusesAWrongPasswordAndSignsIn()
     {
         var dir = PesajeStart.PrepararCarpeta(_dir);
         using (var db = PesajeDatabase.Open(dir)())
@@ -46,6 +46,13 @@ public sealed class StartTests : IDisposable
 
         await using var start = PesajeStart.Iniciar(dir, NullErrorLog.Instance, action => action());
 
-        Assert.IsType<LoginViewModel>(start.MainWindow.CurrentViewModel);
+        var login = Assert.IsType<LoginViewModel>(start.MainWindow.CurrentViewModel);
+        login.Username = "admin";
+        await login.LoginAsync("cambiar-ahora");
+        Assert.Equal("Usuario o contraseña incorrectos.", login.ErrorMessage);
+        Assert.Same(login, start.MainWindow.CurrentViewModel);
+
+        await login.LoginAsync("otra-clave-segura");
+        Assert.IsType<MainShellViewModel>(start.MainWindow.CurrentViewModel);
     }
 }
