@@ -340,30 +340,7 @@ public sealed class ReportsViewModel : ObservableObject
 
         Rows.Clear();
         foreach (var w in results)
-        {
-            // A product or user that no longer exists shows as an empty cell rather than failing
-            // the search.
-            var productCode = w.ProductId is { } pid && products.TryGetValue(pid, out var p) ? p.Code : "";
-            var username = users.TryGetValue(w.UserId, out var u) ? u.Username : "";
-            Rows.Add(new WeighingRow(
-                TicketNumber: w.TicketNumber?.ToString(CultureInfo.InvariantCulture) ?? "",
-                Timestamp: w.Timestamp.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
-                Username: username,
-                ProductCode: productCode,
-                Gross: w.Gross.ToString("0.##", CultureInfo.InvariantCulture),
-                Tare: w.Tare.ToString("0.##", CultureInfo.InvariantCulture),
-                Net: w.Net.ToString("0.##", CultureInfo.InvariantCulture),
-                EntryWeight: w.EntryWeight?.ToString("0.##", CultureInfo.InvariantCulture) ?? "",
-                ExitWeight: w.ExitWeight?.ToString("0.##", CultureInfo.InvariantCulture) ?? "",
-                Unit: w.Unit,
-                Status: w.Status.ToString(),
-                ClientName: w.ClientName ?? "",
-                CarrierName: w.CarrierName ?? "",
-                TruckPlate: w.TruckPlate ?? "",
-                TrailerPlate: w.TrailerPlate ?? "",
-                DriverName: w.DriverName ?? "",
-                Id: w.Id));
-        }
+            Rows.Add(WeighingRow.From(w, w.TicketNumber?.ToString(CultureInfo.InvariantCulture) ?? "", "yyyy-MM-dd HH:mm:ss", products, users));
 
         // The count is the rows after client and carrier filtering.
         StatusMessage = results.Count + " resultado(s).";

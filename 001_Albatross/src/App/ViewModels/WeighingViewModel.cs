@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Globalization;
 using System.IO;
 using System.Windows.Input;
 using Albatross.App.Audit;
@@ -423,26 +422,7 @@ public sealed class WeighingViewModel : ObservableObject, IAsyncDisposable
         var recent = await db.Weighings.Where(w => w.TicketNumber != null).OrderByDescending(w => w.TicketNumber).Take(30).ToListAsync();
         RecentWeighings.Clear();
         foreach (var w in recent)
-        {
-            RecentWeighings.Add(new WeighingRow(
-                TicketNumber: numeracion.Formatear(w.TicketNumber),
-                Timestamp: w.Timestamp.ToLocalTime().ToString("dd/MM HH:mm", CultureInfo.InvariantCulture),
-                Username: users.TryGetValue(w.UserId, out var u) ? u.Username : "",
-                ProductCode: w.ProductId is { } pid && products.TryGetValue(pid, out var p) ? p.Code : "",
-                Gross: w.Gross.ToString("0.##", CultureInfo.InvariantCulture),
-                Tare: w.Tare.ToString("0.##", CultureInfo.InvariantCulture),
-                Net: w.Net.ToString("0.##", CultureInfo.InvariantCulture),
-                EntryWeight: w.EntryWeight?.ToString("0.##", CultureInfo.InvariantCulture) ?? "",
-                ExitWeight: w.ExitWeight?.ToString("0.##", CultureInfo.InvariantCulture) ?? "",
-                Unit: w.Unit,
-                Status: w.Status.ToString(),
-                ClientName: w.ClientName ?? "",
-                CarrierName: w.CarrierName ?? "",
-                TruckPlate: w.TruckPlate ?? "",
-                TrailerPlate: w.TrailerPlate ?? "",
-                DriverName: w.DriverName ?? "",
-                Id: w.Id));
-        }
+            RecentWeighings.Add(WeighingRow.From(w, numeracion.Formatear(w.TicketNumber), "dd/MM HH:mm", products, users));
     }
 
     // ---- Registro ----
