@@ -16,9 +16,10 @@ public sealed class FileErrorLog : IErrorLog
     private readonly string _dir;
     private readonly int _maxDaysToKeep;
     private readonly Lock _gate = new();
+    private DateTime _rotatedOn;
 
     /// <param name="dataDirectory">La carpeta de datos; los archivos van en su carpeta <c>logs</c>.</param>
-    /// <param name="maxDaysToKeep">Los archivos de días anteriores a este plazo se borran después de cada escritura; 0 o menos guarda todo.</param>
+    /// <param name="maxDaysToKeep">Los archivos de días anteriores a este plazo se borran en la primera escritura de cada día; 0 o menos guarda todo.</param>
     public FileErrorLog(string dataDirectory, int maxDaysToKeep = 90)
     {
         _dir = Path.Combine(dataDirectory, "logs");
@@ -73,10 +74,13 @@ public sealed class FileErrorLog : IErrorLog
         }
     }
 
+    // The cutoff moves only when the day does, so the folder is listed once a day rather than on
+    // every write (a noisy serial line logs each unreadable frame).
     private void RotateOldFiles()
     {
-        if (_maxDaysToKeep <= 0) return;
-        var cutoff = DateTime.Now.Date.AddDays(-_maxDaysToKeep);
+        var today = DateTime.Now.Date;
+        if (_maxDaysToKeep <= 0 || _rotatedOn == today) return;
+        var cutoff = today.AddDays(-_maxDaysToKeep);
         foreach (var f in Directory.GetFiles(_dir, "errores-*.jsonl"))
         {
             var name = Path.GetFileNameWithoutExtension(f)["errores-".Length..];
@@ -85,5 +89,6 @@ public sealed class FileErrorLog : IErrorLog
                 try { File.Delete(f); } catch (IOException) { }
             }
         }
+        _rotatedOn = today;
     }
 }
