@@ -662,7 +662,7 @@ public sealed class WeighingViewModel : ObservableObject, IAsyncDisposable
             if (settings.Formato == TicketFormat.A4)
             {
                 var (sheet, logoPath) = await TicketDocuments.SheetAsync(db, weighing, _user.DisplayName, _settingsDirectory);
-                return _printer.TryPrintA4(sheet, logoPath!, title);
+                return _printer.TryPrintA4(sheet, logoPath, title);
             }
 
             var template = TicketDocuments.KindOf(weighing) == TicketKind.Entrada ? settings.ArchivoEntrada : settings.ArchivoSalida;
