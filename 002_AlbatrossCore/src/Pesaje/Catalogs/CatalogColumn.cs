@@ -93,7 +93,7 @@ public sealed class CatalogColumn
         return clean;
     }
 
-    private static string? NormalizeOptions(CustomFieldType type, string? options)
+    internal static string? NormalizeOptions(CustomFieldType type, string? options)
     {
         // Options only exist for Lista; any other type, or blank text, stores null rather than an
         // empty string.

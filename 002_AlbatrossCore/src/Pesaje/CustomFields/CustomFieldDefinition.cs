@@ -99,10 +99,5 @@ public sealed class CustomFieldDefinition
         return clean;
     }
 
-    private static string? NormalizeOptions(CustomFieldType type, string? options)
-    {
-        if (type != CustomFieldType.Lista || string.IsNullOrWhiteSpace(options)) return null;
-        var lines = options.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        return lines.Length == 0 ? null : string.Join('\n', lines);
-    }
+    private static string? NormalizeOptions(CustomFieldType type, string? options) => Catalogs.CatalogColumn.NormalizeOptions(type, options);
 }
