@@ -84,8 +84,8 @@ public partial class App : Application, IHostPlatform, IControllerPlatform
         Control.Changed += () =>
         {
             // The device reached is remembered, with the id that was dialled, for the next launch
-            if (Control.State == ControlService.Phase.Active && Control.Detail is { } peer)
-                Dispatcher.BeginInvoke(() => Settings.Current.DeviceUsed(lastConnectId, peer, Control.PeerPlatform));
+            if (Control.State == ControlService.Phase.Active && Control.Detail is { } peer && Control.DeviceId is { } id)
+                Dispatcher.BeginInvoke(() => Settings.Current.DeviceUsed(id, peer, Control.PeerPlatform));
         };
         Host.Changed += () => Dispatcher.BeginInvoke(() => TrustedBanner.Update(Host.Current, Host.Chat));
 
@@ -188,17 +188,9 @@ public partial class App : Application, IHostPlatform, IControllerPlatform
         Settings.Current.SaveAccess(deviceId, peer, access);
     public void ForgetAccess(string deviceId) => Settings.Current.ForgetAccess(deviceId);
 
-    /// The id last dialled, remembered once the session opens.
-    private string lastConnectId = "";
     /// <summary>
-    /// The id is stored before dialling, so it is already in place if Changed fires during
-    /// Control.Connect. A call made while busy is ignored by Control.Connect, so it must not
-    /// replace the id of the session in progress.
+    /// The id dialled is remembered by Control as DeviceId, set before any Changed of the session
+    /// and left alone by a call made while busy.
     /// </summary>
-    public void Connect(string id, string? code)
-    {
-        if (Control.IsBusy) return;
-        lastConnectId = id;
-        Control.Connect(id, code);
-    }
+    public void Connect(string id, string? code) => Control.Connect(id, code);
 }
