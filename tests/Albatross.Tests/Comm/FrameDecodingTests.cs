@@ -1,4 +1,5 @@
 using System.Text;
+using Albatross.App.Comm;
 using Albatross.Comm.Decoding;
 using Albatross.Comm.Framing;
 
@@ -31,6 +32,14 @@ public class FrameDecodingTests {
 	public void ImpliedDecimals_WithoutStartByte_FrameIsWhatFollowsTheLastEnd()
 		// EL05 / GaMa A12: binary status byte + 6 digits + CR, no start byte.
 		=> Assert.Equal([123.45m, 0.07m], Decode(new DelimitedFrameAssembler(Cr, null, 256), "\x24" + "012345\r\x20" + "000007\r", new(1, 6), null, 2));
+
+	[Fact]
+	public void CardinalSb400_WholeWeight_EndsWhereTheUnitLetterBegins() {
+		// sign + 6 digits (with the point if it applies) + unit + G/N + status + CR; without the point the unit letter is in the field.
+		IndicatorPreset sb400 = IndicatorPresets.Find("cardinal-sb400")!;
+		Assert.Equal([1235.70m, 12357m], Decode(new DelimitedFrameAssembler(Cr, null, 256), " 1235.70LG \r" + " 012357LG \r",
+			new(sb400.GrossStart, sb400.GrossLength), sb400.DecimalPointChar[0], sb400.ImpliedDecimalDigits));
+	}
 
 	[Theory]
 	[InlineData("\x02+0012,50 000000")] // foreign decimal separator: must fail, not read 1250
