@@ -2,6 +2,7 @@ using System.Text;
 using Albatross.Core.Migracion.Galil;
 using Albatross.Core.Pesaje;
 using Albatross.Core.Pesaje.Catalogs;
+using Albatross.Core.Pesaje.CustomFields;
 using Microsoft.EntityFrameworkCore;
 
 namespace Albatross.Data.Migracion;
@@ -141,6 +142,9 @@ public sealed class GalilImportador(PesajeDbContext db)
     {
         var tickets = (await db.Weighings.Where(w => w.TicketNumber != null).Select(w => w.TicketNumber!.Value).ToListAsync()).ToHashSet();
         var productos = await db.Products.ToListAsync();
+        // The Chofer catalog, with what this import's choferes file added to it: DNI and name.
+        var chofer = await db.Catalogs.FirstOrDefaultAsync(c => c.Key == "chofer");
+        var choferes = chofer is null ? [] : await db.CatalogRecords.Where(r => r.CatalogId == chofer.Id).ToListAsync();
         foreach (var archivo in archivos)
         {
             var tabla = GalilCsvReader.LeerArchivo(Path.Combine(carpeta, archivo));
@@ -158,7 +162,8 @@ public sealed class GalilImportador(PesajeDbContext db)
                     ? productos.FirstOrDefault(x => string.Equals(x.Code, p, StringComparison.OrdinalIgnoreCase)
                         || string.Equals(x.Description, p, StringComparison.OrdinalIgnoreCase))
                     : null;
-                var resultado = GalilPesadaMapeo.Mapear(fila, userId, producto?.Id);
+                var registroChofer = choferes.FirstOrDefault(r => string.Equals(r.Code, fila.Chofer, StringComparison.OrdinalIgnoreCase));
+                var resultado = GalilPesadaMapeo.Mapear(fila, userId, producto?.Id, NombreChofer(registroChofer));
                 if (resultado.Pesada is not { } pesada)
                 {
                     reporte.FilasInvalidas.Add(new FilaInvalidaGalil(archivo, fila.NumeroFila, resultado.Error!));
@@ -173,5 +178,13 @@ public sealed class GalilImportador(PesajeDbContext db)
                 reporte.Pesadas++;
             }
         }
+    }
+
+    /// <summary>The driver's Nombre and Apellido in the Chofer catalog; null without a record.</summary>
+    private static string? NombreChofer(CatalogRecord? registro)
+    {
+        if (registro is null) return null;
+        var valores = CustomValues.Parse(registro.CustomData);
+        return string.Join(" ", new[] { "nombre", "apellido" }.Select(k => valores.GetValueOrDefault(k)).Where(v => !string.IsNullOrEmpty(v)));
     }
 }

@@ -2,6 +2,10 @@ using System.Text;
 using Albatross.Core.Migracion.Galil;
 using Albatross.Core.Pesaje;
 using Albatross.Core.Pesaje.CustomFields;
+using Albatross.Data;
+using Albatross.Data.Migracion;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 
 namespace Albatross.Tests.Migracion;
 
@@ -77,5 +81,23 @@ public class GalilTests {
             Assert.Equal(["otra.csv"], leidos.ArchivosNoReconocidos);
         }
         finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public async Task Import_WeighingCarriesTheNameOfTheDriverWhoseDniIsInChoferes() {
+        var dir = Directory.CreateTempSubdirectory("galil").FullName;
+        try {
+            File.WriteAllText(Path.Combine(dir, "choferes.csv"), "DNI,Nombre,Apellido\n20123456,Juan,Pérez\n");
+            File.WriteAllText(Path.Combine(dir, "Galilea Movimientos.csv"), "Ticket,Fecha,Bruto,Chofer\n1,05/03/2024,25000,20123456\n2,05/03/2024,25000,99\n");
+            await using var db = PesajeDatabase.Open(Path.Combine(dir, "db"))();
+
+            await new GalilImportador(db).ImportarAsync(dir, (await db.Users.SingleAsync()).Id, new Progress<string>(), CancellationToken.None);
+
+            Assert.Equal(["Juan Pérez", null], await db.Weighings.OrderBy(w => w.TicketNumber).Select(w => w.DriverName).ToListAsync());
+        }
+        finally {
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(dir, true);
+        }
     }
 }
