@@ -54,7 +54,7 @@ if (zip is not null)
     var rechazo = Opcion("manifiesto") is { } manifiesto ? VerificarPaquete(zip, manifiesto) : null;
     resultado = rechazo is null
         ? AplicadorActualizacion.Aplicar(zip, destino)
-        : new ResultadoAplicacion(false, rechazo + " No se tocó la instalación.");
+        : new ResultadoAplicacion(false, "No se pudo instalar la actualización: " + rechazo + " No se tocó la instalación.");
 }
 else
 {

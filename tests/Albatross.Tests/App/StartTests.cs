@@ -55,4 +55,21 @@ public sealed class StartTests : IDisposable
         await login.LoginAsync("otra-clave-segura");
         Assert.IsType<MainShellViewModel>(start.MainWindow.CurrentViewModel);
     }
+
+    [Fact]
+    public async Task RefusedLicenceFile_LeavesTheShellOnTheLicencePageWithItsMessage()
+    {
+        var dir = PesajeStart.PrepararCarpeta(_dir);
+        var basura = Path.Combine(_dir, "inventada.lic");
+        File.WriteAllText(basura, "no es una licencia");
+        await using var start = PesajeStart.Iniciar(dir, NullErrorLog.Instance, action => action());
+        var shell = Assert.IsType<MainShellViewModel>(start.MainWindow.CurrentViewModel);
+
+        shell.ShowLicenseCommand.Execute(null);
+        var licencia = Assert.IsType<LicenseViewModel>(shell.CurrentPage);
+        licencia.CargarLicencia(basura);
+
+        Assert.Same(licencia, shell.CurrentPage);
+        Assert.Equal("El archivo no es una licencia válida.", licencia.StatusMessage);
+    }
 }

@@ -90,7 +90,7 @@ public sealed class AlbatrossUpdaterTests : IDisposable
         Assert.Equal(1, codigo);
         Assert.Equal("1", File.ReadAllText(Path.Combine(Destino, "version.txt")));
         Assert.False(Directory.Exists(Backup));
-        Assert.Contains("firma válida", log);
+        Assert.Contains("No se pudo instalar la actualización: El manifiesto no tiene una firma válida.", log);
     }
 
     private string CrearZip(params (string ruta, string texto)[] archivos)

@@ -218,11 +218,12 @@ namespace Albatross.App.ViewModels
 
 		/// <summary>
 		/// Module flags are refreshed before AppBloqueada changes. A locked result always forces
-		/// the license page. An unlock leaves the current page alone unless the user is on the
-		/// license page.
+		/// the license page. An unlock of an app that was locked leaves the license page for
+		/// Pesaje; otherwise the current page stays, so a refused license file shows its message.
 		/// </summary>
 		private void ReevaluarLicencia()
 		{
+			bool estabaBloqueada = AppBloqueada;
 			LicenseState resultado = _license.Evaluar();
 			this._tieneModuloStock = _license.TieneAcceso("stock");
 			this._tieneModuloRecetas = _license.TieneAcceso("stock-recetas");
@@ -234,7 +235,7 @@ namespace Albatross.App.ViewModels
 			{
 				this.CurrentPage = _licenseVm;
 			}
-			else if (this.CurrentPage == _licenseVm)
+			else if (estabaBloqueada && this.CurrentPage == _licenseVm)
 			{
 				// Se destrabó la app: pasamos a la pantalla principal de pesaje.
 				this.CurrentPage = _weighingViewModel;
