@@ -1,10 +1,12 @@
 using System.Text;
 using Albatross.App.Comm;
+using Albatross.App.Config;
 using Albatross.App.Mvvm;
 using Albatross.App.Printing;
 using Albatross.App.ViewModels;
 using Albatross.Comm.Transport;
 using Albatross.Core.Pesaje;
+using Albatross.Core.Pesaje.Catalogs;
 using Albatross.Core.Pesaje.Vehiculos;
 using Albatross.Core.Tickets;
 using Albatross.Data;
@@ -195,6 +197,24 @@ public sealed class WeighingViewModelTests : IDisposable
         Assert.True(await WeighAsync(vm, "004321\r"), vm.StatusMessage);
         await using var db = _create();
         Assert.Equal(4321m, (await db.Weighings.SingleAsync()).Net);
+    }
+
+    [Fact]
+    public async Task FieldHiddenAndCatalogAddedInConfiguracion_ShowOnTheNextLoad()
+    {
+        await using var vm = await OpenAsync();
+        Assert.True(vm.ShowCtg);
+
+        CamposPesadaStore.Save(_dir, new CamposPesadaConfig([CamposPesadaCatalogo.Ctg]));
+        await using (var db = _create())
+        {
+            db.Catalogs.Add(Catalog.Create("Cereales", "Código", 0, appliesToWeighing: true));
+            await db.SaveChangesAsync();
+        }
+        await vm.LoadAsync();
+
+        Assert.False(vm.ShowCtg);
+        Assert.Equal("Cereales", Assert.Single(vm.Catalogs).Name);
     }
 
     /// <summary>The scale's indicator, feeding frames to the connection as a serial port would.</summary>

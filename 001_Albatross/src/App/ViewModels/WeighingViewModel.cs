@@ -44,9 +44,8 @@ public sealed class WeighingViewModel : ObservableObject, IAsyncDisposable
     private readonly IUserPrompt _userPrompt;
     private readonly ITicketPrinter _printer;
     private readonly AuditLog _audit;
-    private readonly CamposPesadaConfig _campos;
+    private CamposPesadaConfig _campos;
     private Timer? _watchdog;
-    private bool _formLoaded;
 
     private ScaleChannel? _selectedScale;
     private WeighingMode _mode;
@@ -334,8 +333,8 @@ public sealed class WeighingViewModel : ObservableObject, IAsyncDisposable
     // ---- Carga ----
 
     /// <summary>
-    /// Recarga productos, depósitos y listas. Catálogos y campos personalizados se cargan la primera
-    /// vez y al limpiar el formulario, para no perder lo cargado al volver de otra pantalla.
+    /// Recarga productos, depósitos, listas, los campos visibles, catálogos y campos personalizados;
+    /// un catálogo o campo que no cambió conserva lo cargado antes de ir a otra pantalla.
     /// </summary>
     public async Task LoadAsync()
     {
@@ -359,11 +358,11 @@ public sealed class WeighingViewModel : ObservableObject, IAsyncDisposable
             await ReloadListsAsync(db);
         }
 
-        if (!_formLoaded)
-        {
-            _formLoaded = true;
-            await LoadFormDefinitionsAsync();
-        }
+        _campos = CamposPesadaStore.Load(_settingsDirectory);
+        foreach (var show in new[] { nameof(ShowTrailerPlate), nameof(ShowDriverName), nameof(ShowDriverDocument), nameof(ShowClient), nameof(ShowCarrier),
+                     nameof(ShowConsignee), nameof(ShowProduct), nameof(ShowCropOrQuality), nameof(ShowCtg), nameof(ShowObservations) })
+            OnPropertyChanged(show);
+        await LoadFormDefinitionsAsync();
     }
 
     private async Task LoadFormDefinitionsAsync()
@@ -371,16 +370,21 @@ public sealed class WeighingViewModel : ObservableObject, IAsyncDisposable
         await using (var db = _createDbContext())
         {
             var catalogs = await db.Catalogs.Where(c => c.IsActive && c.AppliesToWeighing).OrderBy(c => c.Order).ToListAsync();
+            var previous = Catalogs.ToList();
             Catalogs.Clear();
             foreach (var catalog in catalogs)
             {
-                var picker = new WeighingCatalogPicker(catalog, _createDbContext, () => CanCreateCatalogRecords);
-                RefreshOnQuery(picker.Picker);
+                var picker = previous.FirstOrDefault(p => p.CatalogId == catalog.Id && p.Name == catalog.Name && p.CodeLabel == catalog.CodeLabel);
+                if (picker is null)
+                {
+                    picker = new WeighingCatalogPicker(catalog, _createDbContext, () => CanCreateCatalogRecords);
+                    RefreshOnQuery(picker.Picker);
+                }
                 Catalogs.Add(picker);
             }
         }
 
-        await CustomFields.LoadAsync(CustomFieldTarget.Pesada, null);
+        await CustomFields.LoadAsync(CustomFieldTarget.Pesada, CustomFields.ToJson());
     }
 
     private void RefreshOnQuery<T>(CatalogAutocomplete<T> autocomplete) where T : class =>
