@@ -305,19 +305,25 @@ public sealed class ManagementScreensTests : IDisposable
     }
 
     [Fact]
-    public async Task Templates_AppliedOnce_AreRecordedWithTheirVersion()
+    public async Task Templates_TheCatalogTemplateInstallsItsTicketTexts_WhichPrintTheWeighing()
     {
-        var plantilla = new Plantilla("cantera", "Cantera", 2, [Albatross.Core.Licensing.LicenseModules.Stock]);
-        var vm = new AplicarPlantillaViewModel(_perfil, _db, _dir, () => [plantilla]);
+        var vm = new AplicarPlantillaViewModel(_perfil, _db, _dir);
         await vm.LoadAsync();
-        Assert.Equal("No aplicada", Assert.Single(vm.Plantillas).Estado);
-
-        vm.SelectedPlantilla = vm.Plantillas[0];
+        vm.SelectedPlantilla = Assert.Single(vm.Plantillas);
         await Run(vm.AplicarCommand);
         await Run(vm.AplicarCommand);
 
-        Assert.Equal("Aplicada (v2)", Assert.Single(vm.Plantillas).Estado);
+        Assert.Equal("Aplicada (v1)", Assert.Single(vm.Plantillas).Estado);
+        Assert.Contains("ticket-entrada.txt, ticket-salida.txt", vm.StatusMessage);
+        var templates = Path.Combine(_dir, TicketDocuments.TemplatesFolder);
+        Assert.Equal(["ticket-entrada.txt", "ticket-salida.txt"], Directory.GetFiles(templates).Select(Path.GetFileName).Order());
+        // The second apply kept the texts it replaced, as the designer's Save does.
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(templates, "respaldo-plantillas")).Length);
+
+        var pesada = await Add(Weighing.Importada(57, DateTimeOffset.Now, _admin.Id, 30000, 10000, 20000, "kg", WeighingStatus.Registrada));
         await using var db = _db();
-        Assert.Equal(2, (await db.PlantillasAplicadas.SingleAsync()).Version);
+        var ticket = File.ReadAllText(await TicketDocuments.GuardarTextoAsync(db, pesada, "admin", _dir, PrinterSettings.PlantillaSalidaPredeterminada));
+        Assert.Contains("Ticket N° 57", ticket);
+        Assert.Contains("Neto: 20000 kg", ticket);
     }
 }

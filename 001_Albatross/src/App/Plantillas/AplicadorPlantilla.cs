@@ -1,3 +1,5 @@
+using System.IO;
+using Albatross.App.Printing;
 using Albatross.Core.Licensing;
 using Albatross.Core.Pesaje;
 using Albatross.Data;
@@ -8,16 +10,34 @@ namespace Albatross.App.Plantillas;
 /// <summary>Lo que dejó la aplicación de una plantilla, para mostrar en pantalla.</summary>
 public sealed record ResultadoPlantilla(string Resumen);
 
-/// <summary>Aplica una plantilla y deja constancia en <see cref="PesajeDbContext.PlantillasAplicadas"/> (una fila por plantilla).</summary>
+/// <summary>
+/// Aplica una plantilla: escribe sus textos en la carpeta de plantillas de ticket y deja constancia en
+/// <see cref="PesajeDbContext.PlantillasAplicadas"/> (una fila por plantilla).
+/// </summary>
 public static class AplicadorPlantilla
 {
     public static async Task<ResultadoPlantilla> AplicarAsync(Plantilla plantilla, PesajeDbContext db, string settingsDirectory)
     {
         var ahora = DateTimeOffset.Now;
+        var carpeta = Path.Combine(settingsDirectory, TicketDocuments.TemplatesFolder);
+        Directory.CreateDirectory(carpeta);
+        foreach (var (archivo, texto) in plantilla.Textos)
+        {
+            // Como al guardar en el diseñador: el texto anterior queda en respaldo-plantillas.
+            var path = Path.Combine(carpeta, archivo);
+            if (File.Exists(path))
+            {
+                var respaldo = Directory.CreateDirectory(Path.Combine(carpeta, "respaldo-plantillas")).FullName;
+                File.Copy(path, Path.Combine(respaldo, $"{Path.GetFileNameWithoutExtension(archivo)}-{ahora:yyyyMMdd-HHmmss}{Path.GetExtension(archivo)}"), overwrite: true);
+            }
+            await File.WriteAllTextAsync(path, texto);
+        }
         var previa = await db.PlantillasAplicadas.FirstOrDefaultAsync(p => p.PlantillaId == plantilla.Id);
         var resumen = previa is null
             ? $"Versión {plantilla.Version} registrada."
             : $"Versión {plantilla.Version} registrada (antes v{previa.Version}).";
+        if (plantilla.Textos.Count > 0)
+            resumen += $" Archivos instalados: {string.Join(", ", plantilla.Textos.Keys)}.";
         if (previa is null)
             db.PlantillasAplicadas.Add(PlantillaAplicada.Create(plantilla.Id, plantilla.Version, ahora));
         else
