@@ -2,7 +2,6 @@ using System.Windows.Input;
 using Albatross.App.Company;
 using Albatross.App.Config;
 using Albatross.App.Mvvm;
-using Albatross.App.Plantillas;
 using Albatross.App.Printing;
 using Albatross.App.ViewModels;
 using Albatross.Comm.Models;
