@@ -187,6 +187,7 @@ public sealed class ControlService
             // happens here.
             if (ct.IsCancellationRequested) return;
             CloseRemote();
+            this.channel?.Close();
             this.channel = null;
             EndRecord();
             // Saved keys the helper rejects are forgotten, so the next attempt asks for the code.

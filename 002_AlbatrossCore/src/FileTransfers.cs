@@ -55,7 +55,12 @@ public sealed class FileTransfers(SecureChannel channel, ChatSession chat)
 
 		lock (_gate)
 		{
-			if (_stopped) return;
+			// After Stop the file is never queued, so it fails as Stop failed the others.
+			if (_stopped)
+			{
+				chat.SetTransfer(id, new TransferStatus(TransferState.Failed, 0, null, Loc.L("Session terminée.")));
+				return;
+			}
 			_pending.Enqueue(new Outgoing(id, path, size, desktop));
 
 			// Only the caller that flips _pumping under the lock starts a pump. The pump clears it
@@ -204,6 +209,12 @@ public sealed class FileTransfers(SecureChannel channel, ChatSession chat)
 			if (_incoming.ContainsKey(id))
 			{
 				stream.Dispose();
+				return;
+			}
+			// Stop has already closed and deleted the others; nothing would close this one.
+			if (_stopped)
+			{
+				Discard(new Incoming(stream, temp, name, size, desktop));
 				return;
 			}
 			_incoming[id] = new Incoming(stream, temp, name, size, desktop);

@@ -49,9 +49,21 @@ public sealed class History
     }
 
     /// <summary>
-    /// A copy, so callers can enumerate it while sessions keep changing the list.
+    /// A copy, with copies of the messages, so callers can enumerate it while sessions keep
+    /// changing the list and adding messages.
     /// </summary>
-    public IReadOnlyList<SessionRecord> Records { get { lock (gate) return records.ToList(); } }
+    public IReadOnlyList<SessionRecord> Records
+    {
+        get
+        {
+            lock (gate)
+                return records.Select(r => new SessionRecord
+                {
+                    Id = r.Id, Direction = r.Direction, Peer = r.Peer, MachineId = r.MachineId,
+                    Started = r.Started, Ended = r.Ended, Messages = [.. r.Messages],
+                }).ToList();
+        }
+    }
 
     public Guid Begin(string direction, string peer, string? machineId = null)
     {
@@ -106,14 +118,17 @@ public sealed class History
         {
             try
             {
-                byte[] data;
-                // Only the serialization holds the lock, so file writes never block other threads.
-                lock (gate) data = JsonSerializer.SerializeToUtf8Bytes(records, Json.Options);
-                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                // write to a temp file and swap, so a crash mid-write cannot corrupt the record
-                string temp = path + ".tmp";
-                File.WriteAllBytes(temp, data);
-                File.Move(temp, path, overwrite: true);
+                // The write holds the lock too, so two saves never share the temp file and an
+                // older snapshot never replaces a newer one.
+                lock (gate)
+                {
+                    byte[] data = JsonSerializer.SerializeToUtf8Bytes(records, Json.Options);
+                    Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                    // write to a temp file and swap, so a crash mid-write cannot corrupt the record
+                    string temp = path + ".tmp";
+                    File.WriteAllBytes(temp, data);
+                    File.Move(temp, path, overwrite: true);
+                }
             }
             catch (IOException) { } // a failed save loses nothing already in memory
         }

@@ -46,7 +46,9 @@ public static class Relay
 		}
 		catch (Exception ex) when (ex is WebSocketException or OperationCanceledException)
 		{
-			throw new RelayRefusedException((int)socket.HttpStatusCode, ex);
+			var status = (int)socket.HttpStatusCode;
+			socket.Dispose();
+			throw new RelayRefusedException(status, ex);
 		}
 	}
 

@@ -35,12 +35,16 @@ public static class AplicadorActualizacion
         TryDeleteDir(backup);
 
         var teniaInstalacion = Directory.Exists(carpetaInstalacion);
+        var respaldada = false;
         try
         {
             // A first install has no previous folder, so nothing is moved and a failure has
             // nothing to restore.
             if (teniaInstalacion)
+            {
                 Directory.Move(carpetaInstalacion, backup);
+                respaldada = true;
+            }
 
             Directory.CreateDirectory(carpetaInstalacion);
             // The folder was just created empty, so the extraction fills it with only the package
@@ -50,8 +54,9 @@ public static class AplicadorActualizacion
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
         {
-            // Restaurar la instalación previa
-            TryDeleteDir(carpetaInstalacion);
+            // Restaurar la instalación previa. If it could not be moved to the backup, it is
+            // still in place and is left alone.
+            if (respaldada || !teniaInstalacion) TryDeleteDir(carpetaInstalacion);
             // The old version is moved back only if it was backed up. If that move fails, the
             // backup folder is left in place for manual recovery.
             if (teniaInstalacion && Directory.Exists(backup))
@@ -80,10 +85,14 @@ public static class AplicadorActualizacion
         TryDeleteDir(backup);
 
         var teniaInstalacion = Directory.Exists(carpetaInstalacion);
+        var respaldada = false;
         try
         {
             if (teniaInstalacion)
+            {
                 Directory.Move(carpetaInstalacion, backup);
+                respaldada = true;
+            }
 
             // The new folder is consumed: after success it no longer exists at carpetaNueva.
             MoverOCopiar(carpetaNueva, carpetaInstalacion);
@@ -91,7 +100,7 @@ public static class AplicadorActualizacion
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            TryDeleteDir(carpetaInstalacion);
+            if (respaldada || !teniaInstalacion) TryDeleteDir(carpetaInstalacion);
             if (teniaInstalacion && Directory.Exists(backup))
             {
                 try { Directory.Move(backup, carpetaInstalacion); }

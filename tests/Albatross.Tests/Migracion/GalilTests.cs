@@ -36,6 +36,9 @@ public class GalilTests {
         Assert.Equal(("ab 123 cd", "AB123CD", "XY999", "Juan", "20123456"), (w.TruckPlate, w.TruckPlateKey, w.TrailerPlate, w.DriverName, w.DriverDocument));
         Assert.Equal(("Acopio SA", "Trans SA", "Balanza 1", "seco · Contenedor: C-1"), (w.ClientName, w.CarrierName, w.EntryScale, w.Observations));
         Assert.Equal(w.Timestamp, w.EntryTime);
+        // A decimal comma and a dot between thousands, as Argentine data writes them.
+        var ar = GalilPesadaMapeo.Mapear(fila with { Bruto = "30.000", Tara = "12.000", Neto = "18000,5" }, userId).Pesada!;
+        Assert.Equal((30000m, 12000m, 18000.5m), (ar.Gross, ar.Tare, ar.Net));
     }
 
     [Fact]

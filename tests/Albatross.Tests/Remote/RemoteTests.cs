@@ -151,6 +151,16 @@ public sealed class RemoteTests(RelayFixture relay) : IClassFixture<RelayFixture
     }
 
     [Fact]
+    public void HistoryCopyKeepsItsMessagesWhileTheSessionAddsMore()
+    {
+        var history = new History(null);
+        var id = history.Begin("received", "Paul");
+        history.Add(new ChatMessage(false, "1"), id);
+        foreach (var _ in history.Records.Single().Messages) history.Add(new ChatMessage(false, "2"), id);
+        Assert.Equal(2, history.Records.Single().Messages.Count);
+    }
+
+    [Fact]
     public async Task WrongCodeFailsOnBothSides()
     {
         var (host, control) = await Online();

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
+using Albatross.Core.Updates;
 
 namespace Albatross.Tests.Updater;
 
@@ -74,6 +75,20 @@ public sealed class AlbatrossUpdaterTests : IDisposable
         Assert.Equal(1, codigo);
         Assert.Equal("1", File.ReadAllText(Path.Combine(Destino, "version.txt")));
         Assert.Contains("Se restauró la versión anterior.", log);
+    }
+
+    [Fact]
+    public void Install_that_cannot_be_moved_to_the_backup_is_left_in_place()
+    {
+        var zip = CrearZip(("version.txt", "2"));
+        var carpeta = Directory.CreateDirectory(Path.Combine(_root, "pendiente-nueva")).FullName;
+        // The backup's parent folder does not exist, so the install cannot be moved there.
+        var backup = Path.Combine(_root, "no-existe", "app.bak");
+
+        Assert.False(AplicadorActualizacion.Aplicar(zip, Destino, backup).Ok);
+        Assert.Equal("1", File.ReadAllText(Path.Combine(Destino, "version.txt")));
+        Assert.False(AplicadorActualizacion.AplicarDesdeCarpeta(carpeta, Destino, backup).Ok);
+        Assert.Equal("1", File.ReadAllText(Path.Combine(Destino, "version.txt")));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using Albatross.Core.Pesaje;
 
 namespace Albatross.Core.Migracion.Galil;
@@ -195,7 +196,7 @@ public static class GalilPesadaMapeo
         return !string.IsNullOrWhiteSpace(valor) && long.TryParse(valor.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out resultado);
     }
 
-    /// <summary>Acepta punto o coma decimal.</summary>
+    /// <summary>Acepta punto o coma decimal; un punto antes de grupos de tres cifras ("12.500") separa miles.</summary>
     private static bool TryParseDecimal(string? valor, out decimal resultado)
     {
         resultado = 0m;
@@ -207,9 +208,11 @@ public static class GalilPesadaMapeo
         }
 
         var normalizado = valor.Trim();
-        // The invariant culture goes first, so "1,500" is read as 1500 with a thousands comma;
-        // only if that fails is es-AR tried, where "1,5" becomes 1.5.
-        if (decimal.TryParse(normalizado, NumberStyles.Number, CultureInfo.InvariantCulture, out resultado))
+        // The invariant culture goes first, with no thousands separator, so "18000.5" keeps its
+        // decimal point; "1,5", "30.000,5" and dot-grouped thousands such as "12.500" are left to
+        // es-AR, where they read 1.5, 30000.5 and 12500.
+        if (!Regex.IsMatch(normalizado, @"^-?[1-9]\d{0,2}(\.\d{3})+$")
+            && decimal.TryParse(normalizado, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out resultado))
         {
             return true;
         }
