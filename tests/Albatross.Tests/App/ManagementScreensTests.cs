@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows.Input;
 using Albatross.App.Company;
 using Albatross.App.Config;
@@ -87,6 +88,35 @@ public sealed class ManagementScreensTests : IDisposable
     }
 
     [Fact]
+    public async Task Products_EditedUnderACommaDecimalLocale_ReadTheRecipesDotsAsDecimalPoints()
+    {
+        var producto = await Add(Product.Create("HA", "Hormigón"));
+        var receta = Receta.Create(producto.Id, RecetaModo.Cantidades, densidad: 2.4m, mermaPorcentaje: 2.5m);
+        receta.AgregarNoInventariado("Agua", 1.5m, "l");
+        await Add(receta);
+        var cultura = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("es-AR");
+        try
+        {
+            var vm = new ProductsViewModel(_perfil, _db, recetasEnabled: true);
+            await Run(vm.LoadCommand);
+            // The editor shows the saved density and waste as "2.4" and "2.5"; a component is typed the same way.
+            await Run(vm.EditCommand, vm.Products.Single());
+            vm.Receta.EsComponenteInventariado = false;
+            vm.Receta.AddNombreLibre = "Aditivo";
+            vm.Receta.AddValorText = "0.25";
+            vm.Receta.AddComponenteCommand.Execute(null);
+            await Run(vm.SaveCommand);
+        }
+        finally { CultureInfo.CurrentCulture = cultura; }
+
+        await using var db = _db();
+        var guardada = await db.Recetas.Include(r => r.Items).SingleAsync();
+        Assert.Equal((2.4m, 2.5m), (guardada.Densidad!.Value, guardada.MermaPorcentaje!.Value));
+        Assert.Equal([0.25m, 1.5m], guardada.Items.Select(i => i.Valor).Order());
+    }
+
+    [Fact]
     public async Task ClientsAndCarriers_AreCreated_WithTheCustomFieldsOfTheirOwnTarget()
     {
         await Add(CustomFieldDefinition.Create(CustomFieldTarget.Cliente, "Zona", CustomFieldType.Texto));
@@ -169,6 +199,16 @@ public sealed class ManagementScreensTests : IDisposable
         var fila = Assert.Single(filas.Records);
         Assert.Equal("Trigo", fila.Code);
         Assert.Contains("14", fila.CustomSummary);
+
+        // Another row cannot be given a code the table already has.
+        await Run(filas.BeginAddCommand);
+        filas.FormCode = "Maíz";
+        await Run(filas.SaveCommand);
+        await Run(filas.EditCommand, filas.Records.Single(r => r.Code == "Maíz"));
+        filas.FormCode = "trigo";
+        await Run(filas.SaveCommand);
+        Assert.StartsWith("Ya existe una fila con Especie \"trigo\"", filas.StatusMessage);
+        Assert.Equal(["Maíz", "Trigo"], filas.Records.Select(r => r.Code).Order());
     }
 
     [Fact]
@@ -301,6 +341,18 @@ public sealed class ManagementScreensTests : IDisposable
         var kardex = File.ReadAllLines(Assert.Single(Directory.GetFiles(Path.Combine(_dir, "reportes"), "kardex_*.csv")));
         Assert.Equal(4, kardex.Length); // sep line, header and the two movements
         Assert.Contains(kardex, l => l.Contains("Merma por lluvia"));
+
+        // Under a comma-decimal locale a dot is still read as the decimal point.
+        var cultura = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("es-AR");
+        try
+        {
+            await Run(vm.BeginAdjustCommand);
+            (vm.AdjustProduct, vm.AdjustDeposito, vm.AdjustDeltaText, vm.AdjustReason) = (vm.ProductsForAdjust.Single(), vm.DepositosForAdjust.Single(), "0.5", "Redondeo");
+            await vm.SaveAdjustAsync();
+        }
+        finally { CultureInfo.CurrentCulture = cultura; }
+        Assert.Equal(800.5m, Assert.Single(vm.Balances).Quantity);
     }
 
     [Fact]

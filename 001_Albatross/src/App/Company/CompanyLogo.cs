@@ -53,7 +53,7 @@ public static class CompanyLogo
             return null;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException
-                                       or NotSupportedException or ArgumentException)
+                                       or NotSupportedException or ArgumentException or FormatException)
         {
             return "No se pudo abrir la imagen. Probá con otro archivo (PNG o JPG).";
         }

@@ -48,7 +48,8 @@ public sealed class WpfTicketPrinter : ITicketPrinter
         {
             try
             {
-                using var queue = new PrintServer().GetPrintQueue(printerName);
+                using var server = new PrintServer();
+                using var queue = server.GetPrintQueue(printerName);
                 // Works on a clone so the queue's default ticket is left unchanged while forcing
                 // A4 portrait for this job.
                 var ticket = queue.DefaultPrintTicket.Clone();
@@ -77,11 +78,12 @@ public sealed class WpfTicketPrinter : ITicketPrinter
     private static bool TryPrintSilently(string printerName, string ticketText, string documentTitle)
     {
         PrintQueue queue;
+        using var server = new PrintServer();
         try
         {
             // Only opening the queue is guarded; a failure while writing the document propagates
             // instead of falling back to the dialog.
-            queue = new PrintServer().GetPrintQueue(printerName);
+            queue = server.GetPrintQueue(printerName);
         }
         catch (PrintQueueException)
         {

@@ -32,6 +32,7 @@ public sealed class EnviadorErrores : IDisposable
     private readonly Func<Version?> _versionActual;
     private readonly int _maxPorLote;
     private readonly HttpClient _http;
+    private readonly bool _httpPropio;
     private readonly TimeSpan _intervalo;
 
     private CancellationTokenSource? _cts;
@@ -63,6 +64,7 @@ public sealed class EnviadorErrores : IDisposable
         _maxPorLote = maxPorLote < 1 ? 1 : maxPorLote;
         _intervalo = intervalo ?? IntervaloPredeterminado;
         _http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+        _httpPropio = http is null;
     }
 
     /// <summary>True si el dueño dejó habilitado el envío (consentimiento en el flag).
@@ -86,7 +88,8 @@ public sealed class EnviadorErrores : IDisposable
             {
                 // Sending runs before the first delay, so the first batch goes out as soon as the
                 // app starts.
-                await EnviarPendientesAsync(ct);
+                try { await EnviarPendientesAsync(ct); }
+                catch (Exception) { /* se traga: se reintenta en el próximo ciclo */ }
                 try { await Task.Delay(_intervalo, ct); }
                 catch (OperationCanceledException) { break; }
             }
@@ -139,8 +142,8 @@ public sealed class EnviadorErrores : IDisposable
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or UriFormatException or IOException)
         {
-            // Other exceptions, such as JSON serialization errors, are not caught here and reach
-            // the background loop.
+            // Other exceptions, such as JSON serialization errors, are not caught here; the
+            // background loop swallows them.
             return 0; // sin red / error local: best-effort, se reintenta luego
         }
     }
@@ -205,5 +208,7 @@ public sealed class EnviadorErrores : IDisposable
         try { _cts?.Cancel(); }
         catch (ObjectDisposedException) { }
         _cts?.Dispose();
+        // A client passed in belongs to the caller; only the one made here is disposed.
+        if (_httpPropio) _http.Dispose();
     }
 }

@@ -171,7 +171,7 @@ public sealed class ServicioActualizaciones
 
                 // An unchanged file is copied from the install folder only if its current hash
                 // matches the signed hash, so locally altered files are downloaded again.
-                if (File.Exists(enInstalacion) && HashArchivo(enInstalacion) == a.Sha256)
+                if (File.Exists(enInstalacion) && string.Equals(HashArchivo(enInstalacion), a.Sha256, StringComparison.OrdinalIgnoreCase))
                 {
                     File.Copy(enInstalacion, destinoArchivo, overwrite: true);
                     continue;
@@ -179,7 +179,7 @@ public sealed class ServicioActualizaciones
                 var bytes = await DescargarArchivoAsync(m.Version, a.Ruta, ct);
                 // A single missing or mismatched file discards the whole staged folder, so the
                 // helper never sees a mixed set of files.
-                if (bytes is null || HashBytes(bytes) != a.Sha256)
+                if (bytes is null || !string.Equals(HashBytes(bytes), a.Sha256, StringComparison.OrdinalIgnoreCase))
                 {
                     TryDeleteDir(staged);
                     return (false, null!, ""); // archivo descargado no verifica → completo

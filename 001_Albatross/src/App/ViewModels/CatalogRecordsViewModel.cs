@@ -28,6 +28,8 @@ namespace Albatross.App.ViewModels
         /// and fed to the row summaries.
         /// </summary>
         private List<(string Key, string Label)> _columnLabels = new();
+        /// <summary>Counts records loads, so one overtaken by a newer load adds nothing.</summary>
+        private int _recordsLoad;
 
         public CatalogRecordsViewModel(Profile profile, Func<PesajeDbContext> createDbContext)
         {
@@ -131,6 +133,7 @@ namespace Albatross.App.ViewModels
 
         private async Task LoadRecordsAsync()
         {
+            var load = ++_recordsLoad;
             // Cleared before the null check, so deselecting leaves an empty grid and no stale
             // labels.
             Records.Clear();
@@ -143,6 +146,7 @@ namespace Albatross.App.ViewModels
                 .OrderBy(c => c.Order).ThenBy(c => c.Label)
                 .Select(c => new { c.Key, c.Label })
                 .ToListAsync();
+            if (load != _recordsLoad) return;
             _columnLabels = columns.Select(c => (c.Key, c.Label)).ToList();
 
             // All rows are listed, inactive included, so they can be reactivated from the grid.
@@ -150,6 +154,7 @@ namespace Albatross.App.ViewModels
                 .Where(r => r.CatalogId == SelectedCatalog.Id)
                 .OrderBy(r => r.Code)
                 .ToListAsync();
+            if (load != _recordsLoad) return;
 
             foreach (var r in records)
                 Records.Add(new CatalogRecordRow
@@ -219,8 +224,14 @@ namespace Albatross.App.ViewModels
                     // SaveChangesAsync.
                     var record = await db.CatalogRecords.FirstOrDefaultAsync(r => r.Id == editingId);
                     if (record == null) { StatusMessage = "La fila ya no existe."; ClosePanel(); await LoadRecordsAsync(); return; }
-                    // On edit the code is not checked against other rows of the catalog, unlike
+                    // On edit the code is checked against the other rows of the catalog, as on
                     // the add path.
+                    if (await CatalogMatch.FindExactAsync(db.CatalogRecords.Where(r => r.CatalogId == SelectedCatalog.Id && r.Id != editingId), r => r.Code, code)
+                        != null)
+                    {
+                        StatusMessage = $"Ya existe una fila con {SelectedCatalog.CodeLabel} \"{code}\" en esta tabla.";
+                        return;
+                    }
                     record.SetCode(code);
                     record.SetCustomData(CustomFields.ToJson());
                     await db.SaveChangesAsync();

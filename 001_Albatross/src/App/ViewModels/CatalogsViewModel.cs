@@ -19,6 +19,8 @@ public sealed partial class CatalogsViewModel : ObservableObject
 {
 	private readonly Func<PesajeDbContext> _createDbContext;
 	private CatalogRow? _selectedCatalog;
+	/// <summary>Counts column loads, so one overtaken by a newer load adds nothing.</summary>
+	private int _columnsLoad;
 	private bool _isCatalogPanelOpen;
 	private Guid? _editingCatalogId;
 	private bool _formCatalogApplies;
@@ -214,6 +216,7 @@ public sealed partial class CatalogsViewModel : ObservableObject
 
 	private async Task LoadColumnsAsync()
 	{
+		var load = ++_columnsLoad;
 		Columns.Clear();
 		if (SelectedCatalog is null) return;
 
@@ -222,6 +225,7 @@ public sealed partial class CatalogsViewModel : ObservableObject
 			.Where(c => c.CatalogId == SelectedCatalog.Id)
 			.OrderBy(c => c.Order).ThenBy(c => c.Label)
 			.ToListAsync();
+		if (load != _columnsLoad) return;
 		foreach (var column in columns)
 			Columns.Add(CatalogColumnRow.From(column));
 	}

@@ -232,7 +232,7 @@ public sealed class CompanyInfoViewModel : ObservableObject
         {
             return CompanyLogo.LoadPreview(path);
         }
-        catch (Exception ex) when (ex is IOException or NotSupportedException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or NotSupportedException or ArgumentException or FormatException)
         {
             return null;
         }

@@ -59,7 +59,8 @@ public sealed partial class CustomFieldsViewModel : ObservableObject
                 // from the previous catalog.
                 CancelEdit();
                 // The task is not awaited, so the setter returns before the list reloads; a reload
-                // that throws here is never observed.
+                // that throws here is never observed, and one overtaken by another change adds
+                // nothing.
                 LoadAsync();
             }
         }
@@ -134,13 +135,15 @@ public sealed partial class CustomFieldsViewModel : ObservableObject
         // A fresh context per operation, so every load reads the database state and never reuses
         // tracked entities from an earlier save.
         await using var db = _createDbContext();
+        var target = SelectedTarget;
         var campos = await db.CustomFieldDefinitions
-            .Where(f => f.Target == SelectedTarget)
+            .Where(f => f.Target == target)
             .OrderBy(f => f.Order)
             .ThenBy(f => f.Label)
             .ToListAsync();
         // The list is cleared only after the query finishes, so a failed query leaves the previous
         // rows on screen.
+        if (target != SelectedTarget) return;
         Fields.Clear();
         foreach (var campo in campos)
             Fields.Add(CustomFieldRow.From(campo));

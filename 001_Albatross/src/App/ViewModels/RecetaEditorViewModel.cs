@@ -233,10 +233,11 @@ public sealed class RecetaEditorViewModel : Albatross.App.Mvvm.ObservableObject
     private void AddComponente()
     {
         // Reads the number in the user's culture first and falls back to invariant, so both "12,5"
-        // and "12.5" are accepted whatever the regional settings. MermaValor and BuildReceta parse
-        // the same way.
-        if (!decimal.TryParse(AddValorText, NumberStyles.Number, CultureInfo.CurrentCulture, out var valor)
-            && !decimal.TryParse(AddValorText, NumberStyles.Number, CultureInfo.InvariantCulture, out valor))
+        // and "12.5" are accepted under a comma-decimal locale. No thousands separator is allowed,
+        // so the dot of "12.5" is never taken as one there. MermaValor and BuildReceta parse the
+        // same way.
+        if (!decimal.TryParse(AddValorText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var valor)
+            && !decimal.TryParse(AddValorText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out valor))
         {
             // Validation errors reuse SumaDisplay as the message area. The next RecomputeSuma
             // replaces the message.
@@ -304,8 +305,8 @@ public sealed class RecetaEditorViewModel : Albatross.App.Mvvm.ObservableObject
     {
         // Blank or unreadable waste counts as none: it adds 0 to the sum and is stored as null.
         if (string.IsNullOrWhiteSpace(MermaText)) return null;
-        if (!decimal.TryParse(MermaText, NumberStyles.Number, CultureInfo.CurrentCulture, out var m)
-            && !decimal.TryParse(MermaText, NumberStyles.Number, CultureInfo.InvariantCulture, out m))
+        if (!decimal.TryParse(MermaText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var m)
+            && !decimal.TryParse(MermaText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out m))
             return null;
         return m;
     }
@@ -348,8 +349,8 @@ public sealed class RecetaEditorViewModel : Albatross.App.Mvvm.ObservableObject
         // null.
         if (!string.IsNullOrWhiteSpace(DensidadText))
         {
-            if (decimal.TryParse(DensidadText, NumberStyles.Number, CultureInfo.CurrentCulture, out var d)
-                || decimal.TryParse(DensidadText, NumberStyles.Number, CultureInfo.InvariantCulture, out d))
+            if (decimal.TryParse(DensidadText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var d)
+                || decimal.TryParse(DensidadText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out d))
             {
                 densidad = d;
             }

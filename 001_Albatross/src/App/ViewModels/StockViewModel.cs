@@ -139,8 +139,9 @@ public sealed class StockViewModel : ObservableObject
     private async Task ReloadBalancesAsync()
     {
         await using var db = _createDbContext();
+        var filtro = SelectedDepositoFilter;
         var movements = await new EfStockMovementRepository(db).SearchAsync(
-            new StockMovementFilter(DepositoId: SelectedDepositoFilter?.Id));
+            new StockMovementFilter(DepositoId: filtro?.Id));
         var lines = StockBalanceService.Compute(movements, byDeposito: true,
             byOwner: ShowOwnerColumn);
 
@@ -152,6 +153,8 @@ public sealed class StockViewModel : ObservableObject
             ? await db.Clients.ToDictionaryAsync(c => c.Id, c => c.Name)
             : new Dictionary<Guid, string>();
 
+        // A reload overtaken by another filter change leaves the grid to the newer one.
+        if (filtro != SelectedDepositoFilter) return;
         Balances.Clear();
         foreach (var line in lines
                      .OrderBy(l => depositoById.GetValueOrDefault(l.DepositoId ?? Guid.Empty, ""))
@@ -188,10 +191,10 @@ public sealed class StockViewModel : ObservableObject
         // The owner is optional, but product and deposit are required for every adjustment.
         if (AdjustProduct is null || AdjustDeposito is null) { StatusMessage = "Elegí un producto y un depósito."; return; }
         // Tries the user's culture first, then invariant, so both "1,5" and "1.5" are accepted
-        // under a comma-decimal locale. Under a dot-decimal locale "1,5" parses as 15, since
-        // NumberStyles.Number allows thousands separators.
-        if (!decimal.TryParse(AdjustDeltaText, NumberStyles.Number, CultureInfo.CurrentCulture, out var delta)
-            && !decimal.TryParse(AdjustDeltaText, NumberStyles.Number, CultureInfo.InvariantCulture, out delta))
+        // under a comma-decimal locale. No thousands separator is allowed, so neither is read
+        // as 15; under a dot-decimal locale "1,5" is refused.
+        if (!decimal.TryParse(AdjustDeltaText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var delta)
+            && !decimal.TryParse(AdjustDeltaText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out delta))
         { StatusMessage = "La cantidad no es un número válido."; return; }
 
         try

@@ -81,7 +81,7 @@ public sealed class TicketTemplateDesignerViewModel : ObservableObject
             OnPropertyChanged(nameof(UsoDeLaSeleccionada));
             OnPropertyChanged(nameof(SeleccionadaSeImprime));
             // This runs without being awaited, so the editor text arrives after the selection
-            // changes. A quick second change can race the first read.
+            // changes. A read overtaken by a second change is dropped.
             _ = LoadSelectedTemplateTextAsync();
         }
     }
@@ -323,10 +323,12 @@ public sealed class TicketTemplateDesignerViewModel : ObservableObject
             TemplateText = "";
             return;
         }
-        var path = Path.Combine(_templatesDirectory, SelectedTemplate);
+        var selected = SelectedTemplate;
+        var path = Path.Combine(_templatesDirectory, selected);
         // A template that is selected but missing on disk opens as empty text, and saving will
         // create it.
-        TemplateText = File.Exists(path) ? await File.ReadAllTextAsync(path) : "";
+        var text = File.Exists(path) ? await File.ReadAllTextAsync(path) : "";
+        if (selected == SelectedTemplate) TemplateText = text;
     }
 
     private async Task SaveAsync()
