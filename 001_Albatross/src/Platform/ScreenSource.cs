@@ -259,8 +259,8 @@ public sealed partial class ScreenSource : IScreenSource
                     encoder = new H264Encoder(width, height);
                     nv12 = new byte[width * height * 3 / 2];
                     // The new NV12 buffer is empty, so the picture is converted again if one was
-                    // ever converted.
-                    wasMoving = converted;
+                    // ever converted or a new one has just arrived.
+                    wasMoving = wasMoving || converted;
                     keyframe = true;
                 }
 
@@ -304,9 +304,9 @@ public sealed partial class ScreenSource : IScreenSource
                     finally { duplication.Unmap(); }
                 }
 
-                // Cleared before encoding, so a request that arrives during Encode is kept for the
-                // next pass.
-                keyframe = false;
+                // Cleared as it is read, so a request that arrived since it was first read is
+                // encoded now and one that arrives during Encode is kept for the next pass.
+                due |= Interlocked.Exchange(ref keyframe, false);
                 foreach (VideoFrame frame in encoder.Encode(nv12, due))
                 {
                     lock (gate) this.inFlight++;

@@ -169,7 +169,7 @@ public sealed class Settings
         if (Devices.Find(d => d.Id == Digits(id)) is not { } device) return;
         device.LastUsed = DateTime.UtcNow;
         device.Platform = platform;
-        if (Loc.Supported.Any(l => device.Name.StartsWith(Loc.In(l, "Appareil {0}").Replace("{0}", ""))))
+        if (peer.Length > 0 && Loc.Supported.Any(l => device.Name.StartsWith(Loc.In(l, "Appareil {0}").Replace("{0}", ""))))
             device.Name = peer;
         Save();
     }

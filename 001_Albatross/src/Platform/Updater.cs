@@ -92,6 +92,8 @@ public sealed class Updater
             await using var output = File.OpenRead(msi);
             if (!Convert.ToHexString(await SHA256.HashDataAsync(output)).Equals(feed.Sha256, StringComparison.OrdinalIgnoreCase))
             {
+                // Closed first: an open file cannot be deleted.
+                await output.DisposeAsync();
                 File.Delete(msi);
                 throw new InvalidOperationException(Loc.L("Le fichier téléchargé est altéré (empreinte différente). Réessaie plus tard."));
             }

@@ -123,6 +123,8 @@ public sealed class WaveAudio : IAudioDevice
         if (Level(frame) > SpeechLevel) Interlocked.Exchange(ref farEndUntil, Environment.TickCount64 + GuardMs);
         lock (playGate) // the header pool is shared between callers
         {
+            // Checked again under the lock: Dispose may have freed the headers since.
+            if (!running) return;
             for (var i = 0; i < OutBuffers; i++)
             {
                 var header = outHeaders[i];
@@ -186,7 +188,8 @@ public sealed class WaveAudio : IAudioDevice
     private static double Level(byte[] pcm)
     {
         long sum = 0;
-        for (var i = 0; i + 1 < pcm.Length; i += 2) sum += Math.Abs((short)(pcm[i] | (pcm[i + 1] << 8)));
+        // Widened to int first: the absolute value of -32768 does not fit in a short.
+        for (var i = 0; i + 1 < pcm.Length; i += 2) sum += Math.Abs((int)(short)(pcm[i] | (pcm[i + 1] << 8)));
         // An empty frame never reaches here because Play rejects it first, avoiding a division by
         // zero.
         return sum / (pcm.Length / 2.0);

@@ -50,6 +50,8 @@ public sealed class RemoteWindow : Window, IRemoteView
     private readonly Button accessButton;
     private Action? requestAccess;
     private const double ChatWidth = 320;
+    /// <summary>Whether opening the chat widened the window, so closing it narrows it back.</summary>
+    private bool chatWidened;
     private readonly ChatPanel chatPanel;
     private readonly Border chatBorder;
 
@@ -203,6 +205,7 @@ public sealed class RemoteWindow : Window, IRemoteView
                 // grow. The left edge then moves back so the right edge stays within the work
                 // area.
                 Width += ChatWidth;
+                chatWidened = true;
                 var area = SystemParameters.WorkArea;
                 if (Left + Width > area.Right)
                     Left = Math.Max(area.Left, area.Right - Width);
@@ -219,8 +222,9 @@ public sealed class RemoteWindow : Window, IRemoteView
     {
         if (chatBorder.Visibility != Visibility.Visible) { ShowChat(true); return; }
         chatBorder.Visibility = chatPanel.Visibility = Visibility.Collapsed;
-        if (WindowState == WindowState.Normal)
+        if (chatWidened && WindowState == WindowState.Normal)
             Width -= ChatWidth;
+        chatWidened = false;
         Keyboard.ClearFocus();
     }
 
@@ -335,8 +339,13 @@ public sealed class RemoteWindow : Window, IRemoteView
         // shown. A false return tells the caller that a keyframe is awaited.
         if (needKeyframe && !frame.Keyframe) return false;  // stale until the next one
         // TryAdd fails without blocking when 8 frames are already queued, so a slow decoder drops
-        // the newest frames rather than stalling the caller.
-        if (!frames.IsAddingCompleted) frames.TryAdd(frame);  // a torn-down window takes none
+        // the newest frames rather than stalling the caller. The frames after a dropped one lack
+        // their reference, so a keyframe is awaited and asked for.
+        if (!frames.IsAddingCompleted && !frames.TryAdd(frame))  // a torn-down window takes none
+        {
+            needKeyframe = true;
+            return false;
+        }
         return true;
     }
 

@@ -163,7 +163,9 @@ public sealed class Tray : IDisposable
     }
 
     private static ToolStripItem Label(string text) => new ToolStripLabel(text) { ForeColor = System.Drawing.Color.Gray };
-    private static ToolStripItem Bold(string text) => new ToolStripLabel(text) { Font = new System.Drawing.Font(System.Windows.Forms.Control.DefaultFont, System.Drawing.FontStyle.Bold) };
+    // One font for every opening of the menu, since the cleared labels never free theirs.
+    private static readonly System.Drawing.Font BoldFont = new(System.Windows.Forms.Control.DefaultFont, System.Drawing.FontStyle.Bold);
+    private static ToolStripItem Bold(string text) => new ToolStripLabel(text) { Font = BoldFont };
 
     public void Dispose()
     {
