@@ -218,20 +218,20 @@ namespace Albatross.App.ViewModels
             try
             {
                 await using var db = _createDbContext();
+                // Codes repeat across catalogs but must be unique within the one; a row being
+                // edited is not compared with itself.
+                if (await CatalogMatch.FindExactAsync(db.CatalogRecords.Where(r => r.CatalogId == SelectedCatalog.Id && r.Id != _editingRecordId), r => r.Code, code)
+                    != null)
+                {
+                    StatusMessage = $"Ya existe una fila con {SelectedCatalog.CodeLabel} \"{code}\" en esta tabla.";
+                    return;
+                }
                 if (_editingRecordId is { } editingId)
                 {
                     // Refetched inside this context so the changes are tracked and saved by
                     // SaveChangesAsync.
                     var record = await db.CatalogRecords.FirstOrDefaultAsync(r => r.Id == editingId);
                     if (record == null) { StatusMessage = "La fila ya no existe."; ClosePanel(); await LoadRecordsAsync(); return; }
-                    // On edit the code is checked against the other rows of the catalog, as on
-                    // the add path.
-                    if (await CatalogMatch.FindExactAsync(db.CatalogRecords.Where(r => r.CatalogId == SelectedCatalog.Id && r.Id != editingId), r => r.Code, code)
-                        != null)
-                    {
-                        StatusMessage = $"Ya existe una fila con {SelectedCatalog.CodeLabel} \"{code}\" en esta tabla.";
-                        return;
-                    }
                     record.SetCode(code);
                     record.SetCustomData(CustomFields.ToJson());
                     await db.SaveChangesAsync();
@@ -239,13 +239,6 @@ namespace Albatross.App.ViewModels
                 }
                 else
                 {
-                    // Codes repeat across catalogs but must be unique within the one.
-                    if (await CatalogMatch.FindExactAsync(db.CatalogRecords.Where(r => r.CatalogId == SelectedCatalog.Id), r => r.Code, code)
-                        != null)
-                    {
-                        StatusMessage = $"Ya existe una fila con {SelectedCatalog.CodeLabel} \"{code}\" en esta tabla.";
-                        return;
-                    }
                     var record = CatalogRecord.Create(SelectedCatalog.Id, code, CustomFields.ToJson());
                     db.CatalogRecords.Add(record);
                     await db.SaveChangesAsync();
