@@ -1,5 +1,5 @@
 // Stand-in for the Albatross relay server, which cannot be had here. Written from its clients
-// (002_AlbatrossCore/src/Transport.cs Relay, ControlService and HostService):
+// (Albatross.Core/src/Transport.cs Relay, ControlService and HostService):
 // - a host registers on the WebSocket /host?key=<device key>&platform=<platform> and gets its
 //   9-digit id as one text {"id":"…"}; a device key keeps its id while the relay runs;
 // - a controller on the WebSocket /connect?id=<id> is paired with the host waiting under that id
