@@ -137,9 +137,9 @@ public sealed class ControlService
                     if (message.Kind == "chat" && message.Text != null) { chat.Received(message.Text); continue; }
                     if (message.Kind == "region" && message.RegionRect is { } r)
                     { remote.SetRegion(r, message.Width, message.Height); continue; }
-                    if (message.Kind == "screen" && message.Width is { } w2 && message.Height is { } h2)
+                    if (message.Kind == "screen" && message.Width is { } w && message.Height is { } h)
                     {
-                        remote.SetScreen(w2, h2);
+                        remote.SetScreen(w, h);
                         remote.SetDisplays(message.Displays, message.Display ?? 0);
                         // Input is passed to the view only while the helper reports control as
                         // allowed; null turns it off.
