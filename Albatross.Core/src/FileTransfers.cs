@@ -309,8 +309,7 @@ public sealed class FileTransfers(SecureChannel channel, ChatSession chat)
 			// Stop runs only once. After it, Send, Handle and Receive ignore new work.
 			_stopped = true;
 
-			var n = _incoming.Values.Count;
-			items = new(n);
+			items = new(_incoming.Values.Count);
 			foreach (var item in _incoming.Values)
 				items.Add(item);
 
