@@ -105,7 +105,7 @@ public static class KeyMap
         r[new PcKey(0x5D, true)] = 110;  // Context Menu
         // 0x1D is 29, and extended 29 is right Ctrl. It is pinned to Mac 54 whatever the
         // enumeration order.
-        r[new PcKey(0x1D, true)] = 54;   // Right Ctrl: prefer the wire code of Mac right cmd.
+        r[new PcKey(0x1D, true)] = MacRightCommand;   // Right Ctrl: prefer the wire code of Mac right cmd.
         return r;
     }
 
@@ -119,11 +119,11 @@ public static class KeyMap
     /// <summary>Bit of the Mac's CGEventFlags associated with a modifier, or 0.</summary>
     public static ulong FlagOf(ushort macKey) => macKey switch
     {
-        55 or 54 => FlagCommand,
-        56 or 60 => FlagShift,
-        58 or 61 => FlagOption,
-        59 or 62 => FlagControl,
-        63 => FlagFunction,
+        MacCommand or MacRightCommand => FlagCommand,
+        MacShift or MacRightShift => FlagShift,
+        MacOption or MacRightOption => FlagOption,
+        MacControl or MacRightControl => FlagControl,
+        MacFunction => FlagFunction,
         _ => 0,
     };
 
@@ -140,7 +140,7 @@ public static class KeyMap
     public const ulong FlagFunction = 1UL << 23;   // kCGEventFlagMaskSecondaryFn
 
     /// <summary>
-    /// These keycodes repeat the table keys and the FlagOf arms by value. Nothing links them, so a
+    /// These keycodes repeat the table keys by value. Nothing links them, so a
     /// change here must be made there too.
     /// </summary>
     public const ushort MacCommand = 55;
