@@ -28,7 +28,7 @@ public static class Relay
 		return builder.Uri;
 	}
 
-	/// <summary>8 Mio — förbi .NET:s 64 Kio-standard: ett skärmbildsbildspår + metadata.</summary>
+	/// <summary>8 Mio, au-delà des 64 Kio par défaut de .NET : une image d'écran et ses métadonnées.</summary>
 	public const int MaxMessage = 8 * 1024 * 1024;
 
 	public static async Task<ClientWebSocket> ConnectAsync(
