@@ -2,7 +2,7 @@ namespace Albatross.Core.Pesaje;
 
 /// <summary>
 /// Un componente de una receta con su cantidad calculada para una despachada
-/// concreta (slice 5.2): lo que se consume del deposito.
+/// concreta: lo que se consume del deposito.
 /// <see cref="DepositoPorDefectoId"/> es donde buscar stock: el del componente
 /// de la receta.
 /// </summary>

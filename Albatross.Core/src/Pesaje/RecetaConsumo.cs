@@ -1,7 +1,7 @@
 namespace Albatross.Core.Pesaje;
 
 /// <summary>
-/// La <b>receta de consumo</b> (slice 5.2): el consumo esperado de componentes
+/// La <b>receta de consumo</b>: el consumo esperado de componentes
 /// que se carga UNA vez y el sistema aplica en cada pesaje.
 /// <list type="bullet">
 /// <item><b>Receta por cantidades</b>: el valor de cada componente ES la

@@ -10,8 +10,8 @@ public sealed record StockBalanceLine(Guid ProductId, Guid? DepositoId, Guid? Ow
 /// desde la tabla de movimientos, nunca columna mutada), COMPENSADO: las lineas
 /// salen en las <b>familias de saldo</b> de <see cref="StockUnits.FamiliaSaldo"/>
 /// y sus cantidades se SUMAN con signo en la unidad de la familia.
-/// Es el calculo compartido de la pantalla del saldo (slice 5.1), del
-/// resumen/conteo (5.4) y del reporte del comprador (5.6).
+/// Es el calculo compartido de la pantalla del saldo, del
+/// resumen/conteo y del reporte del comprador.
 /// </summary>
 public static class StockBalanceService
 {

@@ -10,7 +10,7 @@ public sealed record ResultadoAplicacion(bool Ok, string Mensaje);
 /// <summary>
 /// Aplica una actualización: respalda la carpeta de instalación vigente y la reemplaza por el
 /// contenido del paquete. Si falla, vuelve a dejar la versión anterior.
-/// Usado por REQ-2g (instaladores de sitio) y por la app (auto-actualización).
+/// Usado por los instaladores de sitio y por la app (auto-actualización).
 /// </summary>
 public static class AplicadorActualizacion
 {

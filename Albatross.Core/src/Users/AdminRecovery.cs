@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace Albatross.Core.Users;
 
 /// <summary>
-/// Reseteo de la contraseña del equipo, con autorización del desarrollador (REQ-seg-login): código firmado con la llave privada del
+/// Reseteo de la contraseña del equipo, con autorización del desarrollador: código firmado con la llave privada del
 /// desarrollador; el instalador trae la llave pública y comprueba que el código sea de ese equipo, no esté vencido y de esta familia.
 /// Mismo principio y mismas llaves que <see cref="Licensing.AdminActivation"/> pero con su propio algoritmo, para que un código de
 /// recuperación y uno de activación no sirvan por intercambio.

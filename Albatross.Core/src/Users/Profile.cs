@@ -4,7 +4,7 @@ namespace Albatross.Core.Users;
 
 /// <summary>
 /// Perfil = conjunto de permisos + nombre. El perfil de fábrica "Administradores" siempre otorga acceso
-/// total (REQ-seg-login.3.1), no está limitado por un catálogo y no se puede modificar desde la aplicación.
+/// total, no está limitado por un catálogo y no se puede modificar desde la aplicación.
 /// </summary>
 public sealed class Profile
 {

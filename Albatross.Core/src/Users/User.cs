@@ -3,8 +3,8 @@ using Albatross.Core.Security;
 namespace Albatross.Core.Users;
 
 /// <summary>
-/// Usuario del sistema con autenticación local (REQ-seg-login). Un usuario se autentica con
-/// usuario + contraseña; cada usuario está ligado a un perfil que define su alcance (REQ-seg-login.3).
+/// Usuario del sistema con autenticación local. Un usuario se autentica con
+/// usuario + contraseña; cada usuario está ligado a un perfil que define su alcance.
 /// </summary>
 public sealed class User
 {
