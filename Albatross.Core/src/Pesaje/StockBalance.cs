@@ -67,14 +67,14 @@ public static class StockBalanceService
             {
                 // Las cantidades se llevan a KG cuando hay conversion; las no
                 // convertibles se suman tal cual.
-                decimal Coma(decimal c, string u) => StockUnits.AKg(c, u) ?? c;
+                decimal AKgOTalCual(decimal c, string u) => StockUnits.AKg(c, u) ?? c;
                 // The sign of each movement comes from SignedQuantity, while the amount summed is
                 // Quantity. Outflows therefore stay positive, and Saldo equals Ingresos minus
                 // Egresos.
-                var ingresos = g.Where(m => m.SignedQuantity > 0).Sum(m => Coma(m.Quantity, m.Unit));
+                var ingresos = g.Where(m => m.SignedQuantity > 0).Sum(m => AKgOTalCual(m.Quantity, m.Unit));
                 // Movements with a signed quantity of zero count toward neither inflows nor
                 // outflows.
-                var egresos = g.Where(m => m.SignedQuantity < 0).Sum(m => Coma(m.Quantity, m.Unit));
+                var egresos = g.Where(m => m.SignedQuantity < 0).Sum(m => AKgOTalCual(m.Quantity, m.Unit));
                 // Amounts are converted to kilograms where a conversion exists, yet the line still
                 // reports the family unit.
                 return new StockCrossCheckLine(g.Key.ProductId, g.Key.DepositoId, g.Key.OwnerClientId, g.Key.Unit, ingresos, egresos, ingresos - egresos);
