@@ -147,7 +147,7 @@ public sealed record TicketData(
 
     /// <summary>Flat placeholder name → value map: the built-in top-level names
     /// plus <see cref="CustomPlaceholders"/>, ready for
-    /// <see cref="TemplateRenderer.Render"/>.</summary>
+    /// <see cref="TicketTemplateEngine.Render"/>.</summary>
     public IReadOnlyDictionary<string, string> ToPlaceholderValues()
     {
         // The keys on the left are the placeholder names that templates use. Renaming one breaks
