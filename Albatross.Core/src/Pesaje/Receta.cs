@@ -32,7 +32,7 @@ public sealed class Receta
         // Zero or negative density is rejected; null means no density.
         if (densidad.HasValue && densidad.Value <= 0)
             throw new ArgumentException("La densidad tiene que ser positiva.", nameof(densidad));
-        // Waste must be in [0, 100): 100 would leave no room for components in Porcentajes mode.
+        // Waste must be in [0, 100): 100 would leave no room for components in Mezcla mode.
         if (mermaPorcentaje is < 0 or >= 100)
             throw new ArgumentException(
                 "La merma tiene que estar entre 0 y 100.", nameof(mermaPorcentaje));
@@ -89,7 +89,7 @@ public sealed class Receta
     public void Desactivar() => Activa = false;
 
     /// <summary>
-    /// Verifica que la receta tenga componentes y que, en modo Porcentajes,
+    /// Verifica que la receta tenga componentes y que, en modo Mezcla,
     /// los ítems más la merma sumen 100 (tolerancia de un centésimo). En modo
     /// Cantidades basta con tener componentes. El mensaje describe el
     /// problema concreto.

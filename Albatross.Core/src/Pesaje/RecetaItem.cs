@@ -20,7 +20,7 @@ public sealed class RecetaItem
     public Guid? ComponenteProductId { get; private set; }
     /// <summary>Solo no inventariado: el concepto de costo.</summary>
     public string? NombreLibre { get; private set; }
-    /// <summary>Cantidad por unidad despachada (Cantidades) o porcentaje de la mezcla (Porcentajes).</summary>
+    /// <summary>Cantidad por unidad despachada (Cantidades) o porcentaje de la mezcla (Mezcla).</summary>
     public decimal Valor { get; private set; }
     /// <summary>La unidad del valor.</summary>
     public string Unidad { get; private set; } = string.Empty;

@@ -1,7 +1,7 @@
 namespace Albatross.Core.Tickets;
 
 /// <summary>Opciones que el usuario elige en el diálogo "Imprimir planilla A4".</summary>
-/// <param name="Titulo">Título arriba de la planilla (vacío = "TICKET DE PESADA").</param>
+/// <param name="Titulo">Título arriba de la planilla (vacío = "TICKET DE PESAJE").</param>
 /// <param name="MostrarFirmas">Mostrar el bloque de firmas al pie.</param>
 /// <param name="MostrarExportacion">Mostrar los campos de exportación de la empresa, si se cargaron.</param>
 /// <param name="MostrarPie">Mostrar el texto del pie de la configuración.</param>
