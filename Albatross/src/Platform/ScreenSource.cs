@@ -86,9 +86,8 @@ public sealed partial class ScreenSource : IScreenSource
         monitors = Monitors();
         monitor = monitors[0];
         Shared = monitor;
-        int sw = monitor.Width, sh = monitor.Height;
-        sourceWidth = sw;
-        sourceHeight = sh;
+        sourceWidth = monitor.Width;
+        sourceHeight = monitor.Height;
 
         (int Width, int Height) size = OutputSize(sourceWidth, sourceHeight, int.MaxValue);
         wantedSize = size;
@@ -144,9 +143,8 @@ public sealed partial class ScreenSource : IScreenSource
             lock (gate)
             {
                 monitor = monitors[index];
-                int w = monitor.Width, h = monitor.Height;
-                sourceWidth = w;
-                sourceHeight = h;
+                sourceWidth = monitor.Width;
+                sourceHeight = monitor.Height;
             }
             Shared = monitor;
         }
@@ -253,9 +251,8 @@ public sealed partial class ScreenSource : IScreenSource
                 if (size.Width != width || size.Height != height)
                 {
                     encoder.Dispose();
-                    (int width, int height) resized = size;
-                    width = resized.width;
-                    height = resized.height;
+                    width = size.Width;
+                    height = size.Height;
                     encoder = new H264Encoder(width, height);
                     nv12 = new byte[width * height * 3 / 2];
                     // The new NV12 buffer is empty, so the picture is converted again if one was
