@@ -122,12 +122,12 @@ public sealed partial class ScreenSource : IScreenSource
     {
         // A full-area region keeps the whole display height. Any smaller region is capped at
         // MaxHeight rows.
-        bool round = region.Width > 0.999 && region.Height > 0.999;
+        bool full = region.Width > 0.999 && region.Height > 0.999;
         (int Width, int Height) size;
         lock (gate)
         {
             size = OutputSize(region.Width * sourceWidth, region.Height * sourceHeight,
-                              round ? int.MaxValue : MaxHeight);
+                              full ? int.MaxValue : MaxHeight);
             this.region = region;
             wantedSize = size;
         }
