@@ -43,7 +43,7 @@ public sealed partial class ScreenSource
                             return;
                         }
             // A display unplugged since it was listed: Run retries on this exception.
-            throw new SharpGen.Runtime.SharpGenException(new SharpGen.Runtime.Result(unchecked((int)0x887A0002)), // DXGI_ERROR_NOT_FOUND
+            throw new SharpGen.Runtime.SharpGenException(Vortice.DXGI.ResultCode.NotFound,
                                                          Albatross.Core.Loc.L("Aucun écran à partager."), null!);
         }
     }

@@ -332,7 +332,7 @@ public sealed partial class ScreenSource : IScreenSource
         public bool Acquire(uint timeout)
         {
             SharpGen.Runtime.Result result = duplication.AcquireNextFrame(timeout, out OutduplFrameInfo info, out IDXGIResource resource);
-            if (result.Code == unchecked((int)0x887A0027)) // DXGI_ERROR_WAIT_TIMEOUT
+            if (result == Vortice.DXGI.ResultCode.WaitTimeout)
                 return false;
             result.CheckError();
 
