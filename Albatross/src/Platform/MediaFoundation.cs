@@ -210,7 +210,7 @@ internal static class MFT
         // VARIANT: the type at offset 0, the value at offset 8; 24 bytes covers 64-bit.
         byte* variant = stackalloc byte[24];
         new Span<byte>(variant, 24).Clear();
-        *(ushort*)variant = boolean ? (ushort)11 : (ushort)19;      // VT_BOOL, VT_UI4
+        *(ushort*)variant = boolean ? (ushort)VarEnum.VT_BOOL : (ushort)VarEnum.VT_UI4;
         if (boolean) *(short*)(variant + 8) = value != 0 ? (short)-1 : (short)0;
         else *(uint*)(variant + 8) = value;
         codec.SetValue(ref api, (nint)variant);
