@@ -22,7 +22,6 @@ public static unsafe class Pixels
         {
             byte* yPlane = plane;
             byte* uvPlane = plane + dw * dh;
-            byte* p = plane;
 
             // Only dh / 2 row pairs are written and columns advance by two, so dw and dh are
             // expected to be even, as OutputSize always makes them.
@@ -65,7 +64,7 @@ public static unsafe class Pixels
             // The cursor is drawn only after every row is written, so the sprite lies on top of
             // the converted picture. Its position is scaled from source pixels to output pixels.
             if (cursor is { X: var cx, Y: var cy })
-                DrawCursor(p, dw, dh, (int)((long)(cx - sx) * dw / sw), (int)((long)(cy - sy) * dh / sh));
+                DrawCursor(yPlane, dw, dh, (int)((long)(cx - sx) * dw / sw), (int)((long)(cy - sy) * dh / sh));
         }
     }
 
