@@ -514,7 +514,7 @@ public partial class MainWindow : Window
         if (platform is not ("mac" or "windows"))
             return new FrameworkElement(); // plateforme inconnue : on ne montre rien plutôt qu'un faux logo
 
-        var path = new Path
+        return new Path
         {
             // Le logo Apple et les quatre carreaux de Windows, tracés en 24×24.
             Data = Geometry.Parse(platform is "mac"
@@ -530,7 +530,6 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             ToolTip = platform is "mac" ? "Mac" : Loc.L("PC Windows"),
         };
-        return path;
     }
 
     void AddDevice_Click(object sender, RoutedEventArgs e)
