@@ -133,12 +133,12 @@ public sealed class Tray : IDisposable
             _ => Loc.L("Albatross — hors ligne"),
         }));
         // ID, code and the copy entry appear only once the host has a machine ID.
-        if (host.MachineId is { } code)
+        if (host.MachineId is { } id)
         {
-            menu.Items.Add(Label(Loc.L("Identifiant : {0}", Relay.FormatId(code))));
+            menu.Items.Add(Label(Loc.L("Identifiant : {0}", Relay.FormatId(id))));
             menu.Items.Add(Label(Loc.L("Code : {0}", host.Code)));
             menu.Items.Add(Loc.L("Copier l'identifiant et le code"), null,
-                (_, _) => System.Windows.Clipboard.SetText(Loc.L("Identifiant : {0} — Code : {1}", Relay.FormatId(code), host.Code)));
+                (_, _) => System.Windows.Clipboard.SetText(Loc.L("Identifiant : {0} — Code : {1}", Relay.FormatId(id), host.Code)));
         }
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(Loc.L("Ouvrir Albatross"), null, (_, _) => App.Current.ShowMain());
