@@ -66,18 +66,18 @@ public sealed class TrustedBanner : Window
         // banner.
         end.Click += (_, _) => App.Current!.Host.EndSession();
 
-        var textBlock = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        var texts = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         var grip = new TextBlock
         {
             Text = "⠿", Foreground = System.Windows.Media.Brushes.White, Opacity = 0.7, FontSize = 16,
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0)
         };
-        textBlock.Children.Add(new TextBlock
+        texts.Children.Add(new TextBlock
         {
             Text = (trusted ? "🔑  " : "🖥  ") + Loc.L("{0} pilote ce PC", peer),
             Foreground = System.Windows.Media.Brushes.White, FontWeight = FontWeights.SemiBold, FontSize = 13,
         });
-        textBlock.Children.Add(new TextBlock
+        texts.Children.Add(new TextBlock
         {
             Text = trusted
                 ? Loc.L("Accès sans code — retirable dans Albatross › Réglages")
@@ -94,7 +94,7 @@ public sealed class TrustedBanner : Window
         chat.CallChanged += callChanged;
         // Builds the call buttons once for the current call state, since no event has fired yet.
         UpdateCall();
-        row.Children.Add(textBlock);
+        row.Children.Add(texts);
         row.Children.Add(end);
 
         var border = new Border
