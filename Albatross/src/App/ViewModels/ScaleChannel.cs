@@ -199,7 +199,7 @@ public sealed class ScaleChannel : ObservableObject, IAsyncDisposable
         _lastAttemptAt = _clock();
         try
         {
-            await _service.ConnectAsync(Definition.Settings, default(CancellationToken));
+            await _service.ConnectAsync(Definition.Settings);
             _connectError = null;
             _connectFailureLogged = false;
             _connectedAt = _clock();
