@@ -135,7 +135,7 @@ public sealed class ReportsViewModel : ObservableObject
 
     private static IEnumerable<string> PlantillasDeTexto(string settingsDirectory)
     {
-        var dir = Path.Combine(settingsDirectory, "templates");
+        var dir = Path.Combine(settingsDirectory, TicketDocuments.TemplatesFolder);
         // Template names are only the file names, sorted, so they sit after the two built-in
         // formats in the list; a missing folder simply yields no templates.
         return Directory.Exists(dir)

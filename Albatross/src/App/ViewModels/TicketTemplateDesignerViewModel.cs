@@ -229,7 +229,7 @@ public sealed class TicketTemplateDesignerViewModel : ObservableObject
         // Thermal normal (340) is the default preview width.
         _selectedPreviewWidth = PreviewWidthOptions[1];
         _settingsDirectory = settingsDirectory;
-        _templatesDirectory = Path.Combine(settingsDirectory, "templates");
+        _templatesDirectory = Path.Combine(settingsDirectory, TicketDocuments.TemplatesFolder);
         _backupDirectory = Path.Combine(_templatesDirectory, "respaldo-plantillas");
         LoadCommand = new AsyncRelayCommand(LoadAsync);
         // Save is disabled without the permission. SaveAsync checks it again in case it is invoked
