@@ -1,7 +1,7 @@
 namespace Albatross.App.ViewModels;
 
 /// <summary>
-/// Fila de la grilla de composición de una receta (OP-30b). Trae los datos
+/// Fila de la grilla de composición de una receta. Trae los datos
 /// ya resueltos (nombre del producto o etiqueta del no inventariado,
 /// cantidad + unidad → presentación legible) para que la fila y el binding
 /// sepan exactamente qué identidad tiene cada renglón.

@@ -26,7 +26,7 @@ public sealed record UserRow(
 }
 
 /// <summary>
-/// Gestion de perfiles y usuarios (§5.4).
+/// Gestion de perfiles y usuarios.
 /// Loads profiles and users from the database, lists them, and supports creating a custom
 /// profile with a chosen permission set plus creating new users.
 /// </summary>

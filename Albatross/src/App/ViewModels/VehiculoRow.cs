@@ -3,7 +3,7 @@ using System;
 namespace Albatross.App.ViewModels;
 
 /// <summary>
-/// Read-only DTO for the vehicle list (§5.2).
+/// Read-only DTO for the vehicle list.
 /// Shows the vehicle's plate, the vigent tare (if any), and how many
 /// tares have been registered for it.
 /// </summary>
