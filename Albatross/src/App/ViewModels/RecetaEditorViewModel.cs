@@ -12,7 +12,7 @@ namespace Albatross.App.ViewModels;
 /// Editor de la receta/mezcla de un producto terminado (ADR 0020).
 /// Es el "cerebro" del panel: valida y arma el agregado <see cref="Receta"/>.
 /// El guardado real (<see cref="BuildReceta"/> + upsert) lo hace
-/// <see cref="ProductEditorViewModel.SaveAsync"/> cuando el plugin
+/// <see cref="ProductsViewModel.SaveAsync"/> cuando el plugin
 /// <c>Albatross.Recetas</c> está activo y el producto no es Servicio.
 /// </summary>
 public sealed class RecetaEditorViewModel : Albatross.App.Mvvm.ObservableObject
