@@ -126,7 +126,7 @@ public sealed class EnviadorErrores : IDisposable
 
             var reporte = new ReporteErrores(codigo, lic, version, entradas);
             var baseUri = new Uri(UrlServidor());
-            using var resp = await _http.PostAsJsonAsync(new Uri(baseUri, "api/errores"), reporte, ct);
+            using var resp = await _http.PostAsJsonAsync(new Uri(baseUri, OnlineErrors.RutaErrores), reporte, ct);
             if (!resp.IsSuccessStatusCode)
                 return 0; // sin red / rechazo: no comitea, reintenta en el próximo ciclo
 

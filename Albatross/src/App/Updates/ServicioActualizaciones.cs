@@ -70,7 +70,7 @@ public sealed class ServicioActualizaciones
             // UrlServidor always ends in '/', so the relative "api/version" is appended to the
             // base path instead of replacing its last segment.
             var baseUri = new Uri(UrlServidor());
-            var query = $"{"api/version"}?canal={Uri.EscapeDataString(Canal())}"
+            var query = $"{OnlineUpdates.RutaVersion}?canal={Uri.EscapeDataString(Canal())}"
                       + $"&actual={Uri.EscapeDataString(actual?.ToString(3) ?? "")}"
                       + $"&equipo={Uri.EscapeDataString(_codigoEquipo() ?? "")}";
             using var r = await _http.GetAsync(new Uri(baseUri, query), ct);
@@ -146,7 +146,7 @@ public sealed class ServicioActualizaciones
         try
         {
             // 1) Índice firmado de archivos de la versión nueva
-            var urlIndice = new Uri(new Uri(UrlServidor()), "api/version/archivos/" + Uri.EscapeDataString(m.Version));
+            var urlIndice = new Uri(new Uri(UrlServidor()), OnlineUpdates.RutaArchivos + "/" + Uri.EscapeDataString(m.Version));
             string cuerpoIndice;
             using (var r = await _http.GetAsync(urlIndice, ct))
             {
@@ -198,7 +198,7 @@ public sealed class ServicioActualizaciones
 
     private async Task<byte[]?> DescargarArchivoAsync(string version, string ruta, CancellationToken ct)
     {
-        var url = new Uri(new Uri(UrlServidor()), $"{"api/version/archivo"}/{Uri.EscapeDataString(version)}?ruta={Uri.EscapeDataString(ruta)}");
+        var url = new Uri(new Uri(UrlServidor()), $"{OnlineUpdates.RutaArchivo}/{Uri.EscapeDataString(version)}?ruta={Uri.EscapeDataString(ruta)}");
         using var r = await _http.GetAsync(url, ct);
         return r.IsSuccessStatusCode ? await r.Content.ReadAsByteArrayAsync(ct) : null;
     }
