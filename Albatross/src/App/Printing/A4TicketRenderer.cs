@@ -242,7 +242,7 @@ public static class A4TicketRenderer
     /// Section height: 24 pt header, 17 pt per row (at least one, for "Sin datos") and 6 pt bottom
     /// padding. Three rows give 24 + 51 + 6 = 81 pt.
     /// </summary>
-    static double AltoSeccion(int filas) => 24 + Math.Max(filas, 1) * 17 + 6;
+    static double AltoSeccion(int filas) => 24 + Math.Max(filas, 1) * Fila + 6;
 
     static void Seccion(XGraphics gfx, Paleta c, string titulo, IReadOnlyList<SheetField> campos, double x, double y, double w, double alto)
     {
@@ -254,7 +254,7 @@ public static class A4TicketRenderer
         foreach (var campo in campos)
         {
             Campo(gfx, c, campo, x + 10, py, anchoEtiqueta, w - 20 - anchoEtiqueta);
-            py += 17;
+            py += Fila;
         }
         if (campos.Count == 0)
             gfx.DrawString("Sin datos", new XFont(Fuente, 9, XFontStyleEx.Italic), new XSolidBrush(c.GrisClaro),
@@ -273,7 +273,7 @@ public static class A4TicketRenderer
             var col = i % 2;
             var fila = i / 2;
             var x = Margen + 10 + col * (wCol + 10);
-            var fy = y + 24 + fila * 17;
+            var fy = y + 24 + fila * Fila;
             var etiqueta = Math.Min(110, wCol * 0.45);
             Campo(gfx, c, campos[i], x, fy, etiqueta, wCol - etiqueta - 4);
         }
@@ -645,7 +645,7 @@ public static class A4TicketRenderer
             var col = i % filas;
             var fila = i / filas;
             var cx = x + 8 + fila * (wCol + 8);
-            var cy = y + 17 + col * 12.5;
+            var cy = y + 17 + col * FilaMh;
             var campo = campos[i];
             gfx.DrawString(Ajustar(gfx, campo.Label, fEtq, anchoEtiqueta - 3), fEtq, new XSolidBrush(c.Gris), new XPoint(cx, cy + 9));
             gfx.DrawString(Ajustar(gfx, campo.Value, fVal, wCol - anchoEtiqueta), fVal, new XSolidBrush(c.Texto), new XPoint(cx + anchoEtiqueta, cy + 9));
