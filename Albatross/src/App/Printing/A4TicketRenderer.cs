@@ -548,17 +548,17 @@ public static class A4TicketRenderer
         {
             // Rows that fit between the current y and the limit, after reserving 14 pt for the
             // notes line and 20 pt for the section header and padding. A negative result makes
-            // columnas zero or less and skips the section.
+            // filas zero or less and skips the section.
             var topeFilas = (int)Math.Floor((limite - (hayNotas ? 14 : 0) - y - 20) / FilaMh);
-            // Despite its name, columnas is the row count of the three-column grid: 7 fields need
+            // filas is the row count of the three-column grid: 7 fields need
             // (7 + 2) / 3 = 3 rows, capped by the rows that fit.
-            var columnas = Math.Min((restantes.Count + 2) / 3, topeFilas);
-            if (columnas > 0)
+            var filas = Math.Min((restantes.Count + 2) / 3, topeFilas);
+            if (filas > 0)
             {
                 // tope is how many fields the grid holds. When there are more, the last cell
                 // becomes the "+N datos más" summary, so tope - 1 real fields are shown: 11 fields
                 // with tope 9 show 8 and "+3 datos más".
-                var tope = columnas * 3;
+                var tope = filas * 3;
                 if (restantes.Count > tope)
                 {
                     restantes = restantes.Take(tope - 1).ToList();
@@ -567,7 +567,7 @@ public static class A4TicketRenderer
                 // The title names whichever lists contributed fields.
                 var tituloSecc = h.Adicionales.Count == 0 ? "EXPORTACIÓN / ADUANA"
                     : h.Exportacion.Count > 0 ? "DATOS ADICIONALES / ADUANA" : "DATOS ADICIONALES";
-                var alturaSecc = Fila + columnas * FilaMh + 3;
+                var alturaSecc = Fila + filas * FilaMh + 3;
                 SeccionMh(gfx, c, tituloSecc, restantes, MargenMh, y, AnchoMh, alturaSecc, 3);
                 y += alturaSecc + 5;
             }
@@ -641,11 +641,11 @@ public static class A4TicketRenderer
         {
             // Fields fill down one column before moving right, so with 3 columns and 7 fields
             // there are 3 rows and field 4 starts the second column; i % filas is the row and i /
-            // filas the column despite the names.
-            var col = i % filas;
-            var fila = i / filas;
-            var cx = x + 8 + fila * (wCol + 8);
-            var cy = y + 17 + col * FilaMh;
+            // filas the column.
+            var fila = i % filas;
+            var col = i / filas;
+            var cx = x + 8 + col * (wCol + 8);
+            var cy = y + 17 + fila * FilaMh;
             var campo = campos[i];
             gfx.DrawString(Ajustar(gfx, campo.Label, fEtq, anchoEtiqueta - 3), fEtq, new XSolidBrush(c.Gris), new XPoint(cx, cy + 9));
             gfx.DrawString(Ajustar(gfx, campo.Value, fVal, wCol - anchoEtiqueta), fVal, new XSolidBrush(c.Texto), new XPoint(cx + anchoEtiqueta, cy + 9));
