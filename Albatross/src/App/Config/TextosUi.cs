@@ -7,7 +7,7 @@ namespace Albatross.App.Config;
 /// Sobrescrituras por término: clave estable del código → término que ve el usuario en pantalla y
 /// que sale en los recibos/la etiqueta impresa. Te deja "primer pesaje" en vez de "Pesaje inicial",
 /// o lo que necesites. Las claves son los chips de #filtro (nombre de campo) y los textos estáticos
-/// etiquetados (<see cref="TextosKeys"/>); el store no valida contra una lista cerrada.
+/// etiquetados (<see cref="TextosUiClaves"/>); el store no valida contra una lista cerrada.
 ///
 /// Como <see cref="CamposPesadaConfig"/>/<see cref="ReglasPesada"/>: un JSON en la carpeta de
 /// configuración. Esta configuración solo cambia el rótulo con que se muestran los datos, nunca el dato.
@@ -38,7 +38,7 @@ public static class TextosUiStore
     public static TextosUi Load(string baseDirectory)
     {
         var path = PathFor(baseDirectory);
-        // Keys are not checked against TextosKeys; an unknown key is kept and simply never looked
+        // Keys are not checked against TextosUiClaves; an unknown key is kept and simply never looked
         // up.
         if (!File.Exists(path)) return TextosUi.Default;
         try

@@ -241,7 +241,7 @@ public sealed class ServicioActualizaciones
             }
 
             // The manifest is written only after the hash check passes, so a
-            // pending.manifiesto.json exists only beside a verified zip.
+            // pendiente.manifiesto.json exists only beside a verified zip.
             File.WriteAllText(Path.Combine(CarpetaDescargas, ManifiestoFileName), act.Sobre);
             return (true, destino, "Actualización " + m.Version + " descargada y verificada.");
         }
