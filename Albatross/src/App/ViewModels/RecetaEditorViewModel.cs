@@ -9,7 +9,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Albatross.App.ViewModels;
 
 /// <summary>
-/// Editor de la receta/mezcla de un producto terminado (ADR 0020).
+/// Editor de la receta/mezcla de un producto terminado.
 /// Es el "cerebro" del panel: valida y arma el agregado <see cref="Receta"/>.
 /// El guardado real (<see cref="BuildReceta"/> + upsert) lo hace
 /// <see cref="ProductsViewModel.SaveAsync"/> cuando el plugin
@@ -84,7 +84,7 @@ public sealed class RecetaEditorViewModel : Albatross.App.Mvvm.ObservableObject
 
     /// <summary>
     /// Los porcentajes de composición solo aplican al modo mezcla; "por fórmula"
-    /// no usa porcentajes (ADR 0020). Desacopla el X% de la columna Valor.
+    /// no usa porcentajes. Desacopla el X% de la columna Valor.
     /// </summary>
     public bool MuestraPorcentaje => EsModoMezcla;
 
@@ -313,7 +313,7 @@ public sealed class RecetaEditorViewModel : Albatross.App.Mvvm.ObservableObject
 
     private void RecomputeSuma()
     {
-        // Los porcentajes solo cierran en modo mezcla (ADR 0020):
+        // Los porcentajes solo cierran en modo mezcla:
         // por fórmula se fabrica directo y no se valida la suma.
         if (!UsaReceta || !EsModoMezcla)
         {
