@@ -12,7 +12,6 @@ using System.Windows.Shapes;
 using Albatross.Core;
 using static Albatross.Core.Relay;
 using Albatross.Platform;
-using SaveSettings = Albatross.Platform.Settings;
 
 /// <summary>La fenêtre principale d'Albatross, avec une navigation par barre latérale.</summary>
 public partial class MainWindow : Window
@@ -31,8 +30,8 @@ public partial class MainWindow : Window
         VersionText.Text = Loc.L("Version {0}", Identity.Version);
         BirdsLink.ToolTip = Loc.L("Birds, la suite d'applications gratuites de GALREVIO");
         LaunchBox.IsChecked = LaunchAtLogin.IsEnabled;
-        KeepAwakeBox.IsChecked = SaveSettings.Current.KeepAwake;
-        RelayBox.Text = SaveSettings.Current.RelayHost;
+        KeepAwakeBox.IsChecked = Settings.Current.KeepAwake;
+        RelayBox.Text = Settings.Current.RelayHost;
         // Host and control notifications go through the dispatcher so they can be raised off the
         // UI thread. These use Invoke, so the UI has caught up before the raiser continues.
         onHost = () => Dispatcher.Invoke(RefreshReceive);
@@ -44,7 +43,7 @@ public partial class MainWindow : Window
         Host.Changed += onHost;
         Control.Changed += onControl;
         App.Current.History.Changed += onHistory;
-        SaveSettings.Changed += onSettings;
+        Settings.Changed += onSettings;
         // The services and Settings outlive this window, for example after Replace. Unsubscribing
         // here keeps them from holding and refreshing a closed window, and the presence timer
         // stops with it.
@@ -53,7 +52,7 @@ public partial class MainWindow : Window
             Host.Changed -= onHost;
             Control.Changed -= onControl;
             App.Current.History.Changed -= onHistory;
-            SaveSettings.Changed -= onSettings;
+            Settings.Changed -= onSettings;
             presenceTimer.Stop();
         };
 
@@ -113,7 +112,7 @@ public partial class MainWindow : Window
 
     async Task RefreshPresence()
     {
-        var devices = SaveSettings.Current.Devices;
+        var devices = Settings.Current.Devices;
         // With no saved devices the relay is not asked at all, and the previous presence map stays
         // as it is.
         if (devices.Count is 0) return;
@@ -123,12 +122,12 @@ public partial class MainWindow : Window
         var changed = false;
         // Devices is read again after the await, because the list can change while the relay
         // answers.
-        foreach (var device in SaveSettings.Current.Devices)
+        foreach (var device in Settings.Current.Devices)
             if (result.TryGetValue(device.Id, out var presence) && presence.Platform is { } platform && device.Platform != platform)
             { device.Platform = platform; changed = true; }
         // It saves only when a reported platform differs from the stored one, so a poll every 20
         // seconds does not rewrite settings each time.
-        if (changed) SaveSettings.Current.Save();
+        if (changed) Settings.Current.Save();
         RefreshDevices();
     }
 
@@ -190,7 +189,7 @@ public partial class MainWindow : Window
 
     void RefreshTrusted()
     {
-        var trusted = SaveSettings.Current.Trusted;
+        var trusted = Settings.Current.Trusted;
         TrustedNote.Visibility = trusted.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         TrustedNoteText.Text = trusted.Count is 1
             ? "🔑  " + Loc.L("Sauf pour 1 appareil autorisé sans code : il se connecte aussitôt, avec un bandeau en haut de l'écran.")
@@ -202,7 +201,7 @@ public partial class MainWindow : Window
             var remove = new Button { Content = Loc.L("Retirer"), Style = (Style)FindResource("Danger"), VerticalAlignment = VerticalAlignment.Center };
             // The list is not edited here; Save triggers the settings refresh that rebuilds these
             // rows.
-            remove.Click += (_, _) => { SaveSettings.Current.Trusted.Remove(controller); SaveSettings.Current.Save(); };
+            remove.Click += (_, _) => { Settings.Current.Trusted.Remove(controller); Settings.Current.Save(); };
 
             var details = new StackPanel();
             details.Children.Add(new TextBlock { Text = "🔑  " + controller.Name, FontWeight = FontWeights.SemiBold });
@@ -241,7 +240,7 @@ public partial class MainWindow : Window
 
         // Connecting needs a 9-digit id, plus either a 6-character normalized code or a saved
         // access for that id with the code box left empty.
-        ConnectButton.IsEnabled = SaveSettings.Digits(IdBox.Text).Length == 9
+        ConnectButton.IsEnabled = Settings.Digits(IdBox.Text).Length == 9
             && (SecureChannel.Normalize(CodeBox.Text).Length == 6 || WithoutCode);
         ConnectButton.Content = "🖥  " + (WithoutCode ? Loc.L("Se connecter sans code") : Loc.L("Se connecter"));
 
@@ -260,10 +259,10 @@ public partial class MainWindow : Window
             _ => "Muted",
         });
 
-        var digits = SaveSettings.Digits(IdBox.Text);
+        var digits = Settings.Digits(IdBox.Text);
         // The lookup compares the digits-only form, so spaces or separators typed in IdBox still
         // match a saved device.
-        var saved = SaveSettings.Current.Devices.Find(d => d.Id == digits);
+        var saved = Settings.Current.Devices.Find(d => d.Id == digits);
         SaveDeviceButton.Visibility = digits.Length == 9 && saved is null ? Visibility.Visible : Visibility.Collapsed;
         SavedDeviceText.Text = saved is null ? "" : "★ " + saved.Name + (saved.Access is null ? "" : "   🔑 " + Loc.L("accès sans code (laisse le code vide)"));
     }
@@ -271,7 +270,7 @@ public partial class MainWindow : Window
     /// <summary>Vrai si ce contrôle est une autorisation enregistrée : le champ « code » est facultatif, le
     /// bouton le dit, et la connexion ouvre directement la session.</summary>
     bool WithoutCode => SecureChannel.Normalize(CodeBox.Text).Length is 0
-        && SaveSettings.Current.AccessFor(IdBox.Text) is not null;
+        && Settings.Current.AccessFor(IdBox.Text) is not null;
 
     void ControlFields_Changed(object sender, TextChangedEventArgs e) { if (!loading) RefreshControl(); }
 
@@ -297,14 +296,14 @@ public partial class MainWindow : Window
         if (Control.Chat is { } chat) ChatWindow.Present(chat, true);
     }
 
-    void SaveDevice_Click(object sender, RoutedEventArgs e) => SaveSettings.Current.SaveDevice(IdBox.Text, "", null);
+    void SaveDevice_Click(object sender, RoutedEventArgs e) => Settings.Current.SaveDevice(IdBox.Text, "", null);
 
     void Invite_Click(object sender, RoutedEventArgs e) => new InvitationWindow { Owner = this }.ShowDialog();
 
     void RefreshDevices()
     {
         DevicesList.Children.Clear();
-        var settings = SaveSettings.Current;
+        var settings = Settings.Current;
         NoDevicesText.Visibility = settings.Devices.Count is 0 ? Visibility.Visible : Visibility.Collapsed;
         RefreshGroupChoice();
         if (settings.Devices.Count is 0) return;
@@ -336,18 +335,18 @@ public partial class MainWindow : Window
     /// <summary>En-tête d'un groupe : il se plie et se déplie au clic, et porte ses actions de gestion.</summary>
     FrameworkElement GroupHeader(string group, List<SavedDevice> members)
     {
-        var collapsed = SaveSettings.Current.CollapsedGroups.Contains(group);
+        var collapsed = Settings.Current.CollapsedGroups.Contains(group);
         var title = SectionTitle((collapsed ? "▸  " : "▾  ") + "📁  " + group, members);
         title.Cursor = Cursors.Hand;
         // Toggling persists the folded state in settings, and the resulting settings change
         // redraws the list with the new arrow.
-        title.MouseLeftButtonUp += (_, _) => SaveSettings.Current.ToggleGroup(group);
+        title.MouseLeftButtonUp += (_, _) => Settings.Current.ToggleGroup(group);
 
         var rename = new Button { Content = Loc.L("Renommer…"), Margin = new Thickness(8, 0, 0, 0) };
         rename.Click += (_, _) =>
-        { if (Prompt.Ask(this, Loc.L("Renommer le groupe"), group) is { Length: > 0 } name) SaveSettings.Current.RenameGroup(group, name); };
+        { if (Prompt.Ask(this, Loc.L("Renommer le groupe"), group) is { Length: > 0 } name) Settings.Current.RenameGroup(group, name); };
         var delete = new Button { Content = Loc.L("Supprimer le groupe"), Style = (Style)FindResource("Danger"), Margin = new Thickness(8, 0, 0, 0), ToolTip = Loc.L("Les appareils du groupe ne sont pas supprimés : ils passent dans « Autres appareils ».") };
-        delete.Click += (_, _) => SaveSettings.Current.RemoveGroup(group);
+        delete.Click += (_, _) => Settings.Current.RemoveGroup(group);
         var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         actions.Children.Add(rename);
         actions.Children.Add(delete);
@@ -385,21 +384,21 @@ public partial class MainWindow : Window
     void ShowGroupMenu(Button anchor, SavedDevice device)
     {
         var menu = new ContextMenu { PlacementTarget = anchor };
-        foreach (var group in SaveSettings.Current.Groups)
+        foreach (var group in Settings.Current.Groups)
         {
             var item = new MenuItem { Header = group, IsCheckable = true, IsChecked = device.Group == group };
-            item.Click += (_, _) => SaveSettings.Current.MoveDevice(device, group);
+            item.Click += (_, _) => Settings.Current.MoveDevice(device, group);
             menu.Items.Add(item);
         }
         if (menu.Items.Count > 0) menu.Items.Add(new Separator());
         var create = new MenuItem { Header = Loc.L("Nouveau groupe…") };
         create.Click += (_, _) =>
-        { if (Prompt.Ask(this, Loc.L("Nouveau groupe"), "") is { } name && SaveSettings.Current.AddGroup(name) is { } made) SaveSettings.Current.MoveDevice(device, made); };
+        { if (Prompt.Ask(this, Loc.L("Nouveau groupe"), "") is { } name && Settings.Current.AddGroup(name) is { } made) Settings.Current.MoveDevice(device, made); };
         menu.Items.Add(create);
         if (device.Group is not null)
         {
             var remove = new MenuItem { Header = Loc.L("Retirer du groupe") };
-            remove.Click += (_, _) => SaveSettings.Current.MoveDevice(device, null);
+            remove.Click += (_, _) => Settings.Current.MoveDevice(device, null);
             menu.Items.Add(remove);
         }
         menu.IsOpen = true;
@@ -411,18 +410,18 @@ public partial class MainWindow : Window
         var selected = NewDeviceGroup.SelectedItem as string;
         NewDeviceGroup.Items.Clear();
         NewDeviceGroup.Items.Add(Loc.L("Aucun groupe"));
-        foreach (var group in SaveSettings.Current.Groups) NewDeviceGroup.Items.Add(group);
+        foreach (var group in Settings.Current.Groups) NewDeviceGroup.Items.Add(group);
         // Index 0 is the "no group" entry, so group i sits at item i + 1. For example, the group
         // at index 2 of Groups is item 3. A remembered group that no longer exists falls back to
         // item 0.
-        var index = selected is null ? -1 : SaveSettings.Current.Groups.IndexOf(selected);
+        var index = selected is null ? -1 : Settings.Current.Groups.IndexOf(selected);
         NewDeviceGroup.SelectedIndex = index < 0 ? 0 : index + 1;
-        NewDeviceGroup.Visibility = SaveSettings.Current.Groups.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        NewDeviceGroup.Visibility = Settings.Current.Groups.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
     void NewGroup_Click(object sender, RoutedEventArgs e)
     {
-        if (Prompt.Ask(this, Loc.L("Nouveau groupe"), "") is { } name) SaveSettings.Current.AddGroup(name);
+        if (Prompt.Ask(this, Loc.L("Nouveau groupe"), "") is { } name) Settings.Current.AddGroup(name);
     }
 
     Border DeviceRow(SavedDevice device)
@@ -475,10 +474,10 @@ public partial class MainWindow : Window
         rename.Click += (_, _) =>
         {
             if (Prompt.Ask(this, Loc.L("Renommer l'appareil"), device.Name) is { Length: > 0 } name)
-            { device.Name = name.Trim(); SaveSettings.Current.Save(); }
+            { device.Name = name.Trim(); Settings.Current.Save(); }
         };
         var delete = new Button { Content = Loc.L("Supprimer"), Style = (Style)FindResource("Danger"), Margin = new Thickness(8, 0, 0, 0) };
-        delete.Click += (_, _) => { SaveSettings.Current.Devices.Remove(device); SaveSettings.Current.Save(); };
+        delete.Click += (_, _) => { Settings.Current.Devices.Remove(device); Settings.Current.Save(); };
         // Un menu pour ranger l'appareil dans un groupe.
         var group = new Button { Content = "📁  " + Loc.L("Groupe…"), Margin = new Thickness(8, 0, 0, 0), ToolTip = Loc.L("Ranger cet appareil dans un groupe") };
         group.Click += (_, _) => ShowGroupMenu(group, device);
@@ -487,7 +486,7 @@ public partial class MainWindow : Window
         if (trusted)
         {
             var forget = new Button { Content = Loc.L("Oublier l'accès sans code"), Margin = new Thickness(8, 0, 0, 0) };
-            forget.Click += (_, _) => SaveSettings.Current.ForgetAccess(device.Id);
+            forget.Click += (_, _) => Settings.Current.ForgetAccess(device.Id);
             actions.Children.Add(forget);
         }
         actions.Children.Add(group);
@@ -541,13 +540,13 @@ public partial class MainWindow : Window
     {
         // The id is checked on its digits alone, so formatted input like "123 456 789" is
         // accepted.
-        if (SaveSettings.Digits(NewDeviceId.Text).Length != 9)
+        if (Settings.Digits(NewDeviceId.Text).Length != 9)
         {
             MessageBox.Show(this, Loc.L("L'identifiant compte 9 chiffres."), "Albatross");
             return;
         }
 
-        SaveSettings.Current.SaveDevice(NewDeviceId.Text, NewDeviceName.Text,
+        Settings.Current.SaveDevice(NewDeviceId.Text, NewDeviceName.Text,
             NewDeviceGroup.SelectedIndex > 0 ? NewDeviceGroup.SelectedItem as string : null);
         NewDeviceId.Text = NewDeviceName.Text = "";
         AddDeviceCard.Visibility = Visibility.Collapsed;
@@ -625,8 +624,8 @@ public partial class MainWindow : Window
     void KeepAwake_Changed(object sender, RoutedEventArgs e)
     {
         if (loading) return;
-        SaveSettings.Current.KeepAwake = KeepAwakeBox.IsChecked == true;
-        SaveSettings.Current.Save();
+        Settings.Current.KeepAwake = KeepAwakeBox.IsChecked == true;
+        Settings.Current.Save();
         App.Current.UpdatePower();
     }
 
@@ -634,9 +633,9 @@ public partial class MainWindow : Window
     {
         // The value is trimmed and saved on every focus loss, including when it is empty or
         // unchanged.
-        var changed = SaveSettings.Current.RelayHost != RelayBox.Text.Trim();
-        SaveSettings.Current.RelayHost = RelayBox.Text.Trim();
-        SaveSettings.Current.Save();
+        var changed = Settings.Current.RelayHost != RelayBox.Text.Trim();
+        Settings.Current.RelayHost = RelayBox.Text.Trim();
+        Settings.Current.Save();
         // The host registers on the new relay.
         if (changed) Host.Reconnect();
     }
@@ -664,7 +663,7 @@ public partial class MainWindow : Window
         foreach (var (code, label) in new[] { ("", Loc.L("Langue du système")), ("fr", "Français"), ("en", "English"), ("es", "Español") })
         {
             var button = new Button { Content = label, Margin = new Thickness(0, 0, 8, 0) };
-            if (code == SaveSettings.Current.Language) button.Style = (Style)FindResource("Primary");
+            if (code == Settings.Current.Language) button.Style = (Style)FindResource("Primary");
             button.Click += (_, _) => App.Current.SetLanguage(code);
             LanguageButtons.Children.Add(button);
         }
